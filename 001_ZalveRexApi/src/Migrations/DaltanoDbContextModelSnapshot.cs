@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+
+#nullable disable
+
+namespace ZalveRex.Api.Migrations
+{
+    partial class DaltanoDbContextModelSnapshot : ModelSnapshot
+    {
+    }
+}

@@ -1,0 +1,5 @@
+namespace ZalveRex.Api.Purchases;
+
+public static partial class PurchaseEndpoints
+{
+}

@@ -1,0 +1,15 @@
+namespace ZalveRex.Api;
+
+public class WeatherForecast
+{
+    public DateOnly Date { get; set; }
+
+    public int TemperatureC { get; set; }
+
+    /// <summary>
+    /// Integer Fahrenheit, truncated toward zero: 20 C gives 32 + 35 = 67.
+    /// </summary>
+    public int TemperatureF => 32 + (int)(TemperatureC / 0.5556);
+
+    public string? Summary { get; set; }
+}
