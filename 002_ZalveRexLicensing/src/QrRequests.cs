@@ -73,3 +73,9 @@ public sealed record QrRegularCode(
 public sealed record QrRegularProgress(
     [property: JsonPropertyName("progress")] IReadOnlyList<string>? Progress,
     [property: JsonPropertyName("ready")]    IReadOnlyList<string>? Ready);
+
+/// <summary>A performer booked for a promotion, as the till sends it.</summary>
+public sealed record QrPerformerIn(
+    [property: JsonPropertyName("userId")] Guid UserId,
+    [property: JsonPropertyName("name")]   string Name,
+    [property: JsonPropertyName("role")]   string Role);
