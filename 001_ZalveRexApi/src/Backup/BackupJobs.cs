@@ -1,5 +1,3 @@
-using ZalveRex.Api.Contracts;
-
 namespace ZalveRex.Api.Backup;
 
 /// <summary>Remembers what the last backup or restore did, where the user can read it.

@@ -3,9 +3,9 @@ namespace ZalveRex.Api.Fiscal;
 /// <summary>
 /// Carries a product's tax-authority tax code.
 /// </summary>
-public sealed record SaveTaxCodeRequest(string ZraTaxCode);
+public sealed record SaveTaxCodeRequest(string? ZraTaxCode);
 
-public sealed record SaveItemCodeRequest(string ItemClassCode, string PackagingUnitCode, string QuantityUnitCode);
+public sealed record SaveItemCodeRequest(string? ItemClassCode, string? PackagingUnitCode, string? QuantityUnitCode);
 
 /// <summary>
 /// Only Status, Mode and Tpin are non-nullable; the receipt, signature, device and timing fields

@@ -1,7 +1,6 @@
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using ZalveRex.Api.Auth;
 using ZalveRex.Api.Data;
 
 namespace ZalveRex.Api.Fiscal;

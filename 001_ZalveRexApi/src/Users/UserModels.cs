@@ -1,4 +1,3 @@
-using ZalveRex.Api.Passkeys;
 using ZalveRex.Licensing;
 
 namespace ZalveRex.Api.Users;
