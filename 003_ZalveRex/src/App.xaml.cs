@@ -2,6 +2,8 @@ using System.IO;
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
+using ZalveRex.Contracts;
+using ZalveRex.Net;
 using ZalveRex.Services;
 using ZalveRex.ViewModels;
 using ZalveRex.Views;

@@ -377,6 +377,32 @@ public static partial class BarEndpoints
     }
 
     /// <summary>
+    /// Opens a closed tab again, within <see cref="ReopenWithin"/> of its close. Lines left unpaid
+    /// by a walkout go back to open, so they can be paid after all.
+    /// </summary>
+    static async Task<IResult> ReopenTabAsync(Guid id, HttpContext http, DaltanoDbContext db, CancellationToken ct)
+    {
+        var tab = await LoadTabAsync(db, id, track: true, ct);
+        if (tab is null || !MayUse(http, tab))
+            return TabNotFound();
+        if (tab.Status != TabStatus.Closed)
+            return Results.Conflict(new { title = "This tab is open already." });
+        if (tab.ClosedAt is { } closedAt && DateTimeOffset.UtcNow - closedAt > ReopenWithin)
+            return Results.Conflict(new { title = $"A tab can only be reopened within {ReopenWithin.TotalHours:0} hours of closing." });
+
+        foreach (var line in tab.Lines.Where(l => l.Status == TabLineStatus.LeftUnpaid))
+            line.Status = TabLineStatus.Open;
+        tab.LeftUnpaidAt = null;
+        tab.LeftUnpaidByUserId = null;
+        tab.LeftUnpaidNote = null;
+        tab.Status = TabStatus.Open;
+        tab.ClosedAt = null;
+
+        await db.SaveChangesAsync(ct);
+        return Results.Ok(await ToResponseAsync(db, tab, ct));
+    }
+
+    /// <summary>
     /// Fills in a tab from the request, against the database.
     /// </summary>
     static async Task<IResult?> ApplyTabAsync(
@@ -421,7 +447,7 @@ public static partial class BarEndpoints
                 // A booking blocks the room from up to one hour before it starts until it ends;
                 // one starting at 20:00 blocks new tabs from 19:00.
                 var booking = await db.BarRoomBookings.AsNoTracking()
-                    .Where(b => b.TableId == newTable && b.Status == BarRoomBookingStatus.Booked
+                    .Where(b => b.TableId == newTable && b.Status == BookingStatus.Booked
                         && b.StartsAt <= now.AddHours(1) && b.EndsAt > now)
                     .FirstOrDefaultAsync(ct);
                 if (booking is not null)
@@ -624,7 +650,7 @@ public static partial class BarEndpoints
 
         // The kitchen ticket is added in the same transaction, so a failed save
         // cannot leave a ticket behind.
-        var kitchen = await KitchenOrders.AddAsync(db, KitchenOrderKind.BarTab,
+        var kitchen = await KitchenOrders.AddAsync(db, KitchenOrderKind.Table,
             Title(tab.Number, tab.Table?.Name, tab.Name), null, null, tab.Id, round,
             null, shopId, userId, now, newLines.Select(l => new KitchenItem(l.ProductId, l.ProductName, l.Quantity, l.Choices, l.Note)).ToList(), ct);
         // A second save is only needed when a kitchen ticket was created.
@@ -783,6 +809,39 @@ public static partial class BarEndpoints
             .AsSplitQuery();
 
         return (track ? query : query.AsNoTracking()).FirstOrDefaultAsync(t => t.Id == id, ct);
+    }
+
+    /// <summary>
+    /// The tab as the client shows it: each line with who added it and the station its category
+    /// prints to; Total is what is still to pay, PaidTotal what is paid; a room still being hired
+    /// carries its charge as it stands now.
+    /// </summary>
+    internal static async Task<TabResponse> ToResponseAsync(DaltanoDbContext db, BarTab tab, CancellationToken ct)
+    {
+        var productIds = tab.Lines.Select(l => l.ProductId).Distinct().ToList();
+        var stations = await (from p in db.Products.AsNoTracking()
+                              join s in db.BarCategoryStations.AsNoTracking() on p.CategoryId equals s.CategoryId
+                              where productIds.Contains(p.Id)
+                              select new { p.Id, s.Station })
+            .ToDictionaryAsync(x => x.Id, x => x.Station, ct);
+        var names = await UserNamesAsync(db, tab.Lines.Select(l => l.AddedByUserId).Append(tab.OpenedByUserId), ct);
+
+        var lines = tab.Lines
+            .OrderBy(l => l.Round).ThenBy(l => l.AddedAt)
+            .Select(l => new TabLineResponse(
+                l.Id, l.ProductId, l.ProductName, l.Quantity, l.UnitPrice, l.LineTotal, l.IsHappyHour, l.Note, l.Round,
+                l.Status.ToString(), l.AddedAt, Name(names, l.AddedByUserId) ?? "",
+                stations.GetValueOrDefault(l.ProductId, PrintStation.None).ToString(), l.SaleId, l.VoidReason, l.Choices))
+            .ToList();
+
+        var room = tab.Status == TabStatus.Open ? await RoomPricing.ForTabAsync(db, tab, DateTimeOffset.UtcNow, ct) : null;
+        var tableName = tab.Table?.Name;
+        return new TabResponse(
+            tab.Id, tab.Number, tab.TableId, tableName, tab.Name, Title(tab.Number, tableName, tab.Name), tab.Note,
+            tab.Status.ToString(), tab.OpenedAt, Name(names, tab.OpenedByUserId) ?? "", tab.ClosedAt,
+            tab.Lines.Where(l => l.Status == TabLineStatus.Open).Sum(l => l.LineTotal),
+            tab.Lines.Where(l => l.Status == TabLineStatus.Paid).Sum(l => l.LineTotal),
+            lines, room is not null, room?.Explanation, room?.Charge, tab.RegularCode);
     }
 
     internal static async Task<string[]> StockErrorsAsync(

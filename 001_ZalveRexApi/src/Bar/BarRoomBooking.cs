@@ -15,6 +15,9 @@ public sealed class BarRoomBooking
     public const int NameMaxLength = 100;
     public const int PhoneMaxLength = 40;
     public const int NoteMaxLength = 300;
+    public const int CustomerNameMaxLength = NameMaxLength;
+    public const int CancelReasonMaxLength = 300;
+    public const int DepositReferenceMaxLength = 120;
 
     [Key] public Guid Id { get; set; }
 

@@ -337,6 +337,12 @@ public static class BarRoomEndpoints
         return Results.Ok(ToResponse(booking, new Dictionary<Guid, string>()));
     }
 
+    private static BookingResponse ToResponse(BarRoomBooking b, Dictionary<Guid, string> names)
+        => new(b.Id, b.Number, b.TableId, b.Table?.Name ?? "", b.CustomerName, b.Phone, b.Guests, b.Note, b.StartsAt, b.EndsAt,
+            b.Status.ToString(), b.Deposit, b.DepositMethod?.ToString(), b.DepositReference, b.DepositReceivedAt,
+            b.DepositSaleId is not null, b.TabId, b.CancelReason,
+            b.CreatedByUserId is { } by ? names.GetValueOrDefault(by) : null);
+
     // ---- The live bill ----------------------------------------------------------------------
 
     /// <summary>The room fee right now, with the elapsed time and what it is made of.</summary>

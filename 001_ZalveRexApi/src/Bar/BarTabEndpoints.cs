@@ -2,11 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Logging;
 using ZalveRex.Api.Data;
-using ZalveRex.Api.Entities;
 using ZalveRex.Api.Inventory;
-using ZalveRex.Api.Plu;
-using ZalveRex.Api.Security;
-using ZalveRex.Api.Validation;
 
 namespace ZalveRex.Api.Bar;
 

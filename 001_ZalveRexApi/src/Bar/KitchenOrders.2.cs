@@ -92,7 +92,7 @@ public static class KitchenOrders
         var kitchenCategories = db.BarCategoryStations.AsNoTracking()
             .Where(s => s.Station == PrintStation.Kitchen).Select(s => s.CategoryId);
         var kitchenProducts = await db.Products.AsNoTracking()
-            .Where(p => productIds.Contains(p.Id) && kitchenCategories.Contains(p.CategoryId))
+            .Where(p => productIds.Contains(p.Id) && p.CategoryId != null && kitchenCategories.Contains(p.CategoryId.Value))
             .Select(p => p.Id)
             .ToListAsync(ct);
 

@@ -3,10 +3,8 @@ using System.Security.Cryptography;
 using System.Text;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Http.HttpResults;
-using ZalveRex.Api.Authorization;
 using ZalveRex.Api.Business;
 using ZalveRex.Api.Data;
-using ZalveRex.Api.Hardware;
 using ZalveRex.Api.Licensing;
 using ZalveRex.Api.Users;
 using ZalveRex.Licensing;
@@ -108,9 +106,9 @@ public sealed partial class QrOrdering
     return result.Value is not null ? TypedResults.Ok(result.Value) : result.Error!;
   }
 
-  internal async Task<Result<T>> CallAsync<T>(HttpMethod method, string path, object? body, CancellationToken ct)
+  internal async Task<Result<T>> CallAsync<T>(HttpMethod method, string path, object? body = null, CancellationToken ct = default)
   {
-    var (installationId, secret) = await evr.HubCredentialsAsync(ct);
+    var (installationId, secret) = await _licences.HubCredentialsAsync(ct);
     // Without a stored secret the server would reject the call anyway, so this answers 503 before
     // any request is sent.
     if (string.IsNullOrEmpty(secret))
@@ -122,7 +120,7 @@ public sealed partial class QrOrdering
       message.Content = JsonContent.Create(body, body.GetType(), options: Json);
     try
     {
-      using var response = await evs.CreateClient("licensing").SendAsync(message, ct);
+      using var response = await _httpClients.CreateClient("licensing").SendAsync(message, ct);
       if (response.IsSuccessStatusCode)
         return new Result<T>((await response.Content.ReadFromJsonAsync<T>(Json, ct))!, null);
       var error = await ErrorTextAsync(response, ct);
@@ -139,7 +137,7 @@ public sealed partial class QrOrdering
     }
     catch (Exception e) when ((e is HttpRequestException or TaskCanceledException) && !ct.IsCancellationRequested)
     {
-      evu.LogInformation(e, "QR ordering call {Path} failed", path);
+      _logger.LogInformation(e, "QR ordering call {Path} failed", path);
       return new Result<T>(default!, Unavailable("Daltano could not be reached. QR ordering needs internet on this computer."));
     }
   }
@@ -160,6 +158,8 @@ public sealed partial class QrOrdering
 
   private static string Hash(string text) =>
     Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
+
+  private static string Hash(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes));
 
   private sealed record Logo(string Version, byte[] Data, string ContentType);
 

@@ -76,12 +76,12 @@ public sealed partial class QrOrdering
         {
             try
             {
-                var (licenseId, secret) = await licenses.HubCredentialsAsync(CancellationToken.None);
+                var (licenseId, secret) = await _licences.HubCredentialsAsync(CancellationToken.None);
                 // With no secret nothing can be signed, so the run stops without uploading
                 // anything.
                 if (string.IsNullOrEmpty(secret))
                     return;
-                var client = httpClients.CreateClient("licensing");
+                var client = _httpClients.CreateClient("licensing");
                 var refused = false;
                 foreach (var key in remove)
                 {
@@ -92,7 +92,7 @@ public sealed partial class QrOrdering
                 {
                     // Each picture is read through its own scope and DbContext, and that scope is
                     // disposed before the next key.
-                    using var scope = scopes.CreateScope();
+                    using var scope = _scopes.CreateScope();
                     var db = scope.ServiceProvider.GetRequiredService<DaltanoDbContext>();
                     byte[]? data;
                     string contentType;
@@ -143,7 +143,7 @@ public sealed partial class QrOrdering
                         // 429 nor a 5xx. Only 429 and server errors are worth retrying.
                         if (status != 429 && status < 500 || attempt >= 4)
                         {
-                            logger.LogWarning("QR menu picture {Key} was refused: {Status}", key, status);
+                            _logger.LogWarning("QR menu picture {Key} was refused: {Status}", key, status);
                             refused = true;
                             break;
                         }
@@ -159,7 +159,7 @@ public sealed partial class QrOrdering
             }
             catch (Exception ex)
             {
-                logger.LogInformation(ex, "Sending QR menu pictures failed");
+                _logger.LogInformation(ex, "Sending QR menu pictures failed");
                 _sentKey = null;
             }
         }

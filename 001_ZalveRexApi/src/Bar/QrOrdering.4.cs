@@ -3,16 +3,16 @@ using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
-using ZalveRex.Api.Platform;
+using ZalveRex.Api.Data;
 using ZalveRex.Api.Users;
 using ZalveRex.Licensing;
 
 namespace ZalveRex.Api.Bar;
 
 /// <summary>The staff side of ordering from the table.</summary>
-public sealed partial class QrOrdering(IHttpClientFactory http, DatabaseSettings db, ILogger<QrOrdering> log)
+public sealed partial class QrOrdering
 {
-    public async Task<IResult> AcceptAsync(Guid id, QrAcceptRequest request, HttpContext http, AppDb db, BarPricing pricing, CancellationToken ct)
+    public async Task<IResult> AcceptAsync(Guid id, QrAcceptRequest request, HttpContext http, DaltanoDbContext db, BarPricing pricing, CancellationToken ct)
     {
         var me = CurrentUser.Id(http);
         var isWaiter = CurrentUser.IsWaiter(http);
@@ -110,7 +110,7 @@ public sealed partial class QrOrdering(IHttpClientFactory http, DatabaseSettings
                     }
                     // The chosen waiter works the table.
                     if (forWaiter != null) await db.BarTabs.Where(t => t.Id == useTab)
-                        .ExecuteUpdateAsync(u => u.SetProperty(t => t.ServedByUserId, forWaiter.Id), ct);
+                        .ExecuteUpdateAsync(u => u.SetProperty(t => t.OpenedByUserId, forWaiter.Id), ct);
 
                     // Two screens can accept the same order at the same moment. Only the first one
                     // to get here records who took it.
@@ -142,10 +142,26 @@ public sealed partial class QrOrdering(IHttpClientFactory http, DatabaseSettings
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            log.LogWarning(ex, "Adding QR order {Number} to its tab failed", order.Number);
+            _logger.LogWarning(ex, "Adding QR order {Number} to its tab failed", order.Number);
             failed = Results.Problem("The order couldn't be added to the tab. It is waiting again; try once more.");
         }
         await StatusAsync(id, new("Pending", "Accepted", null, null, null, null, null, null), ct); // hand it back rather than leave it taken by nobody
         return failed!;
+    }
+    /// <summary>
+    /// The open tab this guest's phone already has. A tab at another place than the order's is a
+    /// mismatch: the order is not put on it, and no second tab is opened.
+    /// </summary>
+    private static async Task<(Guid? TabId, string? Mismatch)> FindCustomerTabAsync(DaltanoDbContext db, HttpContext http, QrOrderOut order, CancellationToken ct)
+    {
+        if (order.Customer is not { } customer) return (null, null);
+        var tab = await db.BarTabs.AsNoTracking().Include(t => t.Table)
+            .Where(t => t.QrCustomer == customer && t.Status == TabStatus.Open)
+            .OrderByDescending(t => t.OpenedAt)
+            .FirstOrDefaultAsync(ct);
+        if (tab is null) return (null, null);
+        if (order.PosTableId is { } place && tab.TableId != place)
+            return (null, $"This phone already has {BarEndpoints.Title(tab.Number, tab.Table?.Name, tab.Name)} open (tab {tab.Number}). Move that tab here first, or decline the order.");
+        return (tab.Id, null);
     }
 }

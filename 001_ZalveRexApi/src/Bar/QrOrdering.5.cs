@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Npgsql;
-using ZalveRex.Api.Api;
 using ZalveRex.Api.Data;
 using ZalveRex.Licensing;
 
@@ -19,9 +18,9 @@ public sealed partial class QrOrdering
         if (r.Value is null)
             return r.Error!;
 
-        var list = await SyncFoodAsync(db, r.Value.Orders, ct);
+        var list = await WithKitchenNumbers(r.Value.Orders, db, ct);
 
-        var (staff, showOrders) = await StaffViewAsync(http, db, list, ct);
+        var (staff, showOrders) = await StaffInfoAsync(list, db, http, ct);
         // With the staff view off, orders that have a staff entry are dropped before the
         // unpaid-tab lookup, so those customers get no open-tab times.
         if (!showOrders)

@@ -44,7 +44,7 @@ public sealed partial class QrOrdering
         if (changed) await db.SaveChangesAsync(ct);
 
         var userIds = rows
-            .SelectMany(r => new[] { r.WaiterId, r.ServedById })
+            .SelectMany(StaffUserIds)
             .OfType<Guid>()
             .Distinct().ToList();
         var names = await db.Users.AsNoTracking()
@@ -62,7 +62,7 @@ public sealed partial class QrOrdering
         if (tabIds.Count > 0)
         {
             var lines = await db.BarTabLines.AsNoTracking()
-                .Where(l => tabIds.Contains(l.TabId) && l.Status != TabLineStatus.Voided)
+                .Where(l => tabIds.Contains(l.TabId) && l.Status != TabLineStatus.Void)
                 .Select(l => new { l.TabId, l.Round, l.Status, l.Quantity, l.UnitPrice })
                 .ToListAsync(ct);
 
@@ -101,11 +101,23 @@ public sealed partial class QrOrdering
             // every order they wait regardless of ServingPointId.
             var onePoint = !await db.ServingPoints.AnyAsync(p => p.IsActive, ct);
             var myPoint = onePoint ? (Guid?)null : await ServingPoints.MyPointAsync(db, me, ct);
-            foreach (var row in rows.Where(r => r.WaiterId == me && (onePoint || r.ServingPointId == myPoint)))
+            foreach (var row in rows.Where(r => r.WaiterUserId == me && (onePoint || r.ServingPointId == myPoint)))
             {
                 staff[row.OrderId] = staff[row.OrderId] with { Following = true };
             }
         }
         return (staff, managerCtx);
+    }
+    /// <summary>A staff row in names: who took it, who gave it, where the drinks come from, who carried the food.</summary>
+    private static QrOrderStaffOut ToStaffOut(QrOrderStaff r, Dictionary<Guid, string> names, Dictionary<Guid, string> points)
+    {
+        string? Name(Guid? id) => id is { } g ? names.GetValueOrDefault(g, "?") : null;
+        string? Point(Guid? id) => id is { } g ? points.GetValueOrDefault(g) : null;
+        // The one who put the drinks out, at their point, then anyone who also poured.
+        var drinks = r.DrinksByUserId is null ? null
+            : Point(r.DrinksPointId) is { } point ? $"{point} ({Name(r.DrinksByUserId)})" : Name(r.DrinksByUserId);
+        return new QrOrderStaffOut(Point(r.ServingPointId), r.ServingPointId, Name(r.BartenderUserId), r.BartenderUserId,
+            Name(r.WaiterUserId), r.WaiterUserId, Name(r.GivenByUserId), r.GivenByUserId is null,
+            Join(drinks, r.MoreDrinksFrom), Name(r.FoodByUserId), r.TakenAt, r.GivenByUserId);
     }
 }

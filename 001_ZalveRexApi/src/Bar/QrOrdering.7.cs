@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using ZalveRex.Api.Data;
-using ZalveRex.Api.Orders;
 using ZalveRex.Licensing;
 
 namespace ZalveRex.Api.Bar;

@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using ZalveRex.Api.Catalog;
 using ZalveRex.Api.Data;
-using ZalveRex.Api.Kds;
 using ZalveRex.Api.Users;
 using ZalveRex.Licensing;
 
@@ -241,7 +240,7 @@ public static class Regulars
         var tab = await db.BarTabs.AsNoTracking().FirstOrDefaultAsync(t => t.Id == id, ct);
         if (tab is null || !BarEndpoints.MayUse(http, tab)) return Results.NotFound(new { Error = "Tab not found." });
         // Rewards go only on open tabs, because a round cannot be added to a closed tab.
-        if (tab.Status != BarTabStatus.Open) return Results.Conflict(new { Error = "Open the tab again first." });
+        if (tab.Status != TabStatus.Open) return Results.Conflict(new { Error = "Open the tab again first." });
         if (tab.RegularCode is not { } code) return Results.Conflict(new { Error = "This tab has no bar code." });
         if (await db.Rewards.AsNoTracking().FirstOrDefaultAsync(r => r.Id == rewardId && r.IsActive, ct) is not { } reward)
             return Results.NotFound(new { Error = "That reward was removed." });

@@ -1,7 +1,6 @@
 using System.Security.Claims;
 using System.Security.Cryptography;
 using Microsoft.EntityFrameworkCore;
-using ZalveRex.Api.Auth;
 using ZalveRex.Api.Data;
 
 namespace ZalveRex.Api.Bar;

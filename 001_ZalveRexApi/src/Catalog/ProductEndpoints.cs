@@ -84,7 +84,7 @@ public static class ProductEndpoints
             .FirstOrDefaultAsync(cancellationToken);
 
         return product is null
-            ? TypedResults.NotFound(new ApiError($"No product with number {number}."))
+            ? TypedResults.NotFound(new ApiProblem<string>($"No product with number {number}."))
             : TypedResults.Ok(product);
     }
 
@@ -276,7 +276,7 @@ public static class ProductEndpoints
         // validation error rather than 404.
         if (product is null)
         {
-            return TypedResults.NotFound(new ApiError("Product not found."));
+            return TypedResults.NotFound(new ApiProblem<string>("Product not found."));
         }
 
         // Keep the category/tax category a line already picked even if it has since been
@@ -331,7 +331,7 @@ public static class ProductEndpoints
         }
         catch (DbUpdateConcurrencyException)
         {
-            return TypedResults.Conflict(new ApiError(
+            return TypedResults.Conflict(new ApiProblem<string>(
                 "This product was changed by someone else. Refresh and try again."));
         }
         catch (DbUpdateException ex) when (IsUniqueViolation(ex))
@@ -483,7 +483,7 @@ public static class ProductEndpoints
         ex.InnerException is Npgsql.PostgresException { SqlState: "23505" };
 
     private static IResult SetupRequired() =>
-        TypedResults.Conflict(new ApiError("Business setup has not been completed."));
+        TypedResults.Conflict(new ApiProblem<string>("Business setup has not been completed."));
 
     /// <summary>
     /// A unique violation on a constraint whose name starts with IX_vehicle_ comes from a vehicle
@@ -494,8 +494,8 @@ public static class ProductEndpoints
         (ex.InnerException as Npgsql.PostgresException)?.ConstraintName is { } constraint
         && constraint.StartsWith("IX_vehicle_", StringComparison.Ordinal)
             ? TypedResults.Conflict(
-                new ApiError("A vehicle make or model was just added on another terminal. Please save again."))
-            : TypedResults.Conflict(new ApiError("A product with this SKU or barcode already exists."));
+                new ApiProblem<string>("A vehicle make or model was just added on another terminal. Please save again."))
+            : TypedResults.Conflict(new ApiProblem<string>("A product with this SKU or barcode already exists."));
 
     private static ProductResponse ToResponse(Product product, decimal onHand, long? imageVersion = null) =>
         new(

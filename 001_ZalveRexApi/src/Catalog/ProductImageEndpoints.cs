@@ -186,3 +186,9 @@ public static class ProductImageEndpoints
         return Results.ValidationProblem(new Dictionary<string, string[]> { ["image"] = [message] });
     }
 }
+
+/// <summary>The picture and its thumbnail as Base64 text (PNG or JPEG).</summary>
+public sealed record UploadProductImageRequest(string? ImageBase64, string? ThumbnailBase64);
+
+/// <summary>The product's new picture version, for cache-busting.</summary>
+public sealed record ProductImageResponse(Guid ProductId, long Version);

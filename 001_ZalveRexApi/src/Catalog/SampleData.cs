@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using ZalveRex.Api.AutoParts;
-using ZalveRex.Api.Authorization;
 using ZalveRex.Api.Bar;
 using ZalveRex.Api.Business;
 using ZalveRex.Api.Data;
@@ -11,7 +10,6 @@ using ZalveRex.Api.Pharmacy;
 using ZalveRex.Api.Purchases;
 using ZalveRex.Api.Quotations;
 using ZalveRex.Api.Sales;
-using ZalveRex.Api.Shifts;
 using ZalveRex.Api.Users;
 
 namespace ZalveRex.Api.Catalog;
@@ -23,7 +21,7 @@ public static class SampleData
     // Returns the endpoint builder so the admin sample-data group attaches where Program.cs maps it.
     public static IEndpointRouteBuilder MapSampleDataEndpoints(this IEndpointRouteBuilder app)
     {
-        RouteGroupBuilder sampleData = app.MapGroup("/sample-data").RequireAuthorization(Roles.Admin);
+        RouteGroupBuilder sampleData = app.MapGroup("/sample-data").RequireAuthorization(AuthPolicies.Admin);
 
         sampleData.MapGet("", GetAsync);
         sampleData.MapPost("", AddAsync);

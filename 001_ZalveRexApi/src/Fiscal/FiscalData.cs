@@ -176,14 +176,16 @@ public static class FiscalData
             var product = products[l.ProductId];
             return new FiscalLine(
                 ++seq,
-                l.ProductId, l.Sku, l.Name, l.Quantity, l.UnitPrice, l.Discount, l.LineTotal,
-                l.TaxRate, l.TaxAmount, l.IsService, l.Restock,
+                l.ProductId, product.ProductNumber, l.Sku, product.Barcode, l.Name, l.Quantity, l.UnitPrice, l.Discount, l.LineTotal,
+                l.TaxRate, l.TaxAmount,
                 turnoverTax
-                    ? ZraTax.TurnoverTax
+                    ? "TOT"
                     : product.TaxCategoryId is { } categoryId && taxCodes.TryGetValue(categoryId, out var taxCode)
                         ? taxCode
                         : null,
-                item?.ZraItemCode, item?.ItemClassCode, product.Barcode);
+                item?.ItemClassCode, item?.PackagingUnitCode ?? FiscalItem.DefaultPackagingUnit,
+                item?.QuantityUnitCode ?? FiscalItem.DefaultQuantityUnit,
+                item?.ZraItemCode, item?.RegisteredAt != null, l.IsService, l.Restock);
         }).ToList();
     }
 

@@ -19,7 +19,7 @@ public static partial class FiscalEndpoints
             // The search term is not escaped, so % and _ in it act as ILIKE wildcards.
             var pattern = $"%{search.Trim()}%";
             query = query.Where(p => EF.Functions.ILike(p.Name, pattern) ||
-                                     EF.Functions.ILike(p.Number.ToString(), pattern) ||
+                                     EF.Functions.ILike(p.ProductNumber.ToString(), pattern) ||
                                      (p.Category != null && EF.Functions.ILike(p.Category.Name, pattern)));
         }
 
@@ -31,12 +31,12 @@ public static partial class FiscalEndpoints
 
         // At most 500 products, lowest number first; later matches need a narrower search.
         var rows = await query
-            .OrderBy(p => p.Number)
+            .OrderBy(p => p.ProductNumber)
             .Take(500)
             .Select(p => new
             {
                 p.Id,
-                ProductNumber = p.Number,
+                ProductNumber = p.ProductNumber,
                 p.Name,
                 Category = p.Category != null ? p.Category.Name : null,
                 ItemClassCode = p.FiscalItem != null ? p.FiscalItem.ItemClassCode : null,

@@ -243,6 +243,10 @@ public static partial class FiscalEndpoints
             .Select(d => new { d.CreatedAt, d.LastError })
             .FirstOrDefaultAsync(ct);
 
+        var oldestPendingAt = await db.FiscalDocuments.AsNoTracking()
+            .Where(d => d.Status == FiscalStatus.Pending)
+            .MinAsync(d => (DateTimeOffset?)d.CreatedAt, ct);
+
         var signedToday = await db.FiscalDocuments.CountAsync(d =>
             d.Status == FiscalStatus.Signed && d.Mode == FiscalMode.Live && d.SignedAt >= startOfDay, ct);
 
@@ -262,7 +266,7 @@ public static partial class FiscalEndpoints
             counts.FirstOrDefault(c => c.Status == FiscalStatus.Pending)?.Count ?? 0,
             counts.FirstOrDefault(c => c.Status == FiscalStatus.Failed)?.Count ?? 0,
             signedToday,
-            lastError?.CreatedAt,
+            oldestPendingAt,
             lastError?.LastError,
             awaitingStock,
             stockError));

@@ -34,3 +34,27 @@ public sealed record CountItemRequest(Guid? ProductId, decimal? Counted);
 public sealed record SendCountRequest(IReadOnlyList<CountItemRequest> Items, string? Note);
 
 public sealed record AnswerFloorReportRequest(string? Note, decimal? Quantity);
+
+/// <summary>
+/// One shop-floor report as sent to clients. Difference is set only for a count; Value is the
+/// stock value the report applies (or would apply), negative for a loss.
+/// </summary>
+public sealed record FloorReportResponse(
+    Guid Id,
+    Guid ProductId,
+    string ProductName,
+    string Kind,
+    decimal? Quantity,
+    decimal? SystemQuantity,
+    decimal? Difference,
+    string? Note,
+    bool HasPhoto,
+    string Status,
+    string ReportedBy,
+    DateTimeOffset ReportedAt,
+    string? AnsweredBy,
+    DateTimeOffset? AnsweredAt,
+    string? AnswerNote,
+    decimal? AppliedQuantity,
+    decimal Value,
+    string? Shop);

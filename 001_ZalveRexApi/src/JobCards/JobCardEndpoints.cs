@@ -4,7 +4,6 @@ using ZalveRex.Api.Catalog;
 using ZalveRex.Api.Customers;
 using ZalveRex.Api.Data;
 using ZalveRex.Api.Inventory;
-using ZalveRex.Api.Rbac;
 using ZalveRex.Api.Sales;
 using ZalveRex.Api.Shops;
 using ZalveRex.Api.Users;

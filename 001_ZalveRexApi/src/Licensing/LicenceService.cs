@@ -239,7 +239,7 @@ public sealed class LicenceService(
         }
 
         var isExpired = effectiveNow >= doc.ValidUntil;
-        var lifetime = doc.Kind == LicenceKind.Lifetime;
+        var lifetime = doc.Kind == LicenceKind.Perpetual;
 
         // For a subscription, what matters is the date it has been paid up to.
         var paidUntil = doc.Kind == LicenceKind.Subscription ? doc.PaidUntil ?? doc.ValidUntil : doc.ValidUntil;

@@ -10,5 +10,10 @@ namespace ZalveRex.Api.Migrations
     [Migration("20261015114228_BarModule")]
     public partial class BarModule : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
+
     }
 }

@@ -11,5 +11,10 @@ namespace ZalveRex.Api.Migrations
     [Migration("20261022115450_JobCards")]
     public partial class JobCards : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
+
     }
 }

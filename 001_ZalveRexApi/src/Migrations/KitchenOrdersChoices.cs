@@ -1,12 +1,21 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
+using ZalveRex.Api.Data;
 
 #nullable disable
 
 namespace ZalveRex.Api.Migrations
 {
     /// <inheritdoc />
+    [DbContext(typeof(DaltanoDbContext))]
+    [Migration("20261106120948_KitchenOrdersChoices")]
     public partial class KitchenOrdersChoices : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
+
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {

@@ -8,6 +8,11 @@ namespace ZalveRex.Api.Migrations
     public partial class MobileMoney : Migration
     {
         /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
+
+        /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             // Reverses the mobile money schema step, so applying this leaves no table or settings

@@ -11,5 +11,10 @@ namespace ZalveRex.Api.Migrations
     [Migration("20261027184656_Pharmacy")]
     public partial class Pharmacy : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
+
     }
 }

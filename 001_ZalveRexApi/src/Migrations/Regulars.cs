@@ -9,5 +9,10 @@ namespace ZalveRex.Api.Migrations
 {
     public partial class Regulars : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
+
     }
 }

@@ -12,5 +12,10 @@ namespace ZalveRex.Api.Migrations
     [Migration("20261020191055_Returns")]
     public partial class Returns : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
+
     }
 }

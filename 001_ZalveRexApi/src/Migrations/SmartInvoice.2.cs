@@ -11,5 +11,10 @@ namespace ZalveRex.Api.Migrations
     [Migration("20261020165158_SmartInvoice")]
     public partial class SmartInvoice : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
+
     }
 }

@@ -7,7 +7,7 @@ public sealed record MobileMoneySettingsDto(
     string Provider,
     string Email,
     bool HasKey,
-    string KeyHint,
+    string? KeyHint,
     bool IsTestMode,
     bool TestMode = false,
     bool IsPractice = false);

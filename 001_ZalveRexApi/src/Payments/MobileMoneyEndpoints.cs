@@ -35,15 +35,15 @@ public static class MobileMoneyEndpoints
         s.MobileMoneyEnabled,
         ProviderName(s),
         s.MobileMoneyEmail,
-        SecretSet: !string.IsNullOrEmpty(s.MobileMoneySecret),
+        HasKey: !string.IsNullOrEmpty(s.MobileMoneySecret),
         // The last four characters, so whoever set the key knows which one is saved
         // without being shown all of it.
-        SecretHint: string.IsNullOrEmpty(s.MobileMoneySecret) || s.MobileMoneySecret.Length < 4
+        KeyHint: string.IsNullOrEmpty(s.MobileMoneySecret) || s.MobileMoneySecret.Length < 4
             ? null
             : s.MobileMoneySecret[^4..],
-        IsTest: IsTest(s),
+        IsTestMode: IsTest(s),
         TestMode: s.MobileMoneyTestMode,
-        Practice: ProviderName(s) == Practice);
+        IsPractice: ProviderName(s) == Practice);
 
     /// <summary>
     /// With no provider saved, the business is treated as Practice, so a new install is ready to
@@ -208,7 +208,7 @@ public static class MobileMoneyEndpoints
         var earlier = await db.MobileMoneyRequests
             .Where(r => r.Phone == phone && r.Amount == request.Amount && r.SaleId == null
                 && r.CreatedAt >= since && (r.Status == MobileMoneyStatus.Pending
-                || r.Status == MobileMoneyStatus.Expired || r.Status == MobileMoneyStatus.Successful))
+                || r.Status == MobileMoneyStatus.Successful))
             .OrderByDescending(r => r.CreatedAt).Take(3).ToListAsync(ct);
         foreach (var mm in earlier)
         {
@@ -337,7 +337,7 @@ public static class MobileMoneyEndpoints
                 && (answer.Amount is { } settled && settled < mm.Amount
                     || answer.Currency is { } currency && !currency.Equals("ZMW", StringComparison.OrdinalIgnoreCase)))
                 answer = new ProviderAnswer(MobileMoneyStatus.Failed, answer.ProviderReference,
-                    Message: $"The payment company reports {answer.Currency} {answer.Amount:N2}, not K {mm.Amount:N2}. Check it in the Flutterwave dashboard.");
+                    Message: $"The payment company reports {answer.Currency} {answer.Amount:N2}, not K {mm.Amount:N2}. Check it in the {mm.Provider} dashboard.");
 
             // A check already in flight when Try again was pressed may answer pending
             // a moment later: it must not take the cancellation away.
@@ -381,8 +381,8 @@ public static class MobileMoneyEndpoints
         MobileMoneyRequest mm, BusinessSettings s, string? message = null) => new(
             mm.Id, mm.Phone, mm.Network, mm.Amount, mm.Status.ToString(),
             mm.ProviderReference, message ?? mm.Message,
-            Test: mm.Provider == Practice || IsTest(s),
-            Practice: mm.Provider == Practice);
+            IsTestMode: mm.Provider == Practice || IsTest(s),
+            IsPractice: mm.Provider == Practice);
 
     /// <summary>
     /// Checks the mobile money requests a sale's payments name, matched by position: each

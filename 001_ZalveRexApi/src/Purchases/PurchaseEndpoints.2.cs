@@ -8,7 +8,7 @@ namespace ZalveRex.Api.Purchases;
 
 public static partial class PurchaseEndpoints
 {
-    private static async Task<Purchase?> LoadAsync(DaltanoDbContext db, Guid id, bool tracking, CancellationToken cancellationToken)
+    private static async Task<Purchase?> LoadAsync(DaltanoDbContext db, Guid id, bool tracking = false, CancellationToken cancellationToken = default)
     {
         // Split queries keep the three collections from multiplying rows as one joined result
         // would.
@@ -65,19 +65,16 @@ public static partial class PurchaseEndpoints
             purchase.Supplier.Name,
             purchase.PurchaseDate,
             purchase.Reference,
-            purchase.Subtotal,
-            purchase.TaxTotal,
+            purchase.Note,
             purchase.Total,
+            lines.Sum(l => l.SellingTotal),
             paid,
             purchase.Total - paid,
             SaleEndpoints.PaymentStatus(purchase.Total, paid),
-            purchase.ShopName ?? "Main shop",
-            purchase.Note,
-            purchase.CreatedAt,
+            purchase.Version,
             lines,
-            lines.Sum(l => l.SellingTotal),
             purchase.Payments.OrderBy(p => p.PaidAt).Select(p => new SupplierPaymentLineResponse(
-                p.Method.ToString(), p.Amount, p.Reference, p.PaidAt)));
+                p.Method.ToString(), p.Amount, p.Reference, p.PaidAt)).ToList());
     }
 
     private sealed record Fields(DateTimeOffset Date, string? Reference, string? Note);

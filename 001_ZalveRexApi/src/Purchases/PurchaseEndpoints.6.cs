@@ -84,8 +84,10 @@ public static partial class PurchaseEndpoints
                 // A product with no sale in this shop during the window shows zero sold instead of
                 // being dropped.
                 decimal soldInWindow = sold.TryGetValue(p.Id, out var q) ? q : 0m;
+                // Suggested fills back up to the reorder level; the 28 days sold read as a weekly rate.
                 return new RunningLowResponse(p.Id, p.ProductNumber, p.Name,
-                    ROnHand, p.ReorderLevel, soldInWindow, fromThem[p.Id], p.UnitPrice);
+                    ROnHand, p.ReorderLevel, Math.Max(0m, p.ReorderLevel - ROnHand),
+                    Math.Round(soldInWindow / 4m, 2), fromThem[p.Id], p.UnitPrice);
             })
             .OrderBy(r => r.ReorderLevel == 0 ? 1m : r.OnHand / r.ReorderLevel)  // a zero reordering level would divide by zero
             .ThenBy(r => r.Name)
@@ -97,11 +99,3 @@ public static partial class PurchaseEndpoints
         return Results.Ok(rows);
     }
 }
-
-/// <summary>
-/// Something you bought from this supplier that is running low — for the
-/// reorder-from-supplier step.
-/// </summary>
-public sealed record RunningLowResponse(Guid Id, long ProductNumber, string Name,
-    decimal OnHand, decimal ReorderLevel, decimal SoldInWindow, decimal UnitCost,
-    decimal UnitPrice);

@@ -23,18 +23,19 @@ public static partial class PurchaseEndpoints
 {
     private const int MaxLines = 300;
     private const int MaxBackdateDays = 3660; // ~10 years of back-dating
+    private const int TrayCap = 20; // chips in the often-bought strip
 
     public static IEndpointRouteBuilder MapPurchaseEndpoints(this IEndpointRouteBuilder app)
     {
         var group = app.MapGroup("/purchases");
 
-        group.MapGet("/", GetPurchasesAsync).RequireAuthorization(AuthPolicies.Permission("Purchases"));
+        group.MapGet("/", GetAll).RequireAuthorization(AuthPolicies.Permission("Purchases"));
         group.MapGet("/{id:guid}", GetPurchaseAsync).RequireAuthorization(AuthPolicies.Permission("Purchases"));
         group.MapPost("/", CreatePurchaseAsync).RequireAuthorization(AuthPolicies.Permission("Purchases"));
         group.MapPut("/{id:guid}", UpdatePurchaseAsync).RequireAuthorization(AuthPolicies.Permission("Purchases"));
         group.MapGet("/last-cost", GetLastCostAsync).RequireAuthorization(AuthPolicies.Permission("Purchases"));
         group.MapGet("/often-bought", GetOftenBoughtAsync).RequireAuthorization(AuthPolicies.Permission("Purchases"));
-        group.MapGet("/running-low", GetRunningLowAsync).RequireAuthorization(AuthPolicies.Permission("Purchases"));
+        group.MapGet("/running-low", RunningLow).RequireAuthorization(AuthPolicies.Permission("Purchases"));
 
         // Filled by the Products form. Lists cost history, so it travels with Products.
         app.MapGet("/products/{id:guid}/buying-prices", GetBuyingPricesAsync)
@@ -43,50 +44,8 @@ public static partial class PurchaseEndpoints
         return app;
     }
 
-    private static async Task<IResult> GetPurchasesAsync(
-        string? search, Guid? supplierId, bool? unpaidOnly, HttpContext http, DaltanoDbContext db, CancellationToken cancellationToken)
-    {
-        var scope = await ShopContext.ForReadAsync(http, db, cancellationToken);
-        var query = scope.ApplyTo(db.Purchases.AsNoTracking());
-
-        if (supplierId is not null) query = query.Where(p => p.SupplierId == supplierId.Value);
-        // Credit payment type stands for "unpaid" in this filter.
-        if (unpaidOnly == true) query = query.Where(p => p.PaymentType == PurchasePaymentType.Credit);
-
-        var term = ProductEndpoints.Clean(search);
-        if (term is not null)
-        {
-            // A search that looks like a SKU matches only exact line SKUs; any other term uses the
-            // catalogue match.
-            if (ProductEndpoints.IsSku(term))
-            {
-                var sku = ProductEndpoints.CleanSku(term)!;
-                query = query.Where(p => p.Lines.Any(l => l.Sku == sku));
-            }
-            else
-                query = query.Where(PurchaseCatalogScope.Matches(term));
-        }
-
-        // Id is the final tie-breaker, so paging stays stable when two purchases share a date and
-        // creation time.
-        query = query.OrderByDescending(p => p.PurchaseDate).ThenByDescending(p => p.CreatedAt).ThenByDescending(p => p.Id);
-
-        var purchases = new List<PurchaseResponse>();
-        // The list is paged using the paging parameters read from the request.
-        foreach (var purchase in await Paged.ToListAsync(query, Paged.From(http), cancellationToken))
-            purchases.Add(PurchaseResponse.From(purchase));
-        return TypedResults.Ok(purchases);
-    }
-
     private static async Task<IResult> GetPurchaseAsync(Guid id, HttpContext http, DaltanoDbContext db, CancellationToken cancellationToken)
     {
-        var scope = await ShopContext.ForReadAsync(http, db, cancellationToken);
-        // The scope check runs first, so a purchase from another shop returns the same 404 as a
-        // missing one.
-        var inScope = await scope.ApplyTo(db.Purchases.AsNoTracking())
-            .AnyAsync(p => p.Id == id, cancellationToken);
-        if (!inScope) return TypedResults.NotFound(new { error = "Purchase not found." });
-
         var purchase = await LoadAsync(db, id, cancellationToken: cancellationToken);
         return purchase is null
             ? TypedResults.NotFound(new { error = "Purchase not found." })
@@ -184,21 +143,16 @@ public static partial class PurchaseEndpoints
         var current = await LoadAsync(db, id, tracking: true, cancellationToken: cancellationToken);
         if (current is null) return TypedResults.NotFound(new { error = "Purchase not found." });
 
-        // The shop check runs against the purchase's stored shop, so a user without write access
-        // to that shop gets the scope error instead of an edit.
-        var (shopId, scopeError) = ShopContext.ForWrite(http, db, current.ShopId);
-        if (scopeError is not null) return scopeError;
+        // The purchase stays in the shop it was received in.
+        var shopId = current.ShopId;
 
         var errors = new Dictionary<string, string[]>();
         var fields = Validate(request, errors);
         if (errors.Count > 0) return TypedResults.ValidationProblem(errors);
 
-        // A receipt written off back into the supplier's ownership may keep its inactive
-        // supplier. Other purchases may only move between active accounts.
-        var supplierIdChanged = request.SupplierId != current.SupplierId;
+        // A purchase may only be saved against an active supplier.
         var supplier = await db.Suppliers.FirstOrDefaultAsync(s => s.Id == request.SupplierId, cancellationToken);
-        if (supplier is null ||
-            (!supplier.IsActive && (supplierIdChanged || !IsWrittenOffReceipt(current))))
+        if (supplier is null || !supplier.IsActive)
         {
             errors["supplierId"] =
                 ["The selected supplier does not exist or is inactive."];
@@ -217,6 +171,8 @@ public static partial class PurchaseEndpoints
         current.Note = fields.Note;
         current.Total = lines.Sum(l => l.LineTotal);
         current.UpdatedAt = now;
+        // The version the client loaded is what the save is checked against, so a stale edit is refused.
+        if (request.Version is { } version) db.Entry(current).Property(p => p.Version).OriginalValue = version;
 
         try
         {
@@ -278,8 +234,8 @@ public static partial class PurchaseEndpoints
 
     /// <summary>
     /// The last order price for a product — what pre-fills the price on a new purchase line.
-    /// <c>supplierId</c> prefers that supplier's own price; without one, or if it has never supplied
-    /// the product, the most recent overall price is returned.
+    /// It carries <c>supplierId</c>'s own last price (when given) and the most recent price from any
+    /// supplier, each with its date, so the client can fall back from one to the other.
     /// </summary>
     private static async Task<IResult> GetLastCostAsync(
         Guid productId, Guid? supplierId, DaltanoDbContext db, CancellationToken cancellationToken)
@@ -290,60 +246,49 @@ public static partial class PurchaseEndpoints
                 ["productId"] = ["Give the product."]
             });
 
-        decimal? Last(Guid? forSupplier)
-        {
-            var query = from line in db.PurchaseLines.AsNoTracking()
-                        join purchase in db.Purchases.AsNoTracking() on line.PurchaseId equals purchase.Id
-                        where line.ProductId == productId
-                        where forSupplier == null || purchase.SupplierId == forSupplier
-                        orderby purchase.PurchaseDate descending, purchase.Id descending
-                        select (decimal?)line.UnitCost;
-
-            return query.FirstOrDefault();
-        }
-
-        // With no purchase history, the unit cost is returned as 0 rather than null.
-        var displayCost = 0m;
-        // The supplier's own last price is tried first; the latest price from any supplier is used
-        // only when that gives nothing.
-        var lastCost = supplierId is null
-            ? null
-            : Last(supplierId);
-        if (lastCost != null)
-            displayCost = lastCost.Value;
-        else
-        {
-            var fallback = Last(null);
-            if (fallback != null)
-                displayCost = fallback.Value;
-        }
-
-        // Only the first stock item's average cost is taken, without filtering by shop.
-        var stockCost = await db.StockItems.AsNoTracking()
-            .Where(i => i.ProductId == productId)
-            .Select(i => (decimal?)i.AverageCost)
+        Task<LastCost?> LastAsync(Guid? forSupplier) =>
+            (from line in db.PurchaseLines.AsNoTracking()
+             join purchase in db.Purchases.AsNoTracking() on line.PurchaseId equals purchase.Id
+             where line.ProductId == productId
+             where forSupplier == null || purchase.SupplierId == forSupplier
+             orderby purchase.PurchaseDate descending, purchase.Id descending
+             select new LastCost(line.UnitCost, purchase.PurchaseDate, purchase.Supplier.Name))
             .FirstOrDefaultAsync(cancellationToken);
 
-        return TypedResults.Ok(new { unitCost = displayCost, averageCost = stockCost ?? 0m });
+        // The supplier's own last price, and the latest price from any supplier; either may be null.
+        var fromSupplier = supplierId is null ? null : await LastAsync(supplierId);
+        var any = await LastAsync(null);
+
+        return TypedResults.Ok(new LastCostResponse(
+            fromSupplier?.UnitCost, fromSupplier?.Date, any?.UnitCost, any?.SupplierName, any?.Date));
     }
 
-    // Supplier-agreed prices for one product, one row per supplier and package, ordered by
-    // package number.
+    private sealed record LastCost(decimal UnitCost, DateTimeOffset Date, string SupplierName);
+
+    // What each supplier has charged for one product: the last price (with its purchase), the
+    // lowest, and how many purchases; cheapest last price first.
     private static async Task<IResult> GetBuyingPricesAsync(
-        Guid id, DaltanoDbContext db, CancellationToken cancellationToken) =>
-        TypedResults.Ok(await (from price in db.SupplierPrices.AsNoTracking()
-                               from box in db.ProductBoxes.AsNoTracking()
-                                   .Where(b => b.Id == price.ProductBoxId).DefaultIfEmpty()
-                               where price.ProductId == id
-                               orderby (box == null ? 0 : box.Number), price.SupplierId
-                               select new
-                               {
-                                   supplierId = price.SupplierId,
-                                   boxId = price.ProductBoxId,
-                                   boxNumber = (int?)box.Number,
-                                   price = price.Price
-                               })
-            .ToListAsync(cancellationToken));
+        Guid id, DaltanoDbContext db, CancellationToken cancellationToken)
+    {
+        var rows = await (from line in db.PurchaseLines.AsNoTracking()
+                          join purchase in db.Purchases.AsNoTracking() on line.PurchaseId equals purchase.Id
+                          where line.ProductId == id
+                          select new
+                          {
+                              purchase.Id, purchase.Number, purchase.PurchaseDate, purchase.SupplierId,
+                              SupplierName = purchase.Supplier.Name, line.UnitCost
+                          })
+            .ToListAsync(cancellationToken);
+
+        return TypedResults.Ok(rows.GroupBy(r => r.SupplierId).Select(g =>
+            {
+                var last = g.OrderByDescending(r => r.PurchaseDate).ThenByDescending(r => r.Number).First();
+                return new BuyingPriceResponse(g.Key, last.SupplierName, last.UnitCost, last.PurchaseDate,
+                    last.Number, g.Min(r => r.UnitCost), g.Select(r => r.Id).Distinct().Count());
+            })
+            .OrderBy(p => p.LastUnitCost).ThenBy(p => p.SupplierName)
+            .ToList());
+    }
 
     /// <summary>
     /// A selling price keyed on a purchase line is written to the product's catalogue price.
@@ -400,46 +345,29 @@ public static partial class PurchaseEndpoints
         // The 120-day window counts back from the current UTC time, not from the purchase date.
         var since = DateTimeOffset.UtcNow.AddDays(-120);
 
-        var counts = from line in db.PurchaseLines.AsNoTracking()
-                     join p in db.Purchases.AsNoTracking() on line.PurchaseId equals p.Id
-                     join product in db.Products.AsNoTracking() on line.ProductId equals product.Id
-                     where p.SupplierId == supplierId && p.PurchaseDate >= since
-                     where !product.IsService
-                     where product.IsActive
-                     group line by product.Id into tally
-                     orderby tally.Count() descending
-                     select new TrayRow.Candidate(tally.Key, tally.Count(), tally.Max(l => l.UnitCost))
-                         { LastPrice = PurchaseCatalogScope.EffectivePrice(
-                               tally.OrderByDescending(l => l.Purchase.PurchaseDate)
-                                    .Select(l => l.UnitCost).FirstOrDefault(), 0m, 0m) };
+        var rows = await (from line in db.PurchaseLines.AsNoTracking()
+                          join p in db.Purchases.AsNoTracking() on line.PurchaseId equals p.Id
+                          join product in db.Products.AsNoTracking() on line.ProductId equals product.Id
+                          where p.SupplierId == supplierId && p.PurchaseDate >= since
+                          where !product.IsService
+                          where product.IsActive
+                          select new
+                          {
+                              product.Id, product.ProductNumber, product.Name, product.UnitPrice,
+                              PurchaseId = p.Id, p.PurchaseDate, p.Number, line.UnitCost
+                          })
+            .ToListAsync(ct);
 
-        var rows = await counts
-            .Take(TrayRow.Cap * 10).ToListAsync(ct);
-        var catalogue = await CatalogueAsync(db, rows.Select(r => r.ProductId).Distinct().ToList(), ct);
-
-        return TypedResults.Ok(TrayRow.Shape(rows, catalogue));
-    }
-
-    /// <summary>
-    /// Products from the supplier at or below their reorder level in this shop, lowest stock
-    /// first. </summary>
-    private static async Task<IResult> GetRunningLowAsync(Guid supplierId, HttpContext http,
-        DaltanoDbContext db, CancellationToken ct)
-    {
-        var scope = await ShopContext.ForReadAsync(http, db, ct);
-        var ids = await (from item in scope.Stock(db.StockItems).AsNoTracking()
-                         join p in db.Products.AsNoTracking() on item.ProductId equals p.Id
-                         where p.SupplierId == supplierId && !p.IsService && p.IsActive
-                         where item.Quantity <= item.ReorderLevel && item.ReorderLevel > 0
-                         orderby item.Quantity ascending
-                         select item.ProductId)
-            .Take(TrayRow.Cap * 10).ToListAsync(ct);
-
-        var catalogue = await CatalogueAsync(db, ids, ct);
-
-        return TypedResults.Ok(TrayRow.Shape(
-            ids.Select(id => new TrayRow.Candidate(id, catalogue[id].Reorder,
-                catalogue[id].Price) { LastPrice = catalogue[id].Price }), catalogue));
+        // Counted in purchases, not lines; the price is the one paid on the latest of them.
+        return TypedResults.Ok(rows.GroupBy(r => r.Id).Select(g =>
+            {
+                var last = g.OrderByDescending(r => r.PurchaseDate).ThenByDescending(r => r.Number).First();
+                return new OftenBoughtResponse(g.Key, last.ProductNumber, last.Name,
+                    g.Select(r => r.PurchaseId).Distinct().Count(), last.UnitCost, last.UnitPrice);
+            })
+            .OrderByDescending(r => r.TimesBought).ThenBy(r => r.Name)
+            .Take(TrayCap)
+            .ToList());
     }
 
     // --- shared ---

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using ZalveRex.Api.Activity;
 using ZalveRex.Api.Business;
 using ZalveRex.Api.Catalog;
 using ZalveRex.Api.Customers;

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using ZalveRex.Api.Data;
 using ZalveRex.Api.Staff;
-using ZalveRex.Api.TableOrders;
 
 namespace ZalveRex.Api.Reports;
 
@@ -31,14 +30,14 @@ public static partial class TabularReports
 
         // Nights are grouped by business day rather than by the calendar date of ReceivedAt.
         var rows = tips
-            .GroupBy(t => (night: Receipts.BusinessDay(t.ReceivedAt), user: t.UserId))
+            .GroupBy(t => (night: ZalveRex.Api.Bar.Regulars.ExDay(t.ReceivedAt), user: t.UserId))
             .OrderBy(g => g.Key.night).ThenBy(g => people[g.Key.user].name)
             .Select(g =>
             {
                 // Every tip lands in exactly one of these two sums. For tips of 10 and 5 where
                 // only the 5 counts as direct, given is 5 and inDrawer is 10.
-                decimal given = g.Where(t => IsDirect(t.Note)).Sum(t => t.Amount);
-                decimal inDrawer = g.Where(t => !IsDirect(t.Note)).Sum(t => t.Amount);
+                decimal given = g.Where(t => IsSentStraight(t.Note)).Sum(t => t.Amount);
+                decimal inDrawer = g.Where(t => !IsSentStraight(t.Note)).Sum(t => t.Amount);
                 // Owing cuts across the other two columns: any unpaid tip counts here, whether it
                 // came with the bill or went straight to them. So the three amounts do not add up
                 // to a single total.
@@ -53,8 +52,8 @@ public static partial class TabularReports
         // The total is summed from the raw tips, not from the rows above.
         rows.Add(new ReportRow(new[]
         {
-            "Total", "", "", tips.Count.ToString(Invariant), K(tips.Where(t => !IsDirect(t.Note)).Sum(t => t.Amount)),
-            K(tips.Where(t => IsDirect(t.Note)).Sum(t => t.Amount)), K(tips.Where(t => t.PaidOutAt is null).Sum(t => t.Amount)),
+            "Total", "", "", tips.Count.ToString(Invariant), K(tips.Where(t => !IsSentStraight(t.Note)).Sum(t => t.Amount)),
+            K(tips.Where(t => IsSentStraight(t.Note)).Sum(t => t.Amount)), K(tips.Where(t => t.PaidOutAt is null).Sum(t => t.Amount)),
         }, "total"));
 
         return Table(info, period, new[]

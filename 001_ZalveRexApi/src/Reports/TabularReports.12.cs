@@ -31,7 +31,7 @@ public static partial class TabularReports
         var rows = new List<ReportRow>();
         foreach (var supplier in docs.GroupBy(p => p.SupplierName).OrderBy(g => g.Key))
         {
-            rows.Add(new ReportRow(new[] { supplier.Key, "", "", "", "", "", "" }, Level: "group"));
+            rows.Add(new ReportRow(new[] { supplier.Key, "", "", "", "", "", "" }, Style: "group"));
             // Ordering by Number after date keeps same-day purchases in a stable order.
             foreach (var p in supplier.OrderBy(p => p.PurchaseDate).ThenBy(p => p.Number))
                 rows.Add(new ReportRow(new[]
@@ -43,7 +43,7 @@ public static partial class TabularReports
                     K(p.Total),
                     K(p.Paid),
                     K(p.Total - p.Paid)
-                }, Level: "normal"));
+                }, Style: "normal"));
 
             // Balance sums Total minus Paid, so overpayments lower the subtotal.
             rows.Add(new ReportRow(new[]
@@ -51,12 +51,12 @@ public static partial class TabularReports
                 "", "", "", "Subtotal",
                 K(supplier.Sum(p => p.Total)), K(supplier.Sum(p => p.Paid)),
                 K(supplier.Sum(p => p.Total - p.Paid))
-            }, Level: "subtotal"));
+            }, Style: "subtotal"));
         }
 
         // With no purchases this still emits a total row with zero sums and "0 purchases".
         rows.Add(new ReportRow(new[] { "Total", "", "", $"{docs.Count.ToString(Invariant)} purchases",
-            K(docs.Sum(p => p.Total)), K(docs.Sum(p => p.Paid)), K(docs.Sum(p => p.Total - p.Paid)) }, Level: "total"));
+            K(docs.Sum(p => p.Total)), K(docs.Sum(p => p.Paid)), K(docs.Sum(p => p.Total - p.Paid)) }, Style: "total"));
 
         // Each row must carry seven cells in the same order as these columns.
         return Table(info, period, new[]

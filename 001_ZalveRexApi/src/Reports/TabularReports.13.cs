@@ -38,7 +38,7 @@ public static partial class TabularReports
             .Select(g => new
             {
                 Code = g.Key!,
-                Visits = g.Count(),
+                Visits = g.Select(t => ZalveRex.Api.Bar.Regulars.ExDay(t.OpenedAt)).Distinct().Count(),
                 Spent = g.Sum(t => t.Paid),
                 Last = g.Max(t => t.OpenedAt)
             })
@@ -46,8 +46,8 @@ public static partial class TabularReports
             .ThenByDescending(r => r.Spent)
             .Select(r => new ReportRow(new[]
             {
-                r.Code, r.Visits.ToString(Invariant), Money(r.Spent),
-                LocalDateTime(r.Last, info.GridZone),
+                r.Code, r.Visits.ToString(Invariant), K(r.Spent),
+                period.Local(r.Last),
                 redeemed.TryGetValue(r.Code, out var n) ? n.ToString(Invariant) : ""
             }))
             .ToList();
@@ -55,7 +55,7 @@ public static partial class TabularReports
         // same filter as the rows, so it equals their sum.
         rows.Add(new ReportRow(new[]
         {
-            "Total", rows.Count + " regulars", Money(tabs.Where(t => t.PaidLines > 0).Sum(t => t.Paid)),
+            "Total", rows.Count + " regulars", K(tabs.Where(t => t.PaidLines > 0).Sum(t => t.Paid)),
             "", redeemed.Values.Sum().ToString(Invariant)
         }, "total"));
         return Table(info, period, new[]

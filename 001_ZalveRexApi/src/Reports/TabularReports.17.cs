@@ -57,10 +57,10 @@ public static partial class TabularReports
         var rows = movements.Select(m => new ReportRow(
             new[]
             {
-                m.CreatedAt.ToLocalTime().ToString("d MMM yyyy HH:mm", Invariant),
+                period.Local(m.CreatedAt, "d MMM yyyy HH:mm"),
                 m.Sku,
                 m.Name,
-                StockReasons.Find(m.ReasonCode is null or "" ? m.Type.ToString() : m.ReasonCode).Label,
+                StockReasons.NameFor(m.ReasonCode, m.Type),
                 m.Quantity.ToString("+0.###;-0.###;0", Invariant),
                 m.Reason ?? (m.SaleId is { } sid && saleNumbers.TryGetValue(sid, out var n) ? "Sale #" + n : ""),
             })).ToList();

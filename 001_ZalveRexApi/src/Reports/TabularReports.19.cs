@@ -33,7 +33,7 @@ public static partial class TabularReports
 
         var rows = raws.Select(p => new ReportRow(new[]
             {
-                When(p.PaidAt), p.SupplierName, p.Number, MethodName(p.Method),
+                period.Local(p.PaidAt), p.SupplierName, "#" + p.Number.ToString(Invariant), MethodName(p.Method),
                 p.Reference ?? "", K(p.Amount)
             }))
             .ToList();

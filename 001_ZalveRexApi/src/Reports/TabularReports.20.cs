@@ -35,15 +35,15 @@ public static partial class TabularReports
 
         // Months come from both lists, so a month that has only returns still gets a row, with a
         // negative turnover and a negative tax.
-        var months = sales.Select(s => Ym(s.CreatedAt, period))
-            .Concat(returns.Select(r => Ym(r.CreatedAt, period)))
+        var months = sales.Select(s => period.Local(s.CreatedAt, "yyyy-MM"))
+            .Concat(returns.Select(r => period.Local(r.CreatedAt, "yyyy-MM")))
             .Distinct().Order().ToList();
         var rows = new List<ReportRow>();
         decimal tS = 0, tR = 0, tTax = 0;
         foreach (var month in months)
         {
-            var gross  = sales.Where(s => Ym(s.CreatedAt, period) == month).Sum(s => s.Total);
-            var ret    = returns.Where(r => Ym(r.CreatedAt, period) == month).Sum(r => r.Total);
+            var gross  = sales.Where(s => period.Local(s.CreatedAt, "yyyy-MM") == month).Sum(s => s.Total);
+            var ret    = returns.Where(r => period.Local(r.CreatedAt, "yyyy-MM") == month).Sum(r => r.Total);
             var net    = gross - ret;
             // Tax is rounded per month and the total tax sums those rounded figures, so the Total
             // row's tax can differ slightly from the rate applied to total turnover. At 5%, a

@@ -23,10 +23,9 @@ public static partial class TabularReports
             .Select(p => new { p.PaidAt, p.Amount })
             .ToListAsync(ct);
 
-        // Days are taken from the server's local time zone, not UTC, so a payment just after
-        // midnight UTC can fall on the previous local day.
-        var receivedByDay = received.ToLookup(p => p.ReceivedAt.LocalDateTime.Date);
-        var paidOutByDay = paid.ToLookup(p => p.PaidAt.LocalDateTime.Date);
+        // Days are taken in the client's time zone (the period's offset), not UTC.
+        var receivedByDay = received.ToLookup(p => p.ReceivedAt.ToOffset(period.Offset).Date);
+        var paidOutByDay = paid.ToLookup(p => p.PaidAt.ToOffset(period.Offset).Date);
         // A day appears only if it has a sale payment or a supplier payment. Days with neither are
         // left out, not shown as zeros.
         var days = receivedByDay.Select(g => g.Key).Union(paidOutByDay.Select(g => g.Key)).Order().ToList();
@@ -64,7 +63,7 @@ public static partial class TabularReports
         return Table(info, period,
             new[] { L("Date", 1.8f), R("Cash", 1.3f), R("Mobile money", 1.3f), R("Card", 1.3f), R("Received", 1.4f), R("Paid to suppliers", 1.5f), R("Net", 1.3f) },
             rows,
-            footnote: new[] { "Received includes payments on earlier credit sales. Paid to suppliers is all methods.",
+            notes: new[] { "Received includes payments on earlier credit sales. Paid to suppliers is all methods.",
                               "Other money paid out (expenses) is not recorded yet." });
     }
 }

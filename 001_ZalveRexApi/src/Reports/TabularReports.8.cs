@@ -46,7 +46,12 @@ public static partial class TabularReports
             .Where(u => userIds.Contains(u.Id))
             .ToDictionaryAsync(u => u.Id, u => u.DisplayName, ct);
 
-        var data = rows.Select(Row).ToList();
+        string NameOf(Guid? id) => id is { } u && names.TryGetValue(u, out var n) ? n : "";
+        var data = rows.Select(t => new ReportRow(new[]
+        {
+            period.Local(t.LeftUnpaidAt!.Value), "#" + t.Number.ToString(Invariant), t.TableName ?? t.Name ?? "",
+            NameOf(t.OpenedByUserId), NameOf(t.LeftUnpaidByUserId), t.LeftUnpaidNote ?? "", K(t.Owed),
+        })).ToList();
 
         var tabCount = rows.Count;
         // The total adds the unrounded per-tab amounts and rounds once, so 0.005 + 0.005 totals
@@ -57,13 +62,13 @@ public static partial class TabularReports
         data.Add(new ReportRow(new string[]
         {
             "Total", tabCount == 1 ? "1 tab" : $"{tabCount} tabs",
-            "", "", "", "", Money(owed),
-        }, Kind: "total"));
+            "", "", "", "", K(owed),
+        }, Style: "total"));
 
         return Table(info, period,
         [
-            Col("When", 1.5f), Col("Tab", 0.8f), Col("Table / name", 1.6f),
-            Col("Served by", 1.3f), Col("Marked by", 1.3f), Col("What happened", 2.4f), RightCol("Not paid", 1.2f),
+            L("When", 1.5f), L("Tab", 0.8f), L("Table / name", 1.6f),
+            L("Served by", 1.3f), L("Marked by", 1.3f), L("What happened", 2.4f), R("Not paid", 1.2f),
         ],
         data,
         ["The items were drunk, so their stock is out. If a customer comes back, Open again on their tab puts what they owe back on it."]);

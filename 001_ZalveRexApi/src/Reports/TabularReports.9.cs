@@ -34,7 +34,7 @@ public static partial class TabularReports
         // and total rows always come after them.
         var rows = payments.Select(p => new ReportRow(new[]
         {
-            LocalTime(p.ReceivedAt), $"#{p.Number}",
+            period.Local(p.ReceivedAt), $"#{p.Number}",
             p.CustomerName ?? "", MethodName(p.Method), p.Reference ?? "", K(p.Amount),
         })).ToList();
 

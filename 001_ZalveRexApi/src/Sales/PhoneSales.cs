@@ -1,7 +1,6 @@
 using System.Security.Claims;
 using ZalveRex.Api.Business;
 using ZalveRex.Api.Data;
-using ZalveRex.Api.Products;
 using ZalveRex.Api.Sales;
 using ZalveRex.Api.Shops;
 using ZalveRex.Api.Tills;
@@ -232,11 +231,11 @@ public static class PhoneSales
             ? await db.Shops.AsNoTracking().Where(x => x.Id == shopId).Select(x => x.Name).FirstOrDefaultAsync(ct) : null;
         // A phone may sell only when the business switch and the phone's own switch are both on.
         return new PhoneRulesResponse(
-            Enabled: s.PhoneSalesEnabled && phone.IsActive, From: s.PhoneSalesFrom, To: s.PhoneSalesTo, RadiusMetres: s.PhoneSalesRadius,
+            Enabled: s.PhoneSalesEnabled && phone.IsActive, FromMinutes: s.PhoneSalesFrom, ToMinutes: s.PhoneSalesTo, RadiusMetres: s.PhoneSalesRadius,
             PriceHours: s.PhoneSalesPriceHours, Latitude: phone.Latitude, Longitude: phone.Longitude,
-            CustomerCreditAllowed: s.CustomerCreditAllowed, BusinessName: s.BusinessName, ShopName: shop ?? "Main shop",
-            ServerNow: DateTimeOffset.UtcNow, OffsetMinutes: (int)TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow).TotalMinutes,
-            PhoneActive: phone.IsActive, TaxOffer: s.TaxStatus is TaxStatus.NotRegistered or TaxStatus.Vat);
+            CreditAllowed: s.CustomerCreditAllowed, BusinessName: s.BusinessName, ShopName: shop ?? "Main shop",
+            ServerTime: DateTimeOffset.UtcNow, UtcOffsetMinutes: (int)TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow).TotalMinutes,
+            PhoneActive: phone.IsActive, ShowsTax: s.TaxStatus is TaxStatus.NotRegistered or TaxStatus.Vat);
     }
 
     /// The current rules for a paired phone; asking refreshes its last-seen.

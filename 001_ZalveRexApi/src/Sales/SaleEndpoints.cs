@@ -924,7 +924,7 @@ public static class SaleEndpoints
 
             Bar.KitchenOrder? kitchenOrder = await Bar.KitchenOrders.AddAsync(
                 db,
-                callerName is not null ? Bar.KitchenOrderKind.Takeaway : Bar.KitchenOrderKind.Sale,
+                callerName is not null ? Bar.KitchenOrderKind.Takeaway : Bar.KitchenOrderKind.Counter,
                 callerName is not null ? $"Takeaway: {callerName}" : $"Counter sale #{sale.Number}",
                 callerName,
                 callerPhone,

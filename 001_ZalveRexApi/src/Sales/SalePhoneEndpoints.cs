@@ -6,7 +6,6 @@ using System.Threading.RateLimiting;
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
 using ZalveRex.Api.Data;
-using ZalveRex.Api.Infrastructure;
 using ZalveRex.Licensing;
 
 namespace ZalveRex.Api.Sales;

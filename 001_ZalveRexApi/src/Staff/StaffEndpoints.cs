@@ -337,20 +337,20 @@ public static class StaffEndpoints
         // What he rang up: the lines he added in the period that were not voided.
         var orderCash = await db.BarTabLines
             .Where(l => l.AddedByUserId == who && l.AddedAt >= start && l.AddedAt < end
-                && l.Status != TabLineStatus.Voided)
+                && l.Status != TabLineStatus.Void)
             .SumAsync(l => l.Quantity * l.UnitPrice, ct);
         var itemsSold = await db.BarTabLines
             .Where(l => l.AddedByUserId == who && l.AddedAt >= start && l.AddedAt < end
-                && l.Status != TabLineStatus.Voided)
+                && l.Status != TabLineStatus.Void)
             .SumAsync(l => l.Quantity, ct);
         var tabsServed = await db.BarTabLines
             .Where(l => l.AddedByUserId == who && l.AddedAt >= start && l.AddedAt < end
-                && l.Status != TabLineStatus.Voided)
+                && l.Status != TabLineStatus.Void)
             .Select(l => l.TabId).Distinct().CountAsync(ct);
 
         // Tabs he opened that are still open now, whatever the period.
         var openTabLines = await db.BarTabLines
-            .Where(l => l.Status == TabLineStatus.Active
+            .Where(l => l.Status == TabLineStatus.Open
                 && db.BarTabs.Any(t => t.Id == l.TabId && t.Status == TabStatus.Open && t.OpenedByUserId == who))
             .Select(l => new { l.TabId, l.Quantity, l.UnitPrice })
             .ToListAsync(ct);
@@ -440,7 +440,7 @@ public static class StaffEndpoints
     }
 
     private static async Task<string?> RoleNameAsync(DaltanoDbContext db, User user, CancellationToken ct) =>
-        user.Role == Role.Admin ? "Administrator" : (await StaffAccess.LoadAsync(db, user, ct)).PositionName ?? "Staff";
+        user.Role == UserRole.Admin ? "Administrator" : (await StaffAccess.LoadAsync(db, user, ct)).PositionName ?? "Staff";
 
     // Someone who takes orders but does not sell carries cash until it is handed over.
     private static async Task<bool> HoldsCashAsync(DaltanoDbContext db, User user, CancellationToken ct)

@@ -2,6 +2,7 @@ namespace ZalveRex.Api.Vehicles;
 
 using ZalveRex.Api.Customers;
 using ZalveRex.Api.Data;
+using ZalveRex.Api.Users;
 
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.EntityFrameworkCore;
@@ -78,7 +79,7 @@ public static class CustomerVehicleEndpoints
             .FirstOrDefaultAsync(ct);
 
         return car is null
-            ? TypedResults.NotFound(new ProblemResponse<string>($"No car with plate {CustomerVehicle.Tidy(plate)} yet."))
+            ? TypedResults.NotFound(new ApiProblem<string>($"No car with plate {CustomerVehicle.Tidy(plate)} yet."))
             : TypedResults.Ok(car);
     }
 

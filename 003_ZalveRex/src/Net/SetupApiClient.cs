@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using ZalveRex.Contracts;
+using ZalveRex.Services;
 
 namespace ZalveRex.Net;
 

@@ -26,6 +26,12 @@ public sealed class ApiRequestException : Exception
         Errors = errors;
     }
 
+    /// <summary>One message of the client's own.</summary>
+    public ApiRequestException(string message)
+        : this([message])
+    {
+    }
+
     public IReadOnlyList<string> Errors { get; }
 
     /// <summary>Builds an exception from a failed response, reading the API's error body when there is one.</summary>
@@ -40,8 +46,7 @@ public sealed class ApiRequestException : Exception
             using var doc = JsonDocument.Parse(body);
             var root = doc.RootElement;
             // A body of {"errors": {field: [messages]}} yields every message of every field in
-            // order; any other shape of the "errors" member falls to the single "error" string
-            // check.
+            // order; any other shape of the "errors" member falls to the single-string checks.
             if (root.TryGetProperty("errors", out var bag) && bag.ValueKind == JsonValueKind.Object)
             {
                 // Each field's value must be an array; a non-array throws
@@ -50,9 +55,18 @@ public sealed class ApiRequestException : Exception
                     foreach (var message in field.Value.EnumerateArray())
                         errors.Add(message.GetString() ?? "");
             }
-            else if (root.TryGetProperty("error", out var single) && single.ValueKind == JsonValueKind.String)
+            else
             {
-                errors.Add(single.GetString() ?? "");
+                // Otherwise the first of "error", "title" (ProblemDetails) or "detail" that is a
+                // string.
+                foreach (var key in new[] { "error", "title", "detail" })
+                {
+                    if (root.TryGetProperty(key, out var single) && single.ValueKind == JsonValueKind.String)
+                    {
+                        errors.Add(single.GetString() ?? "");
+                        break;
+                    }
+                }
             }
         }
         catch (JsonException)

@@ -65,14 +65,14 @@ public sealed class FiscalApiClient
         => ApiJson.GetAsync<List<TaxCodeRow>>(_http, "fiscal/codes/taxes", ct);
 
     /// <summary>
-    /// A null code still goes out as {"code":null}, which is how a mapping is cleared rather than
+    /// A null code still goes out as {"zraTaxCode":null}, which is how a mapping is cleared rather than
     /// left unchanged.
     /// </summary>
     public async Task SaveTaxCodeAsync(Guid taxCategoryId, string? code, CancellationToken ct = default)
     {
         using HttpResponseMessage response = await _http.PutAsync(
             $"fiscal/codes/taxes/{taxCategoryId}",
-            JsonContent.Create(new { code }), ct);
+            JsonContent.Create(new { zraTaxCode = code }), ct);
         if (!response.IsSuccessStatusCode)
             throw await ApiRequestException.FromResponseAsync(response, ct);
     }

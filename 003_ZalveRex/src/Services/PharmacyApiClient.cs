@@ -1,4 +1,3 @@
-using ZalveRex.Models;
 
 namespace ZalveRex.Services;
 

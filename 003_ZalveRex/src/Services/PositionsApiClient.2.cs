@@ -85,3 +85,24 @@ public sealed record PositionDto(Guid Id, string Name,
         _ => $"{Users} people"
     };
 }
+
+/// <summary>A position's name and permissions, as saved (the service's SavePositionRequest).</summary>
+public sealed record SavePositionDto(string Name, IReadOnlyList<string> Permissions);
+
+/// <summary>Extra permissions for one person for a while: Hours wins over Until; neither means until removed.</summary>
+public sealed record GrantRequestDto(IReadOnlyList<string> Permissions, string? Label, string? Reason,
+    int? Hours, DateTimeOffset? Until);
+
+/// <summary>Extra permissions given to one person (the service's GrantResponse).</summary>
+public sealed record GrantDto(Guid Id, IReadOnlyList<string> Permissions, string? Label, string? Reason,
+    DateTimeOffset? ExpiresAt, DateTimeOffset CreatedAt, string GrantedBy, DateTimeOffset? RemovedAt)
+{
+    /// <summary>Not removed and not yet ended.</summary>
+    public bool IsRunning => RemovedAt is null && (ExpiresAt is null || ExpiresAt > DateTimeOffset.Now);
+
+    public string UntilText => ExpiresAt is { } end ? $"until {end.ToLocalTime():g}" : "until removed";
+
+    /// <summary>The label, or the permissions by name, and until when.</summary>
+    public string SummaryText =>
+        $"{(string.IsNullOrWhiteSpace(Label) ? string.Join(", ", Permissions.Select(Perms.Display)) : Label)} {UntilText}";
+}

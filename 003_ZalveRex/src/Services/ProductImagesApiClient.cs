@@ -5,6 +5,9 @@ namespace ZalveRex.Services;
 
 public sealed record ProductImageVersionDto(Guid ProductId, long Version);
 
+/// <summary>The picture and its thumbnail as base64 text (the service's UploadProductImageRequest).</summary>
+public sealed record UploadProductImageDto(string ImageBase64, string ThumbnailBase64);
+
 public sealed class ProductImagesApiClient
 {
     private readonly HttpClient _http;

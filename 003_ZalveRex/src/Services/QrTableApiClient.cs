@@ -5,6 +5,46 @@ using System.Text.Json;
 namespace ZalveRex.Services;
 
 /// <summary>
+/// One order a guest placed from a table's QR code (the service hands on the hub's QrOrderOut).
+/// Location is "AtBar", "Unclear" or "NotShared"; FoodStatus follows the kitchen for food.
+/// </summary>
+public sealed record QrOrderDto(
+    Guid Id,
+    int Number,
+    string Place,
+    string? CustomerName,
+    string? Customer,
+    DateTimeOffset CreatedAt,
+    DateTimeOffset UpdatedAt,
+    long? TabNumber,
+    decimal Total,
+    string? Note,
+    string? Location,
+    int? DistanceMeters,
+    string Status,
+    bool HasFood,
+    bool HasDrinks,
+    string? FoodStatus,
+    DateTimeOffset? DrinksServedAt,
+    DateTimeOffset? FoodReadyAt,
+    DateTimeOffset? AcceptedAt,
+    long? KitchenNumber,
+    string? AnsweredBy,
+    string? DeclineReason,
+    string? Giveaway,
+    decimal DjTotal);
+
+/// <summary>
+/// The QR orders board: the orders, whether ordering is open, when each guest's phone last left
+/// a bill unpaid, and the staff on each order.
+/// </summary>
+public sealed record QrOrdersDto(
+    List<QrOrderDto> Orders,
+    bool OrderingOpen,
+    Dictionary<string, DateTimeOffset>? LeftUnpaidBefore,
+    Dictionary<Guid, QrOrderStaffDto>? Staff);
+
+/// <summary>
 /// A QR table order as the staff see it.
 /// </summary>
 public sealed record QrOrderStaffDto(

@@ -1,4 +1,3 @@
-using ZalveRex.Data;
 
 namespace ZalveRex.Services;
 

@@ -17,7 +17,7 @@ public sealed class BarSetupViewModel : ViewModelBase
     private readonly CategoriesApiClient _categoriesApi;
     private readonly IDialogService _dialogs;
 
-    public string BusinessName { get; init; } = "";
+    public string BusinessName { get; set; } = "";
 
     public ObservableCollection<BarTableDto> Tables { get; } = new();
     public ObservableCollection<HappyHourDto> HappyHours { get; } = new();

@@ -221,7 +221,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
 
     public UsersViewModel Users { get; }
     public LicenceViewModel Licence { get; }
-    public UpdateBannerViewModel? Updates { get; init; }
+    public UpdateBannerViewModel? Updates { get; set; }
     public ICommand OpenLicenceCommand { get; }
     public FloorReportsViewModel? FloorReports { get; }
     public JobCardsViewModel? JobCards { get; }

@@ -21,3 +21,49 @@ public sealed record CustomerOption(Guid? Id, string Name)
     /// </summary>
     public static CustomerOption WalkIn { get; } = new(null, "Select customer (walk-in)");
 }
+
+/// <summary>One entry in a pick list: what is handed back, and the text shown and filtered on.</summary>
+public sealed record PickListItem(object? Value, string Text);
+
+/// <summary>A choice in a drop-down filter; a null Value means no filter.</summary>
+public sealed record FilterOption(string? Value, string Text);
+
+/// <summary>A tax choice for the product form; a null Id means "no tax category".</summary>
+public sealed record TaxOption(Guid? Id, string Name)
+{
+    public static TaxOption None { get; } = new(null, "(none)");
+}
+
+/// <summary>A tick box in a list (a day number or an id as its Value).</summary>
+public sealed class CheckOption(object value, string text) : Bindable
+{
+    private bool _isChecked;
+    public object Value { get; } = value;
+    public string Text { get; } = text;
+    public bool IsChecked { get => _isChecked; set => Set(ref _isChecked, value); }
+}
+
+/// <summary>A category's print station on the bar setup screen; changed until saved.</summary>
+public sealed class StationRow(StationDto station) : Bindable
+{
+    private string _station = station.Station ?? "";
+    private string _saved = station.Station ?? "";
+
+    public Guid CategoryId { get; } = station.CategoryId;
+    public string CategoryName { get; } = station.CategoryName;
+
+    public string Station
+    {
+        get => _station;
+        set { Set(ref _station, value ?? ""); Raise(nameof(IsChanged)); }
+    }
+
+    /// <summary>The station as last saved.</summary>
+    public string Saved
+    {
+        get => _saved;
+        set { Set(ref _saved, value ?? ""); Raise(nameof(IsChanged)); }
+    }
+
+    public bool IsChanged => _station != _saved;
+}

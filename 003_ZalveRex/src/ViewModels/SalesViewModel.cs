@@ -446,7 +446,7 @@ public sealed class SalesViewModel : ViewModelBase
         var choice = _dialogs.ShowTabs(new TabsViewModel(_barApi, _dialogs, _isAdmin, _business.Name, false));
         if (choice == null)
             return;
-        if (choice.Action == TabsAction.Order)
+        if (choice.Action == TabsAction.AddItems)
         {
             if (Cart.Any(l => l.IsFromTab))
             {
@@ -552,10 +552,10 @@ public sealed class SalesViewModel : ViewModelBase
         var tab = _currentTab;
         if (tab == null)
         {
-            // With no tab picked first, the tab list opens in order mode, and only an Order choice
+            // With no tab picked first, the tab list opens in order mode, and only an AddItems choice
             // continues.
             var choice = _dialogs.ShowTabs(new TabsViewModel(_barApi, _dialogs, _isAdmin, _business.Name, true));
-            if (choice == null || choice.Action != TabsAction.Order)
+            if (choice == null || choice.Action != TabsAction.AddItems)
                 return;
             tab = choice.Tab;
         }

@@ -1,5 +1,4 @@
 using System.Windows;
-using ZalveRex.Models;
 using ZalveRex.Services;
 using ZalveRex.ViewModels;
 
