@@ -236,7 +236,7 @@ public partial class App : Application
             // again.
             using var probe = ApiHttpClientFactory.CreateForTill(pairing);
             var state = await TillConnector.CheckPairingAsync(probe);
-            if (state == TillConnector.PairingState.Ok) return pairing;
+            if (state == TillConnector.PairingState.Paired) return pairing;
 
             if (state == TillConnector.PairingState.SwitchedOff)
             {

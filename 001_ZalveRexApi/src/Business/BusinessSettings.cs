@@ -156,5 +156,8 @@ public sealed class BusinessSettings
     }
 }
 
-public sealed record UploadLogoRequest(string ContentType, string Base64Data);
+// The client sends { type, image }.
+public sealed record UploadLogoRequest(
+    [property: System.Text.Json.Serialization.JsonPropertyName("type")] string? ContentType,
+    [property: System.Text.Json.Serialization.JsonPropertyName("image")] string? Base64Data);
 public sealed record BusinessContactResponse(string BusinessName, string BusinessType, string Phone, string Town);

@@ -664,7 +664,7 @@ public sealed class DaltanoDbContext : DbContext
             i.Property(x => x.ZraItemCode).HasMaxLength(50);
             // Cascade: deleting a product takes its fiscal item row with it, unlike the Restrict
             // links elsewhere on products.
-            i.HasOne<Product>().WithMany().HasForeignKey(x => x.ProductId).OnDelete(DeleteBehavior.Cascade);
+            i.HasOne<Product>().WithOne(p => p.FiscalItem).HasForeignKey<FiscalItem>(x => x.ProductId).OnDelete(DeleteBehavior.Cascade);
         });
         modelBuilder.Entity<FiscalDocument>(d =>
         {

@@ -11,6 +11,8 @@ using ZalveRex.Api.Data;
 
 namespace ZalveRex.Api.Migrations
 {
+    [DbContext(typeof(DaltanoDbContext))]
+    [Migration("20261101000000_MobileMoney")]
     public partial class MobileMoney : Migration
     {
     }

@@ -49,11 +49,11 @@ public sealed class Quotation
     /// <summary>The receiving party's address, settled by the browser before
     /// submit (typed, else the named saved customer's). Empty is valid — the
     /// sheet prints without it.</summary>
-    public string CustomerAddress { get; set; } = null!;
+    public string? CustomerAddress { get; set; }
 
     /// <summary>The receiving party's phone, settled the same way as
     /// <see cref="CustomerAddress"/>. Empty is valid.</summary>
-    public string CustomerPhone { get; set; } = null!;
+    public string? CustomerPhone { get; set; }
 
     public DateTimeOffset CreatedAt { get; set; }
 

@@ -1050,7 +1050,6 @@ public static class SaleEndpoints
         payment.ReceivedAt = DateTimeOffset.UtcNow;
 
         db.SalePayments.Add(payment);
-        sale.Payments.Add(payment);
 
         await db.SaveChangesAsync(cancellationToken);
         await transaction.CommitAsync(cancellationToken);

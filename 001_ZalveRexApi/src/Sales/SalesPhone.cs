@@ -22,7 +22,7 @@ public sealed class SalesPhone
     public string Name { get; set; } = "";
 
     /// <summary>Identifies the device installation.</summary>
-    public string DeviceId { get; set; } = null!;
+    public string? DeviceId { get; set; }
 
     /// <summary>Hash of the device's secret. The secret itself lives on the
     /// device.</summary>

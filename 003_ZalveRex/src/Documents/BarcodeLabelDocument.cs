@@ -1,4 +1,3 @@
-using ZalveRex.Models;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;

@@ -145,7 +145,7 @@ public static class InvoiceDocument
 
                 column.Item().AlignRight().Width(240).Column(fiscal =>
                     FiscalBlock.Add(fiscal, sale,
-                        verifyQrSize: 32f, pageTextSize: 8.5f));
+                        qrSizeMm: 32f, fontSize: 8.5f));
 
                 // The closing message follows the same balance test as the totals block, and the
                 // tax sentence appears only when tax is shown.

@@ -16,6 +16,13 @@ public sealed partial class ActivityHandler : DelegatingHandler
 {
     private ActivityMonitor monitor;
 
+    /// <summary>With no inner handler given, requests go out through a plain HttpClientHandler.</summary>
+    public ActivityHandler(ActivityMonitor monitor, HttpMessageHandler? inner)
+        : base(inner ?? new HttpClientHandler())
+    {
+        this.monitor = monitor;
+    }
+
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         // The scope covers the whole round-trip, including the await, so the indicator stays up

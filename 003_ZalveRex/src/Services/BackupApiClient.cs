@@ -22,7 +22,7 @@ public sealed class BackupApiClient
     private static readonly JsonSerializerOptions Json =
         new JsonSerializerOptions(JsonSerializerDefaults.Web);
 
-    public sealed record HealthDto(string Status, string Message);
+    public sealed record HealthDto(string Status, string? Detail);
 
     public Task<BackupStatusDto?> GetStatusAsync(CancellationToken ct = default)
         => ApiJson.GetAsync<BackupStatusDto>(_http, "backup", ct);
@@ -51,6 +51,22 @@ public sealed class BackupApiClient
         return string.IsNullOrWhiteSpace(text) || text.Trim() == "null"
             ? null
             : JsonSerializer.Deserialize<BackupJobDto>(text, Json);
+    }
+
+    /// <summary>
+    /// Follows the running job every second, handing each new message to <paramref name="progress"/>,
+    /// until it is no longer running. Null when the server reports no job.
+    /// </summary>
+    public async Task<BackupJobDto?> WaitAsync(Action<string> progress, CancellationToken ct = default)
+    {
+        string? last = null;
+        while (true)
+        {
+            var job = await GetJobAsync(ct);
+            if (job is null || !job.IsRunning) return job;
+            if (job.Message is { } message && message != last) progress(last = message);
+            await Task.Delay(1000, ct);
+        }
     }
 
     /// <summary>Polls /health until it answers Healthy, or the timeout

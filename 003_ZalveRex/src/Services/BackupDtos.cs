@@ -26,3 +26,7 @@ public sealed record BackupSummaryDto(
     int? Customers,
     int? Users,
     string? Licence);
+
+/// <summary>How a restore ended: Replaced when the whole database was swapped (the program then
+/// restarts), otherwise chosen groups were added; Message says what happened.</summary>
+public sealed record RestoreOutcome(bool Replaced, string Message);

@@ -160,7 +160,7 @@ public sealed class BarApiClient
         ApiJson.PostAsync<List<QrPromoDto>>(_http, "bar/qr/promos", new
         {
             title, detail, repeatDays, startTime, endTime, giveawayCount, giveawayItems, performers,
-            offsetMinutes = (int)TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalMinutes
+            utcOffsetMinutes = (int)TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalMinutes
         }, ct);
     /// <summary>
     /// Adding and removing offers both return the full list, so the caller can replace what it

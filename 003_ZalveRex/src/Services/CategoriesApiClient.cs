@@ -15,7 +15,7 @@ public sealed class CategoriesApiClient
     /// <summary>Adds the common categories the shop doesn't already have.</summary>
     public Task<CommonDataResultDto> AddCommonAsync(CancellationToken cancellationToken = default)
         => ApiJson.PostAsync<CommonDataResultDto>(_httpClient, "categories/common",
-            new CommonDataRequestDto(), cancellationToken);
+            new { }, cancellationToken);
 
     public async Task<IReadOnlyList<CategoryDto>> GetCategoriesAsync(CancellationToken cancellationToken = default)
     {

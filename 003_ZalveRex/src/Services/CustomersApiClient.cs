@@ -38,19 +38,19 @@ public sealed class CustomersApiClient
     /// query parameter.
     /// </summary>
     public Task<List<CustomerDto>> GetCustomersAsync(string? search = null, CancellationToken ct = default)
-        => _http.GetAsync<List<CustomerDto>>(ApiJson.Url("customers", ("search", search)), ct);
+        => ApiJson.GetAsync<List<CustomerDto>>(_http, ApiJson.Url("customers", ("search", search)), ct);
 
     /// <summary>Create a customer.</summary>
     public Task<CustomerDto> CreateCustomerAsync(SaveCustomerDto customer, CancellationToken ct = default)
-        => _http.PostAsync<CustomerDto>("customers", customer, ct)!;
+        => ApiJson.PostAsync<CustomerDto>(_http, "customers", customer, ct)!;
 
     /// <summary>Edit an existing customer's details.</summary>
     public Task<CustomerDto> UpdateCustomerAsync(Guid id, SaveCustomerDto customer, CancellationToken ct = default)
-        => _http.PutAsync<CustomerDto>($"customers/{id}", customer, ct)!;
+        => ApiJson.PutAsync<CustomerDto>(_http, $"customers/{id}", customer, ct)!;
 
     /// <summary>Receive money against a customer.</summary>
     public Task<CustomerPaymentResultDto> ReceivePaymentAsync(Guid customerId, PaymentDto payment, CancellationToken ct = default)
-        => _http.PostAsync<CustomerPaymentResultDto>($"customers/{customerId}/payments", payment, ct)!;
+        => ApiJson.PostAsync<CustomerPaymentResultDto>(_http, $"customers/{customerId}/payments", payment, ct)!;
 }
 
 /// <summary>One sale's share of a lump payment — maps to the API's <c>PaymentAllocation</c>.</summary>

@@ -121,7 +121,7 @@ public static class ServerControl
         }
     }
 
-    public sealed record HealthDto(string Status, string? Message);
+    public sealed record HealthDto(string Status, string? Detail);
 
     /// <summary>
     /// Whether <paramref name="http"/> can reach something answering as the
@@ -139,7 +139,7 @@ public static class ServerControl
             // starting.
             return health?.Status == "Healthy"
                 ? (ServerHealth.Healthy, null)
-                : (ServerHealth.Starting, health?.Message);
+                : (ServerHealth.Starting, health?.Detail);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or NotSupportedException)
         {

@@ -176,7 +176,7 @@ public static class TillConnector
         var clean = new string((code ?? "").Where(char.IsLetterOrDigit).Select(char.ToUpperInvariant).ToArray());
         if (clean.Length != 8)
         {
-            throw new ApiRequestException(T.R("Type the whole code shown on the main computer, e.g. 7K3M-A3F9."));
+            throw new ApiRequestException("Type the whole code shown on the main computer, e.g. 7K3M-A3F9.");
         }
 
         // The last four characters of the code must match the start of the server certificate's
@@ -214,12 +214,12 @@ public static class TillConnector
         {
             response = await http.PostAsJsonAsync(
                 "tills/pair",
-                new { code = clean, name = tillName, machine = Environment.MachineName },
+                new { code = clean, name = tillName, machineName = Environment.MachineName },
                 ct);
         }
         catch (HttpRequestException) when (seen is not null && !seen.StartsWith(check, StringComparison.OrdinalIgnoreCase))
         {
-            throw new ApiRequestException(T.R("The computer at this address is not the one showing this code (the security check failed). Check the address and the code on the main computer."));
+            throw new ApiRequestException("The computer at this address is not the one showing this code (the security check failed). Check the address and the code on the main computer.");
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
@@ -227,8 +227,8 @@ public static class TillConnector
             // to show than the outer wrapper's message.
             var reason = ex.InnerException?.Message ?? ex.Message;
             throw new ApiRequestException(
-                T.R($"The main computer could not be reached at {baseUrl}. Check the address, that both computers are on "
-                + $"the shop network, and that ZalveRex is running on the main computer. (Details: {reason})"));
+                $"The main computer could not be reached at {baseUrl}. Check the address, that both computers are on "
+                + $"the shop network, and that ZalveRex is running on the main computer. (Details: {reason})");
         }
 
         using (response)
@@ -239,7 +239,7 @@ public static class TillConnector
             }
 
             var answer = await response.Content.ReadFromJsonAsync<PairResponse>(ct)
-                ?? throw new ApiRequestException(T.R("The main computer gave an empty answer."));
+                ?? throw new ApiRequestException("The main computer gave an empty answer.");
 
             return new TillPairing(
                 baseUrl,
@@ -372,7 +372,7 @@ public static class TillConnector
                 // Port must be positive, and the fingerprint comparison ignores case, matching the
                 // uppercase hex produced by Fingerprint.
                 if (answer is not null
-                    && answer.Service == "ZalveRex"
+                    && answer.App == "ZalveRex"
                     && answer.Port > 0
                     && string.Equals(answer.Fingerprint, certificateSha256, StringComparison.OrdinalIgnoreCase))
                 {
@@ -442,5 +442,5 @@ public static class TillConnector
     public static string Fingerprint(byte[] rawCertificate) =>
         Convert.ToHexString(SHA256.HashData(rawCertificate));
 
-    sealed record DiscoveryAnswer(string Service, string Name, int Port, string Fingerprint);
+    sealed record DiscoveryAnswer(string App, string Name, int Port, string Fingerprint);
 }

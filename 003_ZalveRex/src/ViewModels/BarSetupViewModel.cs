@@ -64,7 +64,7 @@ public sealed class BarSetupViewModel : ViewModelBase
         SavePrintersCommand = new RelayCommand(_ => SavePrinters());
         TestBarCommand = new RelayCommand(_ => TestPrint(BarPrinter, "Bar"));
         TestKitchenCommand = new RelayCommand(_ => TestPrint(KitchenPrinter, "Kitchen"));
-        QrOrdersCommand = new RelayCommand(_ => _dialogs.ShowQrOrders(new QrOrdersViewModel(_api, _dialogs, barQrs: true, BusinessName)));
+        QrOrdersCommand = new RelayCommand(_ => _dialogs.ShowQrOrders(new QrOrdersViewModel(_api, _dialogs, isAdmin: true, BusinessName)));
     }
 
     public ChoiceSetupViewModel Choices { get; }

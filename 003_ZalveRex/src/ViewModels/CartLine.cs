@@ -28,6 +28,8 @@ public sealed partial class CartLine : INotifyPropertyChanged
 
     public Guid ProductId { get; }
     public Guid? TabLineId { get; init; }
+    /// <summary>The line was brought in from a bar tab to be paid.</summary>
+    public bool IsFromTab => TabLineId is not null;
     /// <summary>When set, this sale line comes from a job card part; used when recording payment.</summary>
     public Guid? JobCardLineId { get; init; }
     /// <summary>True when this line is being charged to a hotel room folio (settled at checkout, not now).</summary>

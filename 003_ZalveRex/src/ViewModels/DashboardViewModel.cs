@@ -93,7 +93,7 @@ public sealed class DashboardViewModel : ViewModelBase
             TransactionsToday = summary.SaleCount;
             ReceivedToday = summary.TotalPaymentsReceived;
 
-            var inventory = (await _inventoryApi.GetInventoryAsync()).Where(i => i.IsActive).ToList();
+            var inventory = (await _inventoryApi.GetInventoryAsync(null)).Where(i => i.IsActive).ToList();
             StockedProducts = inventory.Count;
 
             LowStockItems.Clear();

@@ -200,7 +200,7 @@ public sealed class FiscalViewModel : ViewModelBase
 
         Waiting.Clear();
         // The queue lists every document not yet Signed, so failed ones stay visible for Retry.
-        foreach (var document in (await _api.GetDocumentsAsync()).Where(d => d.Status != "Signed"))
+        foreach (var document in (await _api.GetDocumentsAsync(null)).Where(d => d.Status != "Signed"))
         {
             Waiting.Add(document);
         }

@@ -350,7 +350,7 @@ public sealed class JobCardsViewModel : ViewModelBase
     {
         try
         {
-            var jobs = await _api.GetJobCardsAsync(_search.Trim(), onlyOpen: !_showAll);
+            var jobs = await _api.GetJobCardsAsync(_search.Trim(), openOnly: !_showAll);
             var selectedId = _selected?.Id;
             Jobs.Clear();
             foreach (var j in jobs) Jobs.Add(j);
@@ -638,10 +638,10 @@ public sealed class JobCardsViewModel : ViewModelBase
         if (service == null) return;
 
         // The words come in the mechanic's own: "Front brake service", not the shelf name.
-        var description = _dialogs.AskText("Labour", "What work is done? (e.g. Front brake service)", service.Name, canBeEmpty: true);
+        var description = _dialogs.AskText("Labour", "What work is done? (e.g. Front brake service)", service.Name, required: false);
         if (description == null) return;
 
-        var hours = _dialogs.AskNumber("Hours", $"How many hours for {description}?", HourSuggestion);
+        var hours = _dialogs.AskNumber("Hours", $"How many hours for {description}?", HourSuggestion, true);
         // Cancelling the dialog (null), zero or a negative number of hours adds nothing.
         if (hours is not > 0) return;
 
@@ -716,7 +716,7 @@ public sealed class JobCardsViewModel : ViewModelBase
         if (job == null) return;
 
         // Cancelling the dialog, zero or a negative amount records no deposit.
-        var amount = _dialogs.AskNumber("Deposit", $"Deposit for job card {job.Number} (total K {job.Total:N2})");
+        var amount = _dialogs.AskNumber("Deposit", $"Deposit for job card {job.Number} (total K {job.Total:N2})", null, true);
         if (amount is not > 0) return;
 
         var methods = new List<PaymentMethodOption>

@@ -45,7 +45,7 @@ public sealed class PartsCounterViewModel : ViewModelBase
         AddRowCommand = new RelayCommand(p => { if (p is PartRow r) Add(r.Product); });
         AddSelectedCommand = new RelayCommand(_ => { if (_selected is { } r) Add(r.Product); });
         // Clicking the part opens it in the bigger picture window.
-        ShowProductPhotoCommand = new RelayCommand(_ => { if (_selected is { } r) _till.ShowProductPhoto(r.Product, openWindow: true); });
+        ShowProductPhotoCommand = new RelayCommand(_ => { if (_selected is { } r) _till.ShowProductPhoto(r.Product, open: true); });
         ClearVehicleCommand = new RelayCommand(_ => ClearCar());
 
         // The counts on each row track the sale, so every change to the screen keeps them current.
@@ -667,7 +667,7 @@ public sealed class PartsCounterViewModel : ViewModelBase
             _ = LoadShopStockAsync(row.Product.Id);
 
             // The picture window follows the selected part without being opened.
-            _till.ShowProductPhoto(row.Product, openWindow: false);
+            _till.ShowProductPhoto(row.Product, open: false);
         }
         else
         {

@@ -170,6 +170,9 @@ public sealed partial class PaymentViewModel : ViewModelBase
     /// <summary>How much has been put on account.</summary>
     public decimal OnAccount => Payments.Where(p => p.Method == "Account").Sum(p => p.Amount);
 
+    /// <summary>Credit can go on an account: the business sells on credit and a customer is chosen.</summary>
+    public bool CanUseAccount => BusinessRules.CustomerCreditAllowed && Customer.Id is not null;
+
     /// <summary>Total payment amounts so far.</summary>
     public decimal Paid => Payments.Sum(p => p.Amount);
 

@@ -740,7 +740,7 @@ public sealed class ProductsViewModel : INotifyPropertyChanged
         try
         {
             var report = await _reportsApi.GetTableAsync(reportKey,
-                from, to, productId: product.Id, shopKey: _shopSession.ReportShopKey);
+                from, to, productId: product.Id, shop: _shopSession.ReportShopKey);
             ShowStatus("");
             _dialogs.PreviewDocument(TableReportDocument.Create(_business, report), report.Title + " - " + product.Name,
                 $"{report.Title.Replace(' ', '-')}-{product.Sku}-{DateTime.Today:yyyy-MM-dd}.pdf");

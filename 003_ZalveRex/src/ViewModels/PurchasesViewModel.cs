@@ -138,6 +138,7 @@ public sealed class PurchasesViewModel : ViewModelBase
     /// 0.00" for zero.
     /// </summary>
     public bool HasSupplierOwed => SupplierOwed is > 0;
+    public bool HasSupplier => _supplierId is not null;
     public string SupplierOwedText => SupplierOwed is { } o ? $"owed K {o:N2}" : "";
 
     public decimal Units => Lines.Sum(l => l.Quantity);
@@ -408,7 +409,7 @@ public sealed class PurchasesViewModel : ViewModelBase
         {
             var cost = _dialogs.AskNumber("Order price",
                 $"Buying price per unit for \"{productName}\" (selling price K {sellingPrice:N2})." +
-                (hint.Length > 0 ? "\n" + hint : ""), suggested, allowDecimal: true);
+                (hint.Length > 0 ? "\n" + hint : ""), suggested, allowDecimals: true);
             if (cost is null) return null;
             // Prices must have at most 2 decimals. For 12.345 the dialog reopens suggesting 12.35
             // (midpoint away from zero) until the user enters a valid price or cancels.
@@ -422,7 +423,7 @@ public sealed class PurchasesViewModel : ViewModelBase
     {
         var line = SelectedLine;
         if (line is null) { ShowError("Select a line first."); return; }
-        var quantity = _dialogs.AskNumber("Quantity", "Quantity of \"" + line.Name + "\"", line.Quantity, allowDecimal: true);
+        var quantity = _dialogs.AskNumber("Quantity", "Quantity of \"" + line.Name + "\"", line.Quantity, allowDecimals: true);
         if (quantity is null) return;
         line.Quantity = quantity.Value;
         MarkDirty();

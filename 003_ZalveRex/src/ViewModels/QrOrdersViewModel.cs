@@ -614,12 +614,29 @@ public sealed partial class QrOrdersViewModel : ViewModelBase
         await AcceptAsync(card, picked);
     }
 
+    /// <summary>
+    /// Takes the order: it goes on the guest's tab as a round (a new tab when they have none),
+    /// for the given waiter when one was picked.
+    /// </summary>
+    private async Task AcceptAsync(QrOrderCard? card, StaffPersonDto? forWaiter = null)
+    {
+        if (card is null) return;
+        try
+        {
+            var accepted = await _api.AcceptQrOrderAsync(card.Order.Id, forWaiter?.Id);
+            await LoadAsync(quiet: true);
+            ShowStatus($"Order {card.Order.Number} accepted: round {accepted.Round.Round} on {accepted.Round.Tab.Title}"
+                + (forWaiter is null ? "." : $", for {forWaiter.Name}."));
+        }
+        catch (Exception ex) { await LoadAsync(quiet: true); ShowError(Describe(ex)); }
+    }
+
     private async Task DeclineAsync(QrOrderCard? card)
     {
         if (card is null) return;
         var reason = _dialogs.AskText($"Decline order {card.Order.Number}",
             "Tell the customer why (they see this on their phone):",
-            "Sorry, we're out of that. Please choose something else.", true, confirmLabel: "Decline");
+            "Sorry, we're out of that. Please choose something else.", true, okText: "Decline");
         if (reason is null) return;
         try
         {
@@ -1317,7 +1334,7 @@ public sealed partial class QrOrdersViewModel
         {
             note = _dialogs.AskText($"{row.Handover.FromName}: K {row.Handover.Amount:N2}",
                 "What doesn't match? e.g. \"I counted K140\" or \"No SMS for this ID\":",
-                "", true, confirmLabel: "Send");
+                "", true, okText: "Send");
             // Cancelling the query dialog sends nothing.
             if (note is null) return;
         }

@@ -389,7 +389,7 @@ public sealed class ReportsViewModel : ViewModelBase
                     _business, FromDate, ToDate, Summary,
                     TopProducts.ToList(), CustomerBalances.ToList()),
                 title: "Sales overview",
-                fileName: $"Sales-overview-{FromDate:yyyy-MM-dd}-to-{ToDate:yyyy-MM-dd}.pdf");
+                suggestedFileName: $"Sales-overview-{FromDate:yyyy-MM-dd}-to-{ToDate:yyyy-MM-dd}.pdf");
             return;
         }
 
@@ -403,7 +403,7 @@ public sealed class ReportsViewModel : ViewModelBase
 
             _dialogs.PreviewDocument(LabelSheetDocument.Create(_labels),
                 title: "Product labels",
-                fileName: $"Product-labels-{DateTime.Today:yyyy-MM-dd}.pdf");
+                suggestedFileName: $"Product-labels-{DateTime.Today:yyyy-MM-dd}.pdf");
             return;
         }
 
@@ -417,7 +417,7 @@ public sealed class ReportsViewModel : ViewModelBase
             new BusinessProfile(_business.Name, _business.BusinessType) { Logo = _business.Logo }, Table);
         _dialogs.PreviewDocument(document,
             title: Table.Title,
-            fileName: $"{Table.Title.Replace(' ', '-')}-{DateTime.Today:yyyy-MM-dd}.pdf");
+            suggestedFileName: $"{Table.Title.Replace(' ', '-')}-{DateTime.Today:yyyy-MM-dd}.pdf");
     }
 
     private static readonly CategoryOption AllCategories = new(null, "(all categories)");

@@ -278,7 +278,7 @@ public sealed class RoomsViewModel : ViewModelBase
         var reason = _dialogs.AskText(
             noShow ? "No-show" : "Cancel booking",
             $"{booking.CustomerName}, {booking.RoomName}, {booking.TimeText}. Reason (optional):",
-            confirmLabel: noShow ? "Mark no-show" : "Cancel booking");
+            okText: noShow ? "Mark no-show" : "Cancel booking");
         // Null means the dialog was dismissed; an empty answer goes on, sent as no reason.
         if (reason is null) return;
 

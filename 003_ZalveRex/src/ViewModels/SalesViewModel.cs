@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using System.Windows.Threading;
 using ZalveRex.Commands;
+using ZalveRex.Contracts;
 using ZalveRex.Documents;
 using ZalveRex.Services;
 using QuestPDF.Infrastructure;

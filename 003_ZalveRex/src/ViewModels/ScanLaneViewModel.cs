@@ -89,6 +89,7 @@ public sealed class ScanLaneViewModel : ViewModelBase
     /// Trailing zeros are dropped, so 2.500 shows as "2.5 ×".
     /// </summary>
     public string QuantityText => $"{_quantity:0.###} ×";
+    public bool HasQuantity => _quantity is not null;
     public bool HasText => _text.Length > 0;
     public bool NoText => _text.Length == 0;
     public bool ShowKeyboard { get => _showKeyboard; set { if (!SetField(ref _showKeyboard, value)) return; OnPropertyChanged(nameof(KeyboardButtonText)); } }

@@ -312,7 +312,7 @@ public sealed class SuppliersViewModel : ViewModelBase
                    $"We still owe K {payment.BalanceAfter:N2}.");
 
         _dialogs.PreviewDocument(
-            Documents.PaymentReceiptDocument.Create(_business, payment),
+            Documents.PaymentReceiptDocument.Create(_business, payment, 0m),
             "Payment - " + payment.PartyName,
             $"Supplier-payment-{payment.PartyName.Replace(' ', '-')}-{payment.At.ToLocalTime():yyyy-MM-dd-HHmm}.pdf");
     }

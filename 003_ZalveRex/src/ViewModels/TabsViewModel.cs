@@ -335,7 +335,7 @@ public sealed class TabsViewModel : ViewModelBase
         if (line.Line.Quantity <= 1) { ShowError("Only items with more than one can be split."); return; }
 
         var quantity = _dialogs.AskNumber("Split item",
-            $"{line.Line.Quantity:0.###} x {line.Line.ProductName}: how many to separate?", defaultValue: 1);
+            $"{line.Line.Quantity:0.###} x {line.Line.ProductName}: how many to separate?", initialValue: 1, allowDecimals: true);
         if (quantity is null) return;
 
         await RunAsync(() => _api.SplitLineAsync(Tab.Id, line.Line.Id, quantity.Value),
@@ -566,7 +566,7 @@ public sealed class TabsViewModel : ViewModelBase
         if (Tab is not { } tab) return;
         var typed = _dialogs.AskText("Bar code",
             "The customer's bar code (6 letters and digits, e.g. ACD 34F). Their visits count towards the bar's rewards.\n\n" +
-            "Leave it empty to take it off this tab.", okText: "OK", defaultValue: tab.RegularCode);
+            "Leave it empty to take it off this tab.", okText: "OK", initial: tab.RegularCode);
         if (typed is null) return;
         try
         {
@@ -595,7 +595,7 @@ public sealed class TabsViewModel : ViewModelBase
                 "Tell the customer their bar code. Ask them to keep it (a photo, or write it down): " +
                 "they give it each time, or type it on the menu page when they order by phone. " +
                 "Every night they come counts towards the bar's rewards.",
-                okText: "Done", defaultValue: Spaced(made.Code));
+                okText: "Done", initial: Spaced(made.Code));
             await LoadTabAsync(tab.Id);
         }
         catch (Exception ex) { ShowError("Could not make a bar code (it needs the internet). " + Describe(ex)); }

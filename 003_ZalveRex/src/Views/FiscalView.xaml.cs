@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace ZalveRex.Views;
+
+public partial class FiscalView : UserControl
+{
+    public FiscalView() => InitializeComponent();
+}
