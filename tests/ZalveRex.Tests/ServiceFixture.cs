@@ -57,13 +57,8 @@ public class ServiceFixture : IAsyncLifetime
         var anonymous = NewClient();
         await WaitUntilHealthyAsync(anonymous);
 
-        Setup = await new SetupApiClient(anonymous).CompleteSetupAsync(new CompleteSetupDto
-        {
-            BusinessName = "Test Shop",
-            BusinessType = BusinessType,
-            Phone = "0977123456",
-            Town = "Lusaka",
-        });
+        Setup = await new SetupApiClient(anonymous).CompleteSetupAsync(new CompleteSetupDto(
+            "Test Shop", BusinessType, "0977123456", "Lusaka", []));
 
         var auth = new AuthApiClient(anonymous);
         await auth.CreateFirstAdminAsync(AdminUser, "Owner", AdminPassword);

@@ -92,7 +92,7 @@ public static class SetupEndpoints
             Phone = phone,
             Town = town,
             RequestedServices = CleanServices(request.RequestedServices),
-            HideQuotations = businessType!.Value != BusinessType.BarRestaurant,
+            HideQuotations = businessType!.Value == BusinessType.BarRestaurant,
             CurrencyCode = DefaultCurrencyCode,
             TaxStatus = taxStatus!.Value,
             PhoneSalesEnabled = request.PhoneSalesEnabled ?? false,

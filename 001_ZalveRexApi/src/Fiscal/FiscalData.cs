@@ -180,7 +180,7 @@ public static class FiscalData
                 l.TaxRate, l.TaxAmount,
                 turnoverTax
                     ? "TOT"
-                    : product.TaxCategoryId is { } categoryId && taxCodes.TryGetValue(categoryId, out var taxCode)
+                    : taxCodes.TryGetValue(product.TaxCategoryId ?? Guid.Empty, out var taxCode)
                         ? taxCode
                         : null,
                 item?.ItemClassCode, item?.PackagingUnitCode ?? FiscalItem.DefaultPackagingUnit,
