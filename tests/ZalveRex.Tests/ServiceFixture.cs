@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
@@ -26,6 +27,9 @@ public class ServiceFixture : IAsyncLifetime
     protected virtual string BusinessType => "Supermarket";
 
     public WebApplicationFactory<Program> Factory { get; private set; } = null!;
+    /// <summary>The hub stand-in (stubs/Hub) that Licensing:ServerUrl points at.</summary>
+    public WebApplication Hub { get; private set; } = null!;
+    public string HubUrl { get; private set; } = "";
     public string ConnectionString { get; private set; } = "";
     public HttpClient Admin { get; private set; } = null!;
     public LoginResultDto Login { get; private set; } = null!;
@@ -46,10 +50,15 @@ public class ServiceFixture : IAsyncLifetime
         }
         ConnectionString = Server + ";Database=" + database;
 
+        Hub = ZalveRex.Stubs.Hub.HubServer.Create(["--urls", "http://127.0.0.1:0"]);
+        await Hub.StartAsync();
+        HubUrl = Hub.Urls.First() + "/";
+
         Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(web =>
         {
             web.UseSetting("ConnectionStrings:Daltano", ConnectionString);
             web.UseSetting("Tills:Enabled", "false");
+            web.UseSetting("Licensing:ServerUrl", HubUrl);
             foreach (var (key, value) in Settings())
                 web.UseSetting(key, value);
         });
@@ -101,6 +110,7 @@ public class ServiceFixture : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await Factory.DisposeAsync();
+        await Hub.DisposeAsync();
         NpgsqlConnection.ClearAllPools();
         await using var server = new NpgsqlConnection(Server + ";Database=postgres");
         await server.OpenAsync();
