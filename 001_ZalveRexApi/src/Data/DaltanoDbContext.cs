@@ -651,6 +651,8 @@ public sealed class DaltanoDbContext : DbContext
             t.ToTable("fiscal_tax_codes");
             // Keyed by tax category, so each category carries at most one tax code.
             t.HasKey(x => x.TaxCategoryId);
+            // The "Products with no tax" row is saved under the empty id, so EF must not make one up.
+            t.Property(x => x.TaxCategoryId).ValueGeneratedNever();
             t.Property(x => x.ZraTaxCode).HasMaxLength(5).IsRequired();
         });
         modelBuilder.Entity<FiscalItem>(i =>

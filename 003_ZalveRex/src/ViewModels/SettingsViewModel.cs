@@ -167,7 +167,11 @@ public sealed class SettingsViewModel : ViewModelBase
             IsBusy = false;
         }
 
+        // The panels load beside this one; each shows its own problems.
         if (Tills is not null) await Tills.LoadAsync();
+        if (Backup is not null) await Backup.LoadAsync();
+        if (MobileMoney is not null) await MobileMoney.LoadAsync();
+        if (Fiscal is not null) await Fiscal.LoadAsync();
     }
 
     private void ShowSelling(SellingSettingsDto selling)
