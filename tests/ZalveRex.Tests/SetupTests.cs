@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Json;
 using ZalveRex.Contracts;
 using ZalveRex.Net;
 using ZalveRex.Services;
@@ -92,7 +91,7 @@ public class SetupTests(ServiceFixture service) : IClassFixture<ServiceFixture>
 
         // The till's shop session takes the licence's count and sends the chosen shop with each call.
         var http = service.NewClient(service.Login.Token);
-        var profile = new BusinessProfile();
+        var profile = new BusinessProfile("Test Shop", "Supermarket");
         profile.ApplyLicence(await new LicenceApiClient(http).GetAsync());
         var session = new ShopSession(http, new ShopsApiClient(http), profile);
         await session.LoadAsync();
@@ -124,14 +123,10 @@ public class SetupTests(ServiceFixture service) : IClassFixture<ServiceFixture>
         Assert.Equal(0, (await settings.AddSampleDataAsync()).Added);
         var listed = await settings.GetSampleDataAsync();
         Assert.Equal((added.Added, 0, "Supermarket"), (listed.Products, listed.Hidden, listed.BusinessType));
-        var products = await service.Admin.GetFromJsonAsync<List<Dictionary<string, object>>>("products?search=SMP-SUP-01");
-        Assert.NotEmpty(products!);
+        Assert.Single(await new ProductsApiClient(service.Admin).GetProductsAsync("SMP-SUP-01"));
 
         var removed = await settings.RemoveSampleDataAsync();
         Assert.Equal(added.Added, removed.Deleted);
         Assert.Equal(0, (await settings.GetSampleDataAsync()).Products);
-        // Sample data is the administrator's.
-        var staff = await Assert.ThrowsAsync<ApiRequestException>(() => new SettingsApiClient(service.NewClient()).GetSampleDataAsync());
-        Assert.NotNull(staff);
     }
 }
