@@ -115,7 +115,6 @@ public class BarTests(BarService service) : IClassFixture<BarService>
         var round = await Bar.AddRoundAsync(tab.Id,
             [new RoundLineDto(inside, 1, null, null), new RoundLineDto(outside, 1, null, null), new RoundLineDto(inside, 1, null, false)]);
         Assert.Equal([(8m, true), (10m, false), (10m, false)], round.Lines.Select(l => (l.UnitPrice, l.IsHappyHour)));
-        await Bar.SaveHappyHourAsync(now.Id, new SaveHappyHourDto("Now", 127, At(-1), At(1), 20m, [insideCategory], false));
     }
 
     [Fact]
@@ -143,5 +142,99 @@ public class BarTests(BarService service) : IClassFixture<BarService>
         Assert.DoesNotContain(await Bar.GetStockLinksAsync(), l => l.ProductId == tot);
     }
 
+    [Fact]
+    public async Task Food_goes_to_the_kitchen_screen_and_is_picked_up_once()
+    {
+        var (soup, kitchen) = await service.ProductAsync(40m);
+        var (beer, _) = await service.ProductAsync(20m);
+        await Bar.SaveStationAsync(kitchen, "Kitchen");
+        var tab = await Bar.OpenTabAsync(new OpenTabDto(null, "Hungry", null));
+        var round = await Bar.AddRoundAsync(tab.Id, [new RoundLineDto(soup, 2, "No salt", null), new RoundLineDto(beer, 1, null, null)]);
+        Assert.NotNull(round.KitchenOrderNumber);
+
+        var order = Assert.Single(await Bar.GetKitchenOrdersAsync(), o => o.Number == round.KitchenOrderNumber);
+        Assert.Equal(("Cooking", 2m, "No salt"), (order.Status, Assert.Single(order.Lines).Quantity, order.Lines[0].Note));
+        Assert.Equal("Ready", (await Bar.SetKitchenStatusAsync(order.Id, "Ready")).Status);
+        var taken = await PostAsync<KitchenOrderDto>($"bar/kitchen/{order.Id}/picked-up", new { });
+        Assert.Equal(("Served", "Owner"), (taken.Status, taken.CollectedBy));
+        await Assert.ThrowsAsync<ApiRequestException>(() => PostAsync<KitchenOrderDto>($"bar/kitchen/{order.Id}/picked-up", new { }));
+    }
+
+    [Fact]
+    public async Task A_choice_on_a_product_adds_its_price_and_name_to_the_line()
+    {
+        var (chicken, _) = await service.ProductAsync(60m);
+        var group = await Bar.SaveChoiceGroupAsync(null, new SaveChoiceGroupDto("Side", true, false, 1, true,
+            [new SaveChoiceOptionDto(null, "Nshima", 0), new SaveChoiceOptionDto(null, "Chips", 5m)], [chicken]));
+        Assert.Contains(await Bar.GetChoicesAsync(), g => g.Id == group.Id && g.ProductIds.Contains(chicken));
+
+        var chips = group.Options.Single(o => o.Name == "Chips").Id;
+        var tab = await Bar.OpenTabAsync(new OpenTabDto(null, "Chooser", null));
+        var line = (await Bar.AddRoundAsync(tab.Id, [new RoundLineDto(chicken, 1, null, null, [chips])])).Lines.Single();
+        Assert.Equal((65m, "Chips +K5"), (line.UnitPrice, line.Choices));
+    }
+
+    [Fact]
+    public async Task Serving_points_the_waiter_limit_and_own_number_are_set_on_the_floor()
+    {
+        var point = await PostAsync<ServingPointDto>("bar/floor/points", new { name = "Main bar " + Guid.NewGuid().ToString("N")[..4], isActive = true, sortOrder = 1 });
+        var floor = await Bar.SetMyPointAsync(point.Id);
+        Assert.Equal(point.Id, floor.MyPointId);
+        Assert.Contains(floor.Bartenders, b => b.Id == service.Login.User.Id && b.PointId == point.Id);
+
+        floor = await ApiJson.PutAsync<FloorDto>(service.Admin, "bar/floor/settings", new { waiterOrderLimit = 5, handoverMinutes = 10 });
+        Assert.Equal((5, 10), (floor.WaiterOrderLimit, floor.HandoverMinutes));
+        var own = await ApiJson.PutAsync<System.Text.Json.JsonElement>(service.Admin, "bar/floor/own-number", new { userId = service.Login.User.Id, allowed = true });
+        Assert.True(own.GetProperty("mayUseOwnNumber").GetBoolean());
+        Assert.Equal(point.Id, (await Bar.GetFloorAsync()).MyPointId);
+    }
+
+    [Fact]
+    public async Task A_regular_earns_a_reward_gets_it_free_and_the_hub_gets_the_progress()
+    {
+        var (beer, _) = await service.ProductAsync(30m);
+        var reward = (await Bar.AddRewardAsync("Free beer", "Visits", 1, beer)).Single(r => r.Name == "Free beer");
+        var code = (await Bar.NewBarCodeAsync()).Code;
+
+        var first = await Bar.OpenTabAsync(new OpenTabDto(null, "Regular", null));
+        await Bar.SetTabBarCodeAsync(first.Id, code);
+        var line = (await Bar.AddRoundAsync(first.Id, [new RoundLineDto(beer, 1, null, null)])).Lines.Single();
+        await new SalesApiClient(service.Admin).CreateSaleAsync(new CreateSaleDto(null, null,
+            [new SaleLineDto(beer, 1, 0, line.Id)], [new PaymentDto("Cash", 30m, null)], null, first.Id));
+        var regular = await Bar.GetRegularAsync(code.ToLowerInvariant());
+        Assert.Equal((1, 30m, true), (regular.Visits, regular.Spent, regular.Rewards.Single(r => r.RewardId == reward.Id).Ready));
+
+        var second = await Bar.OpenTabAsync(new OpenTabDto(null, "Regular again", null));
+        await Bar.SetTabBarCodeAsync(second.Id, code);
+        var given = await Bar.GiveRewardAsync(second.Id, reward.Id);
+        Assert.Equal(1, given.RewardsGiven);
+        Assert.Equal(0m, (await Bar.GetTabAsync(second.Id)).Lines.Single().UnitPrice);
+        await Assert.ThrowsAsync<ApiRequestException>(() => Bar.GiveRewardAsync(second.Id, reward.Id));
+
+        // RegularsPush sends the card's progress to the hub.
+        var hub = service.Hub.Services.GetRequiredService<ZalveRex.Stubs.Hub.HubState>();
+        for (var i = 0; i < 50 && Progress() is null; i++)
+            await Task.Delay(100);
+        Assert.Contains("0 of 1 visits to Free beer", Progress()!.Progress!);
+        ZalveRex.Licensing.QrRegularProgress? Progress()
+        {
+            lock (hub.Gate)
+                return hub.Installations.Values.Select(x => x.Regulars.GetValueOrDefault(code)).FirstOrDefault(p => p?.Progress?.Count > 0);
+        }
+    }
+
     private async Task<T> PostAsync<T>(string url, object body) => await ApiJson.PostAsync<T>(service.Admin, url, body);
+}
+
+/// <summary>The bar routes answer 409 in a business that is no bar.</summary>
+public class NotABarTests(ServiceFixture service) : IClassFixture<ServiceFixture>
+{
+    [Fact]
+    public async Task A_bar_route_in_a_supermarket_answers_409()
+    {
+        using var response = await service.Admin.GetAsync("bar/tabs");
+        Assert.Equal(HttpStatusCode.Conflict, response.StatusCode);
+        var refused = await Assert.ThrowsAsync<ApiRequestException>(() => new BarApiClient(service.Admin).OpenTabAsync(new OpenTabDto(null, "Ann", null)));
+        Assert.Contains("for bars and restaurants", refused.Message);
+    }
 }

@@ -11,9 +11,9 @@ public class SetupTests(ServiceFixture service) : IClassFixture<ServiceFixture>
     [Fact]
     public async Task Setup_records_the_business_with_its_starter_categories_job_titles_and_local_trial()
     {
+        Assert.Equal(("Lusaka", "NotSet", true), (service.Setup.Town, service.Setup.TaxStatus, service.Setup.QuotationsEnabled));
         var status = await new SetupApiClient(service.NewClient()).GetStatusAsync();
-        Assert.Equal(("Test Shop", "Supermarket", "ZMW", "Lusaka", "NotSet"),
-            (status.BusinessName, status.BusinessType, status.CurrencyCode, status.Town, status.TaxStatus));
+        Assert.Equal((true, "Test Shop", "Supermarket", "ZMW"), (status.IsConfigured, status.BusinessName, status.BusinessType, status.CurrencyCode));
 
         var categories = (await new CategoriesApiClient(service.Admin).GetCategoriesAsync()).Select(c => c.Name).ToList();
         Assert.Contains("Groceries", categories);

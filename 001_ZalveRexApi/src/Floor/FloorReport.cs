@@ -31,10 +31,9 @@ public sealed class FloorReport
     public decimal? Quantity { get; set; }
     public decimal? SystemQuantity { get; set; }
     /// <summary>
-    /// The null! only silences the compiler; a freshly constructed report holds null here until
-    /// Note is set.
+    /// Null when the reporter wrote nothing.
     /// </summary>
-    public string Note { get; set; } = null!;
+    public string? Note { get; set; }
     public byte[]? Photo { get; set; }
 
     public FloorReportStatus Status { get; set; }

@@ -1441,7 +1441,6 @@ namespace ZalveRex.Api.Migrations
                         .HasColumnType("character varying(20)");
 
                     b.Property<string>("Note")
-                        .IsRequired()
                         .HasMaxLength(300)
                         .HasColumnType("character varying(300)");
 

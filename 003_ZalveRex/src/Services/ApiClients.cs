@@ -39,7 +39,7 @@ public sealed class PhoneLinkApiClient(HttpClient http)
 
     /// <summary>Remember one address.</summary>
     public async Task SaveAddressAsync(string address, CancellationToken ct = default)
-        => await ApiJson.PutAsync<object>(http, "phone-link/address", new { address }, ct);
+        => await ApiJson.PutAsync<object>(http, "phone-link/address", new { phoneAddress = address }, ct);
 
     /// <summary>Make a one-time login code.</summary>
     public Task<PhoneLinkDto> CreateAsync(CancellationToken ct = default)

@@ -57,9 +57,9 @@ public sealed class ApiRequestException : Exception
             }
             else
             {
-                // Otherwise the first of "error", "detail" or "title" (ProblemDetails, whose title
+                // Otherwise the first of "error", "message", "detail" or "title" (ProblemDetails, whose title
                 // is generic when a detail is given) that is a string.
-                foreach (var key in new[] { "error", "detail", "title" })
+                foreach (var key in new[] { "error", "message", "detail", "title" })
                 {
                     if (root.TryGetProperty(key, out var single) && single.ValueKind == JsonValueKind.String)
                     {

@@ -72,7 +72,7 @@ public sealed record FloorReportDto(
 }
 
 // One row of the loss sheet, by kind.
-public sealed record LossKindDto(string Kind, int Reports, decimal Quantity, decimal Value);
+public sealed record LossKindDto(string Reason, int Count, decimal Units, decimal Value);
 
 // The same, by product.
-public sealed record LossProductDto(Guid ProductId, string Product, int Reports, decimal Quantity, decimal Value);
+public sealed record LossProductDto(Guid ProductId, string Name, int Count, decimal Units, decimal Value);

@@ -1,14 +1,15 @@
 using System.Net.Http;
 using System.Net.Http.Json;
+using System.Text.Json.Serialization;
 
 namespace ZalveRex.Services;
 
-public sealed record LossPersonDto(string Person, int Reports, decimal Value);
-public sealed record LossMonthDto(string Month, decimal Lost, decimal Found);
+public sealed record LossPersonDto(string Name, int Count, decimal Value);
+public sealed record LossMonthDto(string Month, decimal Loss, decimal Recovered);
 
 public sealed record LossesDto(
-    DateTimeOffset From, DateTimeOffset To, decimal Lost, decimal Found,
-    List<LossKindDto> ByKind, List<LossProductDto> ByProduct,
+    DateTimeOffset From, DateTimeOffset To, [property: JsonPropertyName("loss")] decimal Lost, [property: JsonPropertyName("recovered")] decimal Found,
+    [property: JsonPropertyName("byReason")] List<LossKindDto> ByKind, List<LossProductDto> ByProduct,
     List<LossPersonDto> ByPerson, List<LossMonthDto> ByMonth);
 
 public sealed class FloorApiClient
