@@ -109,7 +109,7 @@ public class BackupTests(BackupService service) : IClassFixture<BackupService>
         Assert.Equal(("Merge", "Done"), (merge.Kind, merge.State));
         Assert.StartsWith("Added: products and categories", merge.Message);
         // The data as it was before adding is backed up first.
-        File.Delete(merge.Message![(merge.Message.IndexOf(" is in ") + 7)..^1]);
+        File.Delete(merge.Message![(merge.Message!.IndexOf(" is in ") + 7)..^1]);
         Assert.Equal(samples, (await settings.GetSampleDataAsync()).Products);
     }
 

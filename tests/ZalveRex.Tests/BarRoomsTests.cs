@@ -3,7 +3,8 @@ using ZalveRex.Services;
 namespace ZalveRex.Tests;
 
 /// <summary>Rooms for hire: rooms, bookings, check-in, cancel and the room charge on a tab.</summary>
-public class BarRoomsTests(BarService service) : IClassFixture<BarService>
+[Collection("Bar")]
+public class BarRoomsTests(BarService service)
 {
     private BarApiClient Bar => service.Bar;
 

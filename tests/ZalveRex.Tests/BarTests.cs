@@ -33,8 +33,13 @@ public class BarService : ServiceFixture
     }
 }
 
-/// <summary>Tables, tabs and rounds; happy hours, stations and stock links.</summary>
-public class BarTests(BarService service) : IClassFixture<BarService>
+/// <summary>One BarRestaurant database for the bar, rooms and QR ordering tests.</summary>
+[CollectionDefinition("Bar")]
+public class BarCollection : ICollectionFixture<BarService>;
+
+/// <summary>Tables, tabs and rounds; happy hours, stations, stock links; kitchen, choices, floor, regulars.</summary>
+[Collection("Bar")]
+public class BarTests(BarService service)
 {
     private BarApiClient Bar => service.Bar;
 

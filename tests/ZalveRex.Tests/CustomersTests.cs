@@ -32,7 +32,8 @@ public class CustomersTests(ServiceFixture service) : IClassFixture<ServiceFixtu
         Assert.Equal(80m, (await Customers.GetCustomersAsync(customer.Name)).Single().Balance);
 
         // More than is owed is refused.
-        await Assert.ThrowsAsync<ApiRequestException>(() => Customers.ReceivePaymentAsync(customer.Id, Shop.Cash(80.01m)));
+        var over = await Assert.ThrowsAsync<ApiRequestException>(() => Customers.ReceivePaymentAsync(customer.Id, Shop.Cash(80.01m)));
+        Assert.Contains("cannot be more", over.Message);
 
         var result = await Customers.ReceivePaymentAsync(customer.Id, new PaymentDto(PaymentMethods.Card, 50m, "slip 9"));
 

@@ -1,4 +1,5 @@
 using ZalveRex.Services;
+using ZalveRex.ViewModels;
 
 namespace ZalveRex.Tests;
 
@@ -33,24 +34,34 @@ public class MobileMoneyTests(ServiceFixture service) : IClassFixture<ServiceFix
         await SwitchOnAsync();
         Assert.True((await Money.GetAvailabilityAsync()).Enabled);
 
-        var product = await Shop.ProductAsync(service.Admin, 45m, 3);
-        var started = await Money.StartAsync("+260 96 123 4567", 45m);
-        Assert.Equal(("0961234567", "MTN", "Pending"), (started.Phone, started.Network, started.Status));
-
         // Cancelled while the customer's phone still shows the prompt.
         var other = await Money.StartAsync("0977777777", 12m);
         Assert.Equal("Cancelled", (await Money.CancelAsync(other.Id)).Status);
 
-        var paid = await FollowAsync(started);
-        Assert.True(paid.IsSuccessful);
-        Assert.StartsWith("PRACTICE-", paid.ProviderReference);
-
+        // The till's payment step asks the customer's phone, waits for the PIN, then completes the sale.
+        var product = await Shop.ProductAsync(service.Admin, 45m, 3);
         var sales = new SalesApiClient(service.Admin);
-        var payment = new PaymentDto(PaymentMethods.MobileMoney, 45m, null, MobileMoneyRequestId: paid.Id);
-        var sale = await sales.CreateSaleAsync(Shop.Sale([new SaleLineDto(product.Id, 1, 0)], [payment]));
-        Assert.Equal(paid.ProviderReference, Assert.Single(sale.Payments).Reference);
+        SaleDto? sale = null;
+        var step = new PaymentViewModel(45m, [CustomerOption.WalkIn], CustomerOption.WalkIn, (customerId, payments) =>
+            sales.CreateSaleAsync(Shop.Sale([new SaleLineDto(product.Id, 1, 0)], payments, customerId))) { MobileMoney = Money, MobileMoneyIsPractice = true };
+        step.Completed += s => sale = s;
+        step.Method = PaymentMethods.MobileMoney;
+        step.CustomerPhone = "+260 96 123 4567";
+        step.RequestMobileMoneyCommand.Execute(null);
+        Assert.True(step.IsWaitingForPin);
+        while (step.IsWaitingForPin) await Task.Delay(100);
+        var paid = Assert.Single(step.Payments);
+        Assert.Equal(0m, step.Remaining);
+        var request = await Money.GetAsync(paid.MobileMoneyRequestId!.Value);
+        Assert.Equal(("0961234567", "MTN", "Successful"), (request.Phone, request.Network, request.Status));
+
+        step.CompleteCommand.Execute(null);
+        while (step.IsBusy) await Task.Delay(20);
+        Assert.True(sale is not null, step.StatusMessage);
+        Assert.StartsWith("PRACTICE-", Assert.Single(sale.Payments).Reference);
         Assert.Equal("Paid", sale.PaymentStatus);
 
+        var payment = new PaymentDto(PaymentMethods.MobileMoney, 45m, null, MobileMoneyRequestId: request.Id);
         // The same payment cannot pay a second sale.
         var again = await Assert.ThrowsAsync<ApiRequestException>(() =>
             sales.CreateSaleAsync(Shop.Sale([new SaleLineDto(product.Id, 1, 0)], [payment])));

@@ -1,5 +1,5 @@
-using System.Net;
 using ZalveRex.Services;
+using ZalveRex.ViewModels;
 
 namespace ZalveRex.Tests;
 
@@ -31,9 +31,14 @@ public class ReturnsTests(ServiceFixture service) : IClassFixture<ServiceFixture
         var line = Assert.Single(returnable.Lines);
         Assert.Equal(4m, line.Remaining);
 
-        var request = new CreateReturnDto("03", "cracked", [new ReturnLineRequestDto(line.SaleLineId, 1, true)],
-            [new RefundDto(PaymentMethods.Cash, 25m, null)], "boss1", "pass-word-1");
-        var ret = await cashier.CreateReturnAsync(sale.Id, request);
+        // The return screen: one of four back, damaged, cash handed back, the manager types in.
+        var screen = new ReturnViewModel(cashier, returnable) { Reason = returnable.Reasons.Single(r => r.Code == "03"), Note = "cracked", ManagerName = "boss1", ManagerPassword = "pass-word-1" };
+        screen.Lines[0].QuantityText = "1";
+        ReturnDto? ret = null;
+        screen.Completed += (r, _) => ret = r;
+        screen.ReturnCommand.Execute(null);
+        while (screen.IsBusy) await Task.Delay(20);
+        Assert.True(ret is not null, screen.StatusMessage);
 
         Assert.Equal(25m, ret.Total);
         Assert.Equal("Damaged goods", ret.ReasonName);
@@ -49,6 +54,8 @@ public class ReturnsTests(ServiceFixture service) : IClassFixture<ServiceFixture
         Assert.Equal(0m, after.Balance);
 
         // Without a valid manager, nothing is recorded.
+        var request = new CreateReturnDto("03", "cracked", [new ReturnLineRequestDto(line.SaleLineId, 1, true)],
+            [new RefundDto(PaymentMethods.Cash, 25m, null)], "boss1", "pass-word-1");
         foreach (var (user, password) in new[] { ((string?)null, (string?)null), ("boss1", "wrong-pass"), ("till1", "pass-word-1") })
         {
             var refused = await Assert.ThrowsAsync<ApiRequestException>(() =>

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using ZalveRex.Services;
+using ZalveRex.ViewModels;
 
 namespace ZalveRex.Tests;
 
@@ -8,11 +9,11 @@ namespace ZalveRex.Tests;
 internal static class Shop
 {
     public static async Task<ProductDto> ProductAsync(HttpClient http, decimal price, decimal stock = 0,
-        decimal? maxDiscount = null, Guid? taxId = null)
+        decimal? maxDiscount = null, Guid? taxId = null, decimal? reorderLevel = null)
     {
         var sku = "T" + Guid.NewGuid().ToString("N")[..8];
         var product = await new ProductsApiClient(http).CreateProductAsync(new CreateProductDto(
-            sku, "Item " + sku, "", price, maxDiscount, null, false, null, taxId, null!));
+            sku, "Item " + sku, "", price, maxDiscount, reorderLevel, false, null, taxId, null!));
         if (stock > 0)
             await new InventoryApiClient(http).RecordMovementAsync(product.Id, "GoodsReceived", stock, null);
         return product;
@@ -36,6 +37,23 @@ public class SalesTests(ServiceFixture service) : IClassFixture<ServiceFixture>
 {
     private SalesApiClient Sales => new(service.Admin);
 
+    /// <summary>The till's payment step, completing the cart through SalesApiClient as SalesViewModel does.</summary>
+    private async Task<(PaymentViewModel Step, SaleDto Sale)> CheckoutAsync(IReadOnlyList<CartLine> cart, CustomerOption customer, Action<PaymentViewModel> pay)
+    {
+        SaleDto? sale = null;
+        var step = new PaymentViewModel(cart.Sum(l => l.LineTotal), [customer], customer, (customerId, payments) =>
+            Sales.CreateSaleAsync(new CreateSaleDto(customerId, null, cart.Select(l => new SaleLineDto(l.ProductId, l.Quantity, l.Discount)).ToList(), payments, null)));
+        step.Completed += s => sale = s;
+        pay(step);
+        step.CompleteCommand.Execute(null);
+        while (step.IsBusy) await Task.Delay(20);
+        Assert.True(sale is not null, step.StatusMessage);
+        return (step, sale!);
+    }
+
+    private static CartLine Line(ProductDto p, decimal quantity, decimal discount = 0) =>
+        new(p.Id, p.Sku, p.Name, p.UnitPrice, p.IsService, p.TaxRate, p.MaxDiscountPercent, p.OnHand, p.ReorderLevel) { Quantity = quantity, Discount = discount };
+
     [Fact]
     public async Task A_sale_is_priced_by_the_service_takes_stock_and_gets_a_receipt_number()
     {
@@ -43,19 +61,19 @@ public class SalesTests(ServiceFixture service) : IClassFixture<ServiceFixture>
         var taxed = await Shop.ProductAsync(service.Admin, 116m, 10, maxDiscount: 10, taxId: vat!.Id);
         var plain = await Shop.ProductAsync(service.Admin, 20m, 10);
 
-        // Cash (the client sends the amount due, change is given at the till) and card, split.
-        var sale = await Sales.CreateSaleAsync(Shop.Sale(
-            [new SaleLineDto(taxed.Id, 2, 11.6m), new SaleLineDto(plain.Id, 3, 0)],
-            [Shop.Cash(200m), new PaymentDto(PaymentMethods.Card, 80.4m, "VISA-1")]));
+        // Split: card for part, then a K 300 cash note; the client sends only what is due in cash.
+        var (step, sale) = await CheckoutAsync([Line(taxed, 2, 11.6m), Line(plain, 3)], CustomerOption.WalkIn, p =>
+        {
+            p.Method = PaymentMethods.Card; p.AmountText = "80.40"; p.Reference = "VISA-1"; p.AddPaymentCommand.Execute(null);
+            p.Method = PaymentMethods.Cash; p.AmountText = "300"; p.AddPaymentCommand.Execute(null);
+        });
 
+        Assert.Equal(100m, step.Change);
         Assert.True(sale.Number > 0);
-        Assert.Equal(292m, sale.Subtotal);
-        Assert.Equal(11.6m, sale.DiscountTotal);
-        Assert.Equal(280.4m, sale.Total);
-        Assert.Equal(30.4m, sale.TaxTotal);            // 220.40 holds 16% = 30.40
-        Assert.Equal(0m, sale.Balance);
-        Assert.Equal("Paid", sale.PaymentStatus);
-        Assert.Equal(["Cash", "Card"], sale.Payments.Select(p => p.Method));
+        Assert.Equal(step.Total, sale.Total);
+        Assert.Equal((292m, 11.6m, 280.4m, 30.4m), (sale.Subtotal, sale.DiscountTotal, sale.Total, sale.TaxTotal)); // 220.40 holds 16% = 30.40
+        Assert.Equal((0m, "Paid"), (sale.Balance, sale.PaymentStatus));
+        Assert.Equal([("Card", 80.4m), ("Cash", 200m)], sale.Payments.Select(p => (p.Method, p.Amount)));
         Assert.Equal(8m, await Shop.OnHandAsync(service.Admin, taxed.Id));
         Assert.Equal(7m, await Shop.OnHandAsync(service.Admin, plain.Id));
     }
@@ -81,7 +99,12 @@ public class SalesTests(ServiceFixture service) : IClassFixture<ServiceFixture>
         var product = await Shop.ProductAsync(service.Admin, 50m, 5);
         var customer = await Shop.CustomerAsync(service.Admin);
 
-        var sale = await Sales.CreateSaleAsync(Shop.Sale([new SaleLineDto(product.Id, 2, 0)], [Shop.Cash(30m)], customer.Id));
+        // K 30 in cash, the rest on the customer's account.
+        var (_, sale) = await CheckoutAsync([Line(product, 2)], new CustomerOption(customer.Id, customer.Name), p =>
+        {
+            p.AmountText = "30"; p.AddPaymentCommand.Execute(null);
+            p.SelectMethodCommand.Execute(PaymentMethods.Account);
+        });
         Assert.Equal(70m, sale.Balance);
         Assert.Equal("PartlyPaid", sale.PaymentStatus);
 
@@ -96,7 +119,8 @@ public class SalesTests(ServiceFixture service) : IClassFixture<ServiceFixture>
         Assert.Contains((await Sales.GetSalesAsync())!, s => s.Id == sale.Id && s.Balance == 0);
 
         // Nothing is owed any more.
-        await Assert.ThrowsAsync<ApiRequestException>(() => Sales.AddPaymentAsync(sale.Id, Shop.Cash(1m)));
+        var paidUp = await Assert.ThrowsAsync<ApiRequestException>(() => Sales.AddPaymentAsync(sale.Id, Shop.Cash(1m)));
+        Assert.Contains("already fully paid", paidUp.Message);
     }
 
     [Fact]

@@ -49,12 +49,20 @@ public class SetupTests(ServiceFixture service) : IClassFixture<ServiceFixture>
         Assert.Equal(("Test Shop", "Kitwe"), (contact.BusinessName, contact.Town));
         Assert.Equal("0966000111", (await settings.GetBusinessAsync()).Phone);
 
+        // Registering for VAT moves the products on an old "Turnover tax" category to VAT and switches that off.
+        var taxes = new TaxCategoriesApiClient(service.Admin);
+        var turnover = await taxes.CreateAsync(new SaveTaxCategoryDto("Turnover tax", 5m, true));
+        var products = new ProductsApiClient(service.Admin);
+        await products.CreateProductAsync(new CreateProductDto("TT-1", "Old tax item", "", 10m, null, null, false, null, turnover!.Id, null!));
         var selling = await settings.SaveSellingAsync(quotationsEnabled: false, returnDays: 7, taxStatus: "Vat");
         Assert.Equal((false, 7, "Vat"), (selling.QuotationsEnabled, selling.ReturnDays, selling.TaxStatus));
         Assert.StartsWith("VAT registered", selling.Message);
+        Assert.EndsWith("1 products on \"Turnover tax\" were moved to VAT 16%.", selling.Message);
         Assert.True((await settings.GetSellingAsync()).CustomerCreditAllowed);
-        var taxes = await new TaxCategoriesApiClient(service.Admin).GetAsync();
-        Assert.Contains(taxes!, t => t.Name == "VAT" && t.RatePercent == 16m);
+        var vat = (await taxes.GetAsync())!.Single(t => t.Name == "VAT");
+        Assert.Equal(16m, vat.RatePercent);
+        Assert.Equal(vat.Id, (await products.GetProductsAsync("TT-1")).Single().TaxCategoryId);
+        Assert.False((await taxes.GetAsync())!.Single(t => t.Id == turnover.Id).IsActive);
 
         // A bar focus belongs to bars only, and days for returns stay within their range.
         await Assert.ThrowsAsync<ApiRequestException>(() => settings.SaveSellingAsync(barFocus: "Food"));

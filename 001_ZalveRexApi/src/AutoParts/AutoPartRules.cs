@@ -107,8 +107,8 @@ public static class AutoPartRules
                 Model = model, ModelId = model?.Id,
                 Note = f.Note,
             };
+            details.Fitments.Add(fitment);        // before Add, so fix-up doesn't list it twice
             db.AutoPartFitments.Add(fitment);
-            details.Fitments.Add(fitment);
         }
     }
 

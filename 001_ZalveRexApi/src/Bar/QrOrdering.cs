@@ -109,7 +109,7 @@ public sealed partial class QrOrdering
             await q.AcceptAsync(id, r, http, db, pricing, ct));
 
         g.MapPost("/orders/{id:guid}/decline", (Guid id, QrDeclineRequest r, QrOrdering q, CancellationToken ct) =>
-            q.Answer(q.StatusAsync(id, new QrStatusRequest("Declined", r.From, Reason: r.Reason, By: r.By), ct)));
+            q.Answer(q.StatusAsync(id, new QrStatusRequest("Declined", r.From ?? "Pending", Reason: r.Reason, By: r.By), ct)));
 
         // Drinks get recorded when the drinks do - and the staff button covers
         // it too. On food the kitchen ticket is moved along beside it, so

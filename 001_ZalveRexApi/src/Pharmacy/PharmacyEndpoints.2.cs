@@ -118,7 +118,7 @@ public static class PharmacyEndpoints
         if (batch is null) return Results.NotFound(new { message = "Batch not found." });
         // A batch that is already empty returns success with zero written, so repeating a
         // write-off adds no movement.
-        if (batch.Quantity <= 0) return Results.Ok(new { id = batch.Id, written = 0m });
+        if (batch.Quantity <= 0) return Results.Ok(new { id = batch.Id, quantity = 0m });
 
         // The product lock and the movement insert share one transaction so concurrent stock
         // changes for the product wait until the write-off commits.
@@ -141,7 +141,7 @@ public static class PharmacyEndpoints
             batch.Quantity = 0;
             await db.SaveChangesAsync(ct);
             await transaction.CommitAsync(ct);
-            return Results.Ok(new { id = batch.Id, written = qty });
+            return Results.Ok(new { id = batch.Id, quantity = qty });
         }
         finally { await transaction.DisposeAsync(); }
     }

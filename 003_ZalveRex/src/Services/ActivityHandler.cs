@@ -50,7 +50,7 @@ public sealed partial class ActivityHandler : DelegatingHandler
     public static string Describe(HttpRequestMessage request)
     {
         // Relative URIs have no AbsolutePath, so their original text is used and any query is cut
-        // off, e.g. "products/frequent?top=5" gives "products/frequent".
+        // off, e.g. "products/frequent?take=5" gives "products/frequent".
         var path = request.RequestUri is null ? "" : (request.RequestUri.IsAbsoluteUri ? request.RequestUri.AbsolutePath : request.RequestUri.OriginalString)
             .Split('?')[0].Trim('/');
         var segment = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
