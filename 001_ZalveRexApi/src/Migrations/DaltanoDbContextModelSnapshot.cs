@@ -1402,7 +1402,6 @@ namespace ZalveRex.Api.Migrations
             modelBuilder.Entity("ZalveRex.Api.Fiscal.FiscalTaxCode", b =>
                 {
                     b.Property<Guid>("TaxCategoryId")
-                        .ValueGeneratedOnAdd()
                         .HasColumnType("uuid");
 
                     b.Property<string>("ZraTaxCode")
