@@ -8,7 +8,7 @@ namespace ZalveRex.Tests;
 public class PhoneSalesTests(ServiceFixture service) : IClassFixture<ServiceFixture>
 {
     private sealed record Paired(Guid PhoneId, string Key, int Number, string Name);
-    private sealed record Rules(bool Enabled, bool PhoneActive, string ShopName);
+    private sealed record Rules(bool Enabled, bool PhoneActive, string ShopName, bool ShowsTax);
     private sealed record SignedIn(Guid UserId, string Username);
 
     private SettingsApiClient Settings => new(service.Admin);
@@ -24,7 +24,9 @@ public class PhoneSalesTests(ServiceFixture service) : IClassFixture<ServiceFixt
         var pairing = await phone.PostAsJsonAsync("phone-sales/pair", new { code = code.Code.ToLowerInvariant(), name = "Floor phone", latitude = -15.4, longitude = 28.3, deviceId = "dev-1" });
         var paired = (await pairing.Content.ReadFromJsonAsync<Paired>())!;
         phone.DefaultRequestHeaders.Add("X-Phone-Key", paired.Key);
-        Assert.True((await phone.GetFromJsonAsync<Rules>("phone-sales/rules"))!.Enabled);
+        var rules = (await phone.GetFromJsonAsync<Rules>("phone-sales/rules"))!;
+        // A business that hasn't chosen its tax status charges tax, as the tills do.
+        Assert.True(rules.Enabled && rules.ShowsTax);
         // A code is used once.
         Assert.Equal(HttpStatusCode.BadRequest, (await service.NewClient().PostAsJsonAsync("phone-sales/pair", new { code = code.Code, name = "x", latitude = -15.4, longitude = 28.3 })).StatusCode);
 

@@ -285,8 +285,7 @@ public sealed partial class QrOrdering
         // Business settings must have row id 1. Without it, no banner can be stored.
         if (settings is null) return Results.Conflict(new { error = "Business setup has not been completed." });
 
-        // The database only. The cloud fetches the picture from this machine -
-        // the same URL any browser can already open.
+        // The database only. The forced publish below sends the picture up.
         settings.QrBanner = buffer.ToArray();
         settings.QrBannerContentType = contentType;
 
@@ -300,8 +299,7 @@ public sealed partial class QrOrdering
     /// <summary>Takes it away - the DJ booth reverts to its own design, and the cloud drops the picture on the next push.</summary>
     private async Task<IResult> RemoveBannerAsync(DaltanoDbContext db, CancellationToken ct)
     {
-        // This clears both columns in one statement. It does not touch a banner file, which
-        // BannerAsync can still pick up afterwards.
+        // This clears both columns in one statement.
         await db.BusinessSettings.Where(s => s.Id == 1)
             .ExecuteUpdateAsync(u => u.SetProperty(s => s.QrBanner, (byte[]?)null).SetProperty(s => s.QrBannerContentType, (string?)null), ct);
 

@@ -235,7 +235,7 @@ public static class PhoneSales
             PriceHours: s.PhoneSalesPriceHours, Latitude: phone.Latitude, Longitude: phone.Longitude,
             CreditAllowed: s.CustomerCreditAllowed, BusinessName: s.BusinessName, ShopName: shop ?? "Main shop",
             ServerTime: DateTimeOffset.UtcNow, UtcOffsetMinutes: (int)TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow).TotalMinutes,
-            PhoneActive: phone.IsActive, ShowsTax: s.TaxStatus is TaxStatus.NotRegistered or TaxStatus.Vat);
+            PhoneActive: phone.IsActive, ShowsTax: TaxRules.ChargesProductTax(s.TaxStatus));
     }
 
     /// The current rules for a paired phone; asking refreshes its last-seen.
