@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using ZalveRex.Licensing;
 
 namespace ZalveRex.Api.Bar;
@@ -13,12 +14,22 @@ public sealed record QrOrdersView(
     bool OrderingOpen, bool TakingOrders, IReadOnlyList<QrOrderOut> Orders,
     Dictionary<string, DateTimeOffset> LeftUnpaidBefore, Dictionary<Guid, QrOrderStaffOut> Staff, bool ShowOrders);
 
-/// <summary>Accepting an order: the status seen (Pending unless given), who, and a waiter to give it to.</summary>
-public sealed record QrAcceptRequest(string? From = null, string? By = null, Guid? ForUserId = null);
+/// <summary>
+/// Accepting an order: the status seen (Pending unless given), the station that answered, and a
+/// waiter to give it to; the names are those the till sends.
+/// </summary>
+public sealed record QrAcceptRequest(
+    [property: JsonPropertyName("status")] string? From = null,
+    [property: JsonPropertyName("station")] string? By = null,
+    Guid? ForUserId = null);
 
-public sealed record QrDeclineRequest(string? From, string? Reason, string? By);
+public sealed record QrDeclineRequest(
+    [property: JsonPropertyName("status")] string? From,
+    string? Reason,
+    [property: JsonPropertyName("station")] string? By);
 
 /// <summary>Moving an order on; PouredBy and AlsoPouredBy say who put the drinks out.</summary>
-public sealed record QrMoveRequest(string Status, string? From, string? By, Guid? PouredBy = null, IReadOnlyList<Guid>? AlsoPouredBy = null);
+public sealed record QrMoveRequest(string Status, string? From, [property: JsonPropertyName("station")] string? By,
+    Guid? PouredBy = null, IReadOnlyList<Guid>? AlsoPouredBy = null);
 
 public sealed record QrAcceptResponse(QrOrderOut Order, RoundResponse Round);
