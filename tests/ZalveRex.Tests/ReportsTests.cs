@@ -11,11 +11,11 @@ public class ReportsTests(ServiceFixture service) : IClassFixture<ServiceFixture
 
     /// <summary>A product of this price with stock, sold on <paramref name="at"/> from <paramref name="http"/>'s shop.</summary>
     private static async Task<(ProductDto Product, SaleDto Sale)> SellAsync(HttpClient http, decimal price, DateTimeOffset at,
-        decimal paid, Guid? customerId = null, decimal quantity = 1)
+        decimal paid, Guid? customerId = null, decimal quantity = 1, Guid? categoryId = null)
     {
         var sku = "R" + Guid.NewGuid().ToString("N")[..8];
         var product = await new ProductsApiClient(http).CreateProductAsync(new CreateProductDto(
-            sku, "Report " + sku, "", price, null, null, false, null, null, null!));
+            sku, "Report " + sku, "", price, null, null, false, categoryId, null, null!));
         await new InventoryApiClient(http).RecordMovementAsync(product.Id, "GoodsReceived", 10, null);
         var sale = await new SalesApiClient(http).CreateSaleAsync(new CreateSaleDto(customerId, null,
             [new SaleLineDto(product.Id, quantity, 0)], paid > 0 ? [new PaymentDto(PaymentMethods.Cash, paid, null)] : [], at));
@@ -86,6 +86,20 @@ public class ReportsTests(ServiceFixture service) : IClassFixture<ServiceFixture
         Assert.Equal(HttpStatusCode.BadRequest, (await service.Admin.GetAsync($"reports/table/payments?from=2025-01-01&to=2025-02-01&shop={Guid.NewGuid()}")).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await service.Admin.GetAsync("reports/table/payments")).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await service.Admin.GetAsync("reports/sales-summary?from=2025-02-01T00:00:00Z&to=2025-01-01T00:00:00Z")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Sales_by_product_keeps_the_chosen_category_and_inventory_movement_the_chosen_product()
+    {
+        var dairy = await new CategoriesApiClient(service.Admin).CreateCategoryAsync("Dairy " + Guid.NewGuid().ToString("N")[..6]);
+        var milk = await SellAsync(service.Admin, 12m, Day(150).AddHours(9), 12m, categoryId: dairy.Id);
+        var sugar = await SellAsync(service.Admin, 20m, Day(150).AddHours(10), 20m);
+
+        var byProduct = (await Reports.GetTableAsync("sales-by-product", Day(150), Day(149), categoryId: dairy.Id))!;
+        Assert.Equal([milk.Product.Name], byProduct.Rows.Where(r => r.Style == "normal").Select(r => r.Cells[1]));
+        Assert.Equal("K 12.00", byProduct.Rows.Single(r => r.Style == "total").Cells[5]);
+        var movement = await Reports.GetTableAsync("inventory-movement", Day(150), Day(149), productId: sugar.Product.Id);
+        Assert.Equal([sugar.Product.Name], movement!.Rows.Select(r => r.Cells[1]));
     }
 
     [Fact]

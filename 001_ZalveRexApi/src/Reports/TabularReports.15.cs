@@ -30,9 +30,9 @@ public static partial class TabularReports
             .Select(p => new { p.Id, p.CategoryId, Category = p.Category == null ? null : p.Category.Name }).ToDictionaryAsync(p => p.Id, ct);
         // Category comes from the product as it is now, not as it was at sale time.
         var categories = productInfo.ToDictionary(p => p.Key, p => p.Value.Category);
-        // Lines whose product id is not found in Products are left out here, so they appear in no
-        // group, subtotal or grand total.
-        var rows2 = rows.Where(l => categories.ContainsKey(l.ProductId)).ToList();
+        // Lines whose product id is not found in Products, or that the category filter leaves out,
+        // are left out here, so they appear in no group, subtotal or grand total.
+        var rows2 = rows.Where(l => productInfo.TryGetValue(l.ProductId, out var p) && period.Includes(l.ProductId, p.CategoryId)).ToList();
         var output = new List<ReportRow>();
         // False sorts before true, so "(no category)" always comes last and named categories
         // follow in alphabetical order.

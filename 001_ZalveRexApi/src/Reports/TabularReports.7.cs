@@ -9,13 +9,13 @@ public static partial class TabularReports
     /// <summary>Stock movement per product over the period — opening, received, sold, adjusted and closing quantities.</summary>
     public static async Task<ReportTable> StockMovementSummary(ReportInfo info, Period period, DaltanoDbContext db, CancellationToken ct)
     {
-        // Service products carry no stock and are dropped in SQL; the category filter runs in
-        // memory after loading, so every non-service product is fetched.
+        // Service products carry no stock and are dropped in SQL; the product and category filters
+        // run in memory after loading, so every non-service product is fetched.
         var products = (await db.Products.AsNoTracking()
             .Where(p => !p.IsService)
             .Select(p => new { p.Id, p.Sku, p.Name, p.CategoryId })
             .ToListAsync(ct))
-            .Where(p => period.CategoryId == null || p.CategoryId == period.CategoryId)
+            .Where(p => period.Includes(p.Id, p.CategoryId))
             .ToList();
 
         // Opening stock is the signed sum of every movement before the period start, so it depends
