@@ -70,7 +70,8 @@ public class QrOrderingTests(BarService service)
     {
         var (table, beer) = await OpenForOrdersAsync();
         var order = (await GuestOrdersAsync(table.Id, "phone-a", new GuestLine(beer, 2))).Order!;
-        Assert.Contains((await Bar.GetQrOrdersAsync()).Orders, o => o.Id == order.Id && o.Status == "Pending");
+        var pending = Assert.Single((await Bar.GetQrOrdersAsync()).Orders, o => o.Id == order.Id && o.Status == "Pending");
+        Assert.Equal((beer, 2m, 25m), (pending.Lines.Single().ProductId, pending.Lines[0].Quantity, pending.Lines[0].UnitPrice));
 
         var accepted = await Bar.AcceptQrOrderAsync(order.Id);
         Assert.Equal(("Accepted", accepted.Round.Tab.Number), (accepted.Order.Status, accepted.Order.TabNumber));
@@ -86,6 +87,23 @@ public class QrOrderingTests(BarService service)
         Assert.Equal("Served", (await Bar.MoveQrOrderAsync(order.Id, "Served", "OnTheWay")).Status);
         var handTo = await ApiJson.GetAsync<System.Text.Json.JsonElement>(service.Admin, $"bar/floor/hand-to?tabId={joined.Round.Tab.Id}");
         Assert.Equal(service.Login.User.Id, handTo.GetProperty("userId").GetGuid());
+    }
+
+    [Fact]
+    public async Task A_bartender_without_the_floor_view_keeps_the_orders_she_accepted_on_her_board()
+    {
+        var (table, beer) = await OpenForOrdersAsync();
+        var (_, staff) = await StaffTests.AddStaffAsync(service, "qrbar", "Sell");
+        var bartender = new BarApiClient(staff);
+        var hers = (await GuestOrdersAsync(table.Id, "phone-e", new GuestLine(beer, 1))).Order!;
+        await bartender.AcceptQrOrderAsync(hers.Id);
+        var others = (await GuestOrdersAsync(table.Id, "phone-f", new GuestLine(beer, 1))).Order!;
+        await Bar.AcceptQrOrderAsync(others.Id);
+
+        var board = (await bartender.GetQrOrdersAsync()).Orders;
+        Assert.Contains(board, o => o.Id == hers.Id);
+        Assert.DoesNotContain(board, o => o.Id == others.Id);
+        Assert.Equal("OnTheWay", (await bartender.MoveQrOrderAsync(hers.Id, "OnTheWay", "Accepted")).Status);
     }
 
     [Fact]

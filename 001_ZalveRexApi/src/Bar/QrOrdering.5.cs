@@ -21,10 +21,10 @@ public sealed partial class QrOrdering
         var list = await WithKitchenNumbers(r.Value.Orders, db, ct);
 
         var (staff, showOrders) = await StaffInfoAsync(list, db, http, ct);
-        // With the staff view off, orders that have a staff entry are dropped before the
-        // unpaid-tab lookup, so those customers get no open-tab times.
+        // With the staff view off, orders that have another's staff entry are dropped before the
+        // unpaid-tab lookup, so those customers get no open-tab times; the user's own stay.
         if (!showOrders)
-            list = list.Where(o => !staff.ContainsKey(o.Id)).ToList();
+            list = list.Where(o => !staff.TryGetValue(o.Id, out var s) || IsMine(http, s, db)).ToList();
 
         // latest left-unpaid time per QR customer of these orders
         var customers = list.Select(o => o.Customer).OfType<string>().Distinct().ToList();

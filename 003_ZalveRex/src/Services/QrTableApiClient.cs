@@ -19,6 +19,7 @@ public sealed record QrOrderDto(
     long? TabNumber,
     decimal Total,
     string? Note,
+    IReadOnlyList<QrOrderLineDto> Lines,
     string? Location,
     int? DistanceMeters,
     string Status,
