@@ -121,7 +121,10 @@ public class BackupTests(BackupService service) : IClassFixture<BackupService>
         var check = await BackupAndCheckAsync(api);
         await categories.CreateCategoryAsync("Made after the backup");
 
-        var restore = await RunAsync(api.StartRestoreAsync(ServiceFixture.AdminUser, ServiceFixture.AdminPassword), api);
+        // Polled signed in and without a pause, so polls fall while the database is closed and each is answered.
+        Assert.Equal("Running", (await api.StartRestoreAsync(ServiceFixture.AdminUser, ServiceFixture.AdminPassword)).State);
+        BackupJobDto? restore;
+        do restore = await api.GetJobAsync(); while (restore!.IsRunning);
         Assert.Equal(("Restore", "Done", check.Summary!.FileName), (restore.Kind, restore.State, restore.File));
         Assert.True(await api.WaitUntilHealthyAsync(TimeSpan.FromSeconds(30)));
         Assert.DoesNotContain(await categories.GetCategoriesAsync(), c => c.Name == "Made after the backup");

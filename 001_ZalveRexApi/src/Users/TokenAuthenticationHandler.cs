@@ -42,6 +42,9 @@ public sealed class TokenAuthenticationHandler(IOptionsMonitor<AuthenticationSch
 
     protected override async Task<AuthenticateResult> HandleAuthenticateAsync()
     {
+        // While the database is starting or being restored, only the routes the gate lets through
+        // are answered, and those need no user: the closed database is not asked.
+        if (!DatabaseStartup.IsReady) return AuthenticateResult.NoResult();
         // A phone sale wears a one-shot code instead of a session (see
         // PhoneSales), checked before the Authorization header is looked at.
         var (phonePrincipal, phoneError) = await PhoneSales.AuthenticateAsync(Context, db, AuthPolicies.Scheme, Context.RequestAborted);
