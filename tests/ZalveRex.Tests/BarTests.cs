@@ -148,17 +148,26 @@ public class BarTests(BarService service)
     }
 
     [Fact]
-    public async Task Food_goes_to_the_kitchen_screen_and_is_picked_up_once()
+    public async Task Food_goes_to_the_kitchen_screen_in_the_order_it_was_rung_up_and_is_picked_up_once()
     {
-        var (soup, kitchen) = await service.ProductAsync(40m);
+        var food = new List<Guid>();
+        for (var i = 0; i < 6; i++)
+        {
+            var (dish, kitchen) = await service.ProductAsync(40m);
+            await Bar.SaveStationAsync(kitchen, "Kitchen");
+            food.Add(dish);
+        }
         var (beer, _) = await service.ProductAsync(20m);
-        await Bar.SaveStationAsync(kitchen, "Kitchen");
         var tab = await Bar.OpenTabAsync(new OpenTabDto(null, "Hungry", null));
-        var round = await Bar.AddRoundAsync(tab.Id, [new RoundLineDto(soup, 2, "No salt", null), new RoundLineDto(beer, 1, null, null)]);
+        var round = await Bar.AddRoundAsync(tab.Id, [new RoundLineDto(food[0], 2, "No salt", null), new RoundLineDto(beer, 1, null, null),
+            .. food.Skip(1).Select(f => new RoundLineDto(f, 1, null, null))]);
         Assert.NotNull(round.KitchenOrderNumber);
+        var lines = (await Bar.GetTabAsync(tab.Id)).Lines;
+        Assert.Equal([food[0], beer, .. food.Skip(1)], lines.Select(l => l.ProductId));
 
         var order = Assert.Single(await Bar.GetKitchenOrdersAsync(), o => o.Number == round.KitchenOrderNumber);
-        Assert.Equal(("Cooking", 2m, "No salt"), (order.Status, Assert.Single(order.Lines).Quantity, order.Lines[0].Note));
+        Assert.Equal(("Cooking", 2m, "No salt"), (order.Status, order.Lines[0].Quantity, order.Lines[0].Note));
+        Assert.Equal(lines.Where(l => l.ProductId != beer).Select(l => l.ProductName), order.Lines.Select(l => l.ProductName));
         Assert.Equal("Ready", (await Bar.SetKitchenStatusAsync(order.Id, "Ready")).Status);
         var taken = await PostAsync<KitchenOrderDto>($"bar/kitchen/{order.Id}/picked-up", new { });
         Assert.Equal(("Served", "Owner"), (taken.Status, taken.CollectedBy));

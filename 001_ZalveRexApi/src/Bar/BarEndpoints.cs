@@ -555,6 +555,8 @@ public static partial class BarEndpoints
         var userId = CurrentUser.Id(http);
 
         var newLines = new List<BarTabLine>();
+        // Rising ids keep the round's lines in the order they were rung up (see ToResponseAsync).
+        var lineIds = lineRequests.Select(_ => Guid.CreateVersion7(now)).Order().ToList();
 
         // The options picked for each line.
         var picked = await BarChoices.ResolveAsync(
@@ -587,7 +589,7 @@ public static partial class BarEndpoints
 
             newLines.Add(new BarTabLine
             {
-                Id = Guid.CreateVersion7(),
+                Id = lineIds[i],
                 TabId = tab.Id,
                 ProductId = product.Id,
                 ProductName = product.Name,
@@ -827,7 +829,7 @@ public static partial class BarEndpoints
         var names = await UserNamesAsync(db, tab.Lines.Select(l => l.AddedByUserId).Append(tab.OpenedByUserId), ct);
 
         var lines = tab.Lines
-            .OrderBy(l => l.Round).ThenBy(l => l.AddedAt)
+            .OrderBy(l => l.Round).ThenBy(l => l.AddedAt).ThenBy(l => l.Id)
             .Select(l => new TabLineResponse(
                 l.Id, l.ProductId, l.ProductName, l.Quantity, l.UnitPrice, l.LineTotal, l.IsHappyHour, l.Note, l.Round,
                 l.Status.ToString(), l.AddedAt, Name(names, l.AddedByUserId) ?? "",

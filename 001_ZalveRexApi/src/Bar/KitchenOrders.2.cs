@@ -96,8 +96,10 @@ public static class KitchenOrders
             .Select(p => p.Id)
             .ToListAsync(ct);
 
-        // Item order is kept, so the lines appear on the screen in the order they were rung up.
+        // Item order is kept, so the lines appear on the screen in the order they were rung up:
+        // their ids are made rising in that order, and the screen lists them by id.
         var food = items.Where(i => kitchenProducts.Contains(i.ProductId)).ToList();
+        var lineIds = food.Select(_ => Guid.CreateVersion7(now)).Order().ToList();
         if (food.Count == 0)
         {
             return null;
@@ -116,9 +118,9 @@ public static class KitchenOrders
             ShopId = shopId,
             CreatedByUserId = userId,
             CreatedAt = now,
-            Lines = food.Select(i => new KitchenOrderLine
+            Lines = food.Select((i, n) => new KitchenOrderLine
             {
-                Id = Guid.CreateVersion7(),
+                Id = lineIds[n],
                 ProductId = i.ProductId,
                 ProductName = i.Name,
                 Quantity = i.Quantity,
@@ -242,7 +244,7 @@ public static class KitchenOrders
         o.Id, o.Number, o.Kind.ToString(), o.Title, o.CustomerName, o.Phone, o.Status.ToString(),
         o.CreatedAt, o.ReadyAt, o.ServedAt, o.Round,
         o.CreatedByUserId is { } creator ? (names.TryGetValue(creator, out var n) ? n : null) : null,
-        o.Lines.Select(l => new KitchenLineResponse(l.ProductName, l.Quantity, l.Choices, l.Note)).ToList(),
+        o.Lines.OrderBy(l => l.Id).Select(l => new KitchenLineResponse(l.ProductName, l.Quantity, l.Choices, l.Note)).ToList(),
         o.CollectedByUserId is { } collector ? (names.TryGetValue(collector, out var c) ? c : null) : null,
         o.TabId);
 
