@@ -35,6 +35,9 @@ internal static partial class Fonts
             {
                 Subpixel = true,
                 Edging = SKFontEdging.Antialias,
+                // Widths as the outlines give them, the same at every scale the page is drawn at.
+                LinearMetrics = true,
+                Hinting = SKFontHinting.None,
                 // A machine with no bold face gets a thickened regular one.
                 Embolden = key.Item1 >= 600 && typeface.FontWeight < 600,
             };
