@@ -8,8 +8,8 @@ namespace ZalveRex.ViewModels;
 
 /// <summary>
 /// The Settings screen: business contact, selling rules and tax status, the logo, this till's
-/// receipt printer, sample products, the owner's phone link; and the panels for tills, backup,
-/// fiscal invoices and mobile money.
+/// receipt printer, sample products, the owner's phone link and remote access, the sales phones;
+/// and the panels for tills, backup, fiscal invoices and mobile money.
 /// </summary>
 public sealed class SettingsViewModel : ViewModelBase
 {
@@ -31,6 +31,15 @@ public sealed class SettingsViewModel : ViewModelBase
     private string _barFocus = BarFocuses.Drinks;
     private string _sampleDataText = "";
     private string _phoneLinkText = "";
+    private string _phoneAddress = "";
+    private string _remoteAccessToken = "";
+    private string _remoteAccessText = "";
+    private bool _phoneSalesEnabled;
+    private string _phoneSalesFrom = "";
+    private string _phoneSalesTo = "";
+    private string _phoneSalesRadius = "";
+    private string _phoneSalesPriceHours = "";
+    private string _phoneSalesText = "";
     private BackupSettingsViewModel? _backup;
     private FiscalViewModel? _fiscal;
     private MobileMoneySettingsViewModel? _mobileMoney;
@@ -51,6 +60,15 @@ public sealed class SettingsViewModel : ViewModelBase
         RemoveSampleDataCommand = new RelayCommand(async _ => await SampleDataAsync(false));
         LinkPhoneCommand = new RelayCommand(async _ => await LinkPhoneAsync());
         RemovePhoneCommand = new RelayCommand(async p => { if (p is LinkedPhoneDto phone) await RemovePhoneAsync(phone); });
+        SavePhoneAddressCommand = new RelayCommand(async _ => await SavePhoneAddressAsync());
+        TurnOnRemoteAccessCommand = new RelayCommand(async _ => await RemoteAccessAsync(() => _phoneLink.TurnOnRemoteAccessAsync(RemoteAccessToken.Trim(), PhoneAddress.Trim())));
+        RemoteAccessFromDaltanoCommand = new RelayCommand(async _ => await RemoteAccessAsync(() => _phoneLink.RemoteAccessFromDaltanoAsync()));
+        TurnOffRemoteAccessCommand = new RelayCommand(async _ => await TurnOffRemoteAccessAsync());
+        PairSalesPhoneCommand = new RelayCommand(async _ => await PairSalesPhoneAsync());
+        SavePhoneSalesCommand = new RelayCommand(async _ => await SavePhoneSalesAsync());
+        RenameSalesPhoneCommand = new RelayCommand(async p => { if (p is SalesPhoneDto phone) await RenameSalesPhoneAsync(phone); });
+        ToggleSalesPhoneCommand = new RelayCommand(async p => { if (p is SalesPhoneDto phone) await ToggleSalesPhoneAsync(phone); });
+        RemoveSalesPhoneCommand = new RelayCommand(async p => { if (p is SalesPhoneDto phone) await RemoveSalesPhoneAsync(phone); });
     }
 
     // The panels, made by App beside this one.
@@ -69,6 +87,15 @@ public sealed class SettingsViewModel : ViewModelBase
     public ICommand RemoveSampleDataCommand { get; }
     public ICommand LinkPhoneCommand { get; }
     public ICommand RemovePhoneCommand { get; }
+    public ICommand SavePhoneAddressCommand { get; }
+    public ICommand TurnOnRemoteAccessCommand { get; }
+    public ICommand RemoteAccessFromDaltanoCommand { get; }
+    public ICommand TurnOffRemoteAccessCommand { get; }
+    public ICommand PairSalesPhoneCommand { get; }
+    public ICommand SavePhoneSalesCommand { get; }
+    public ICommand RenameSalesPhoneCommand { get; }
+    public ICommand ToggleSalesPhoneCommand { get; }
+    public ICommand RemoveSalesPhoneCommand { get; }
 
     public string BusinessType => _business.BusinessType;
     public bool IsBar => _business.BusinessType == "BarRestaurant";
@@ -111,6 +138,22 @@ public sealed class SettingsViewModel : ViewModelBase
     // ----- The owner's phone -----
     public ObservableCollection<LinkedPhoneDto> LinkedPhones { get; } = [];
     public string PhoneLinkText { get => _phoneLinkText; private set => SetField(ref _phoneLinkText, value); }
+    /// <summary>The https address phones reach this computer at.</summary>
+    public string PhoneAddress { get => _phoneAddress; set => SetField(ref _phoneAddress, value ?? ""); }
+    /// <summary>The remote access program's (cloudflared) tunnel token, typed by hand.</summary>
+    public string RemoteAccessToken { get => _remoteAccessToken; set => SetField(ref _remoteAccessToken, value ?? ""); }
+    public string RemoteAccessText { get => _remoteAccessText; private set => SetField(ref _remoteAccessText, value); }
+
+    // ----- Sales phones (staff selling from their phones) -----
+    public ObservableCollection<SalesPhoneDto> SalesPhones { get; } = [];
+    public ObservableCollection<string> PhoneSalesToCheck { get; } = [];
+    public string PhoneSalesText { get => _phoneSalesText; private set => SetField(ref _phoneSalesText, value); }
+    public bool PhoneSalesEnabled { get => _phoneSalesEnabled; set => SetField(ref _phoneSalesEnabled, value); }
+    /// <summary>Selling hours as HH:mm.</summary>
+    public string PhoneSalesFrom { get => _phoneSalesFrom; set => SetField(ref _phoneSalesFrom, value ?? ""); }
+    public string PhoneSalesTo { get => _phoneSalesTo; set => SetField(ref _phoneSalesTo, value ?? ""); }
+    public string PhoneSalesRadius { get => _phoneSalesRadius; set => SetField(ref _phoneSalesRadius, value ?? ""); }
+    public string PhoneSalesPriceHours { get => _phoneSalesPriceHours; set => SetField(ref _phoneSalesPriceHours, value ?? ""); }
 
     public async Task LoadAsync()
     {
@@ -146,6 +189,12 @@ public sealed class SettingsViewModel : ViewModelBase
                     : $"{link.Phones.Count} phone(s) linked. The phone reaches this computer at {link.PhoneAddress}.";
             }
             catch (Exception) { PhoneLinkText = ""; }
+
+            try { ShowRemoteAccess(await _phoneLink.GetRemoteAccessAsync()); }
+            catch (Exception) { RemoteAccessText = ""; }
+
+            try { ShowPhoneSales(await _api.GetPhoneSalesAsync()); }
+            catch (Exception) { PhoneSalesText = ""; }
 
             if (Printers.Count == 0)
             {
@@ -306,5 +355,120 @@ public sealed class SettingsViewModel : ViewModelBase
             ShowStatus(phone.DeviceName + " removed.");
         }
         catch (Exception ex) { ShowError(Describe(ex)); }
+    }
+
+    private void ShowRemoteAccess(RemoteAccessDto remote)
+    {
+        RemoteAccessText = remote.Message;
+        PhoneAddress = remote.PhoneAddress;
+    }
+
+    private async Task SavePhoneAddressAsync()
+    {
+        try
+        {
+            await _phoneLink.SaveAddressAsync(PhoneAddress.Trim());
+            await LoadAsync();
+            ShowStatus("Phone address saved.");
+        }
+        catch (Exception ex) { ShowError(Describe(ex)); }
+    }
+
+    /// <summary>Turn on (by hand or through Daltano) or off; each answers the new state.</summary>
+    private async Task RemoteAccessAsync(Func<Task<RemoteAccessDto>> call)
+    {
+        try
+        {
+            var remote = await call();
+            RemoteAccessToken = "";
+            await LoadAsync();
+            ShowStatus(remote.Message);
+        }
+        catch (Exception ex) { ShowError(Describe(ex)); }
+    }
+
+    private async Task TurnOffRemoteAccessAsync()
+    {
+        if (!_dialogs.Confirm("Turn remote access off? Phones no longer reach this computer over the internet, and the phone address is cleared.", "Remote access")) return;
+        await RemoteAccessAsync(() => _phoneLink.TurnOffRemoteAccessAsync());
+    }
+
+    private void ShowPhoneSales(PhoneSalesOverviewDto overview)
+    {
+        PhoneSalesEnabled = overview.Settings.Enabled;
+        PhoneSalesFrom = overview.Settings.From;
+        PhoneSalesTo = overview.Settings.To;
+        PhoneSalesRadius = overview.Settings.RadiusMetres.ToString();
+        PhoneSalesPriceHours = overview.Settings.PriceHours.ToString();
+        SalesPhones.Clear();
+        foreach (var phone in overview.Phones) SalesPhones.Add(phone);
+        PhoneSalesToCheck.Clear();
+        foreach (var sale in overview.ToCheck)
+            PhoneSalesToCheck.Add($"No. {sale.Number} (phone receipt {sale.PhoneReceipt})  ·  {sale.PhoneName}"
+                + (sale.ServedBy is { } by ? $"  ·  {by}" : "")
+                + $"  ·  {sale.CreatedAt.ToLocalTime():d MMM HH:mm}  ·  K {sale.Total:N2}  ·  {sale.Flags}");
+        PhoneSalesText = $"Today: {overview.SalesToday} phone sale(s), K {overview.TotalToday:N2}. "
+            + (overview.ToCheck.Count == 0 ? "No phone sales to check." : $"{overview.ToCheck.Count} phone sale(s) to check:");
+    }
+
+    private async Task PairSalesPhoneAsync()
+    {
+        try
+        {
+            var pairing = await _api.CreatePhonePairingAsync();
+            _dialogs.ShowQr("Pair a sales phone",
+                "Inside the shop, with Location on, open the ZalveRex app on the staff phone and scan this code, or type the code " + pairing.Code + ".",
+                pairing.Code,
+                $"The code works until {pairing.ExpiresAt.ToLocalTime():HH:mm}. Where the phone is paired is the centre of its selling area.");
+            await LoadAsync();
+        }
+        catch (Exception ex) { ShowError(Describe(ex)); }
+    }
+
+    private async Task SavePhoneSalesAsync()
+    {
+        if (IsBusy) return;
+        if (!int.TryParse(PhoneSalesRadius.Trim(), out var radius) || !int.TryParse(PhoneSalesPriceHours.Trim(), out var hours))
+        {
+            ShowError("Type the area in metres and the price hours as whole numbers, e.g. 300 and 24.");
+            return;
+        }
+        IsBusy = true;
+        try
+        {
+            ShowPhoneSales(await _api.SavePhoneSalesAsync(
+                new PhoneSalesSettingsDto(PhoneSalesEnabled, PhoneSalesFrom.Trim(), PhoneSalesTo.Trim(), radius, hours)));
+            ShowStatus("Phone sales settings saved.");
+        }
+        catch (Exception ex) { ShowError(Describe(ex)); }
+        finally { IsBusy = false; }
+    }
+
+    /// <summary>A change to one phone; each answers the whole overview.</summary>
+    private async Task SalesPhoneAsync(Func<Task<PhoneSalesOverviewDto>> call, string? done = null)
+    {
+        try
+        {
+            ShowPhoneSales(await call());
+            if (done is not null) ShowStatus(done);
+        }
+        catch (Exception ex) { ShowError(Describe(ex)); }
+    }
+
+    private async Task RenameSalesPhoneAsync(SalesPhoneDto phone)
+    {
+        var name = _dialogs.AskText("Rename phone", "The phone's name:", phone.Name, required: true, okText: "Rename");
+        if (name is null) return;
+        await SalesPhoneAsync(() => _api.RenameSalesPhoneAsync(phone.Id, name.Trim()));
+    }
+
+    private Task ToggleSalesPhoneAsync(SalesPhoneDto phone) =>
+        SalesPhoneAsync(() => _api.SetSalesPhoneActiveAsync(phone.Id, !phone.IsActive),
+            phone.Name + (phone.IsActive ? " switched off." : " switched on."));
+
+    private async Task RemoveSalesPhoneAsync(SalesPhoneDto phone)
+    {
+        if (!_dialogs.Confirm($"Remove {phone.Name}? It has to be paired again to sell.", "Sales phones")) return;
+        await SalesPhoneAsync(() => _api.RemoveSalesPhoneAsync(phone.Id), phone.Name + " removed.");
     }
 }
