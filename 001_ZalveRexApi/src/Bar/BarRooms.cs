@@ -25,13 +25,13 @@ public sealed class BarRoom
     /// </summary>
     public RoomChargeMode ChargeMode { get; set; }
 
-    /// <summary>What one block costs: per <see cref="BlockHours"/> for PerBlock, per hour for ElapsedTime.</summary>
+    /// <summary>What one block costs: per <see cref="BlockHours"/> for PerBlock, per hour for PerHour.</summary>
     public decimal Rate { get; set; }
 
     /// <summary>PerBlock only: how long one block lasts. Default three hours: a booking, then any overrun is a block.</summary>
     public decimal BlockHours { get; set; } = 3m;
 
-    /// <summary>ElapsedTime only: time rounds up to this many minutes (60 = whole hours).</summary>
+    /// <summary>PerHour only: time rounds up to this many minutes (60 = whole hours).</summary>
     public int RoundUpMinutes { get; set; } = 60;
 
     /// <summary>Spend that lands at or above this switches the fee off. 0 means the room is never free.</summary>
@@ -45,22 +45,4 @@ public sealed class BarRoom
     /// <summary>Free text for anything the modes do not say, such as "3 h blocks from 18:00".</summary>
     [MaxLength(400)]
     public string? Notes { get; set; }
-}
-
-public enum RoomChargeMode
-{
-    /// <summary>A fixed block of time per hire; each started block is charged once.</summary>
-    PerBlock = 0,
-
-    /// <summary>Charged by the time actually used, rounded up to the room's unit.</summary>
-    ElapsedTime = 1,
-}
-
-public enum ShortfallRule
-{
-    /// <summary>The room fee is charged in full whenever spend is under the minimum.</summary>
-    ChargeRoomFee = 0,
-
-    /// <summary>Only the difference is charged, so the guest always pays at least the minimum.</summary>
-    Shortfall = 1,
 }
