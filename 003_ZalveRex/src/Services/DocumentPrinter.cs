@@ -1,4 +1,3 @@
-using System.IO;
 using System.Printing;
 using System.Windows;
 using System.Windows.Controls;
@@ -158,7 +157,7 @@ public static class DocumentPrinter
     private static List<BitmapSource> Render(IDocument document)
     {
         var settings = new ImageGenerationSettings { RasterDpi = Dpi };
-        return document.GenerateImages(settings).Select(ToBitmap).ToList();
+        return document.GenerateImages(settings).Select(ImageTools.ToBitmap).ToList<BitmapSource>();
     }
 
     /// <summary>
@@ -307,18 +306,5 @@ public static class DocumentPrinter
 
         document.DocumentPaginator.PageSize = pageSize;
         dialog.PrintDocument(document.DocumentPaginator, jobName);
-    }
-
-    private static BitmapSource ToBitmap(byte[] png)
-    {
-        var image = new BitmapImage();
-        // The stream is disposed on return; OnLoad has decoded it fully during EndInit.
-        using var stream = new MemoryStream(png);
-        image.BeginInit();
-        image.CacheOption = BitmapCacheOption.OnLoad;
-        image.StreamSource = stream;
-        image.EndInit();
-        image.Freeze();
-        return image;
     }
 }

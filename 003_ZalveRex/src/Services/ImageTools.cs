@@ -11,6 +11,7 @@ public static class ImageTools
     public static BitmapImage ToBitmap(byte[] bytes)
     {
         var image = new BitmapImage();
+        // The stream is disposed on return; OnLoad has decoded it fully during EndInit.
         using var stream = new MemoryStream(bytes);
         image.BeginInit();
         image.CacheOption = BitmapCacheOption.OnLoad;
