@@ -99,11 +99,11 @@ public static class KitchenOrders
         // Item order is kept, so the lines appear on the screen in the order they were rung up:
         // their ids are made rising in that order, and the screen lists them by id.
         var food = items.Where(i => kitchenProducts.Contains(i.ProductId)).ToList();
-        var lineIds = food.Select(_ => Guid.CreateVersion7(now)).Order().ToList();
         if (food.Count == 0)
         {
             return null;
         }
+        var lineIds = food.Select(_ => Guid.CreateVersion7(now)).Order().ToList();
 
         var order = new KitchenOrder
         {
