@@ -314,6 +314,16 @@ public static partial class BackupMerge
                 }
             }
 
+            // A row can point at another row of its own table that was matched just above, so
+            // those references are moved once more, now that the match is in merge_map.
+            foreach (var fk in foreignKeys.Where(f => f.Child == table && f.Parent == table && f.Columns.Length == 1))
+            {
+                var number = cols.FirstOrDefault(c => c.Name == fk.Columns[0]);
+                if (number == null) continue;
+                await Exec(live, $"UPDATE {stage} s SET {Q(number.Name)} = m.new_id::{number.Type} FROM merge_map m " +
+                                 $"WHERE m.tbl = @table AND s.{Q(number.Name)}::text = m.old_id", new NpgsqlParameter("table", table));
+            }
+
             // OVERRIDING SYSTEM VALUE keeps the source's ids, so the children's references still
             // match; ON CONFLICT catches any clash the steps above did not remove.
             int inserted = await Exec(live,
