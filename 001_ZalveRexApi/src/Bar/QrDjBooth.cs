@@ -41,13 +41,28 @@ public static class QrDjBooth
         g.MapPost("/{id:guid}/status", async (
             Guid id,
             QrDjStatusRequest r,
+            HttpContext http,
             QrOrdering q,
             CancellationToken ct) =>
-            await q.Answer(q.CallAsync<QrDjRequestOut>(
+        {
+            // Saying it never reached a phone is for the one it was sent to, whichever route asks.
+            if (string.Equals(r.Status?.Trim(), "NotReceived", StringComparison.OrdinalIgnoreCase))
+            {
+                var boom = await q.CallAsync<QrDjState>(HttpMethod.Get, "qr/v1/pos/dj", ct: ct);
+                var item = boom.Value?.Requests.FirstOrDefault(x => x.Id == id);
+                if (item is null) return Results.NotFound(new { error = "That is no longer there." });
+                if (!MayConfirm(http, item))
+                    return Results.Json(
+                        new { error = "Only the person it was sent to says what reached their phone." },
+                        statusCode: 403);
+            }
+
+            return await q.Answer(q.CallAsync<QrDjRequestOut>(
                 HttpMethod.Post,
                 $"qr/v1/pos/dj/{id}/status",
                 r,
-                ct)));
+                ct));
+        });
 
         // Paid with the customer's bill and collected by staff: the bar's own tip row.
         g.MapPost("/{id:guid}/collected", CollectedAsync);
