@@ -140,6 +140,11 @@ public sealed partial class QrOrdering
                 failed = added;
             }
         }
+        catch (OperationCanceledException)
+        {
+            await StatusAsync(id, new("Pending", "Accepted", null, null, null, null, null, null), CancellationToken.None);
+            throw;
+        }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogWarning(ex, "Adding QR order {Number} to its tab failed", order.Number);
