@@ -213,9 +213,9 @@ public static class MobileMoneyEndpoints
         foreach (var mm in earlier)
         {
             // Each earlier request is checked with the provider it was made with, which may not be
-            // the one chosen now. The secret, though, is always the one currently saved.
+            // the one chosen now; the saved secret goes only to the provider it belongs to.
             if (mm.Status != MobileMoneyStatus.Successful)
-                await RefreshAsync(db, Provider(settings, httpFactory, mm.Provider), secret, mm, logs, ct, force: true);
+                await RefreshAsync(db, Provider(settings, httpFactory, mm.Provider), SecretFor(settings, mm), mm, logs, ct, force: true);
 
             if (mm.Status == MobileMoneyStatus.Successful)
                 return Results.Ok(ToResponse(mm, settings,
@@ -285,7 +285,7 @@ public static class MobileMoneyEndpoints
         // Requests that have already finished are returned as stored, with no call to the
         // provider.
         if (mm.Status == MobileMoneyStatus.Pending)
-            await RefreshAsync(db, Provider(settings, httpFactory, mm.Provider), settings.MobileMoneySecret ?? "", mm, logs, ct);
+            await RefreshAsync(db, Provider(settings, httpFactory, mm.Provider), SecretFor(settings, mm), mm, logs, ct);
 
         return Results.Ok(ToResponse(mm, settings));
     }
@@ -303,7 +303,7 @@ public static class MobileMoneyEndpoints
         // One last look at the phone first: it may have been entered between the last
         // refresh and this, and the payment company has the say in that.
         if (mm.Status == MobileMoneyStatus.Pending)
-            await RefreshAsync(db, Provider(settings, httpFactory, mm.Provider), settings.MobileMoneySecret ?? "", mm, logs, ct, force: true);
+            await RefreshAsync(db, Provider(settings, httpFactory, mm.Provider), SecretFor(settings, mm), mm, logs, ct, force: true);
 
         // This re-check runs after the forced refresh, so a payment that went through at the last
         // moment is reported as successful instead of being cancelled.
@@ -316,6 +316,11 @@ public static class MobileMoneyEndpoints
 
         return Results.Ok(ToResponse(mm, settings));
     }
+
+    /// <summary>The saved secret, for a request made with the provider it belongs to; none for
+    /// a request made with an earlier provider.</summary>
+    private static string SecretFor(BusinessSettings s, MobileMoneyRequest mm) =>
+        mm.Provider == ProviderName(s) ? s.MobileMoneySecret ?? "" : "";
 
     private static async Task RefreshAsync(
         DaltanoDbContext db, IMobileMoneyProvider provider, string secret,
