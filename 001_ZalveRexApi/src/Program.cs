@@ -94,11 +94,12 @@ if (tillCertificate != null)
         {
             foreach (var url in urls.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
-                // A wildcard host ("*" or "+") is rewritten to localhost, so such an address ends
-                // up listening on loopback only.
+                // A wildcard host ("*" or "+") is rewritten to localhost only so that it parses as a
+                // Uri; such an address still listens on all interfaces.
+                var wildcard = url.Contains("://*") || url.Contains("://+");
                 var uri = new Uri(url.Replace("://*", "://localhost").Replace("://+", "://localhost"));
                 var https = uri.Scheme == Uri.UriSchemeHttps;
-                if (uri.IsLoopback || uri.Host == "localhost")
+                if (!wildcard && (uri.IsLoopback || uri.Host == "localhost"))
                 {
                     kestrel.ListenLocalhost(uri.Port, listen => { if (https) { listen.UseHttps(); } });
                 }
