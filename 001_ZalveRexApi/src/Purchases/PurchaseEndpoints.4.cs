@@ -357,7 +357,7 @@ public static class PurchaseEndpoints
                     var gv = Math.Round(line.GrossVat * factor, 2, MidpointRounding.AwayFromZero);
                     if (body.SupplierTaxExclusive)
                     {
-                        var predS = Math.Round(gv / vatR, 4, MidpointRounding.AwayFromZero);
+                        var predS = Math.Round(gv, 4, MidpointRounding.AwayFromZero);
                         line.LineTotal = Math.Round(predS - n, 4, MidpointRounding.AwayFromZero);
                     }
                     else
@@ -547,7 +547,7 @@ public static class PurchaseEndpoints
                 // This reverses the weighted average. For example, 15 in stock at 6 minus 5 at 8
                 // gives (90 − 40) / 10 = 5. When stock would reach 0, the current average is kept
                 // to avoid dividing by zero.
-                var newPortion = invAfter == 0 ? product.BasePrice : ((oldStock * oldPortion) - lineCost) / invAfter;
+                var newPortion = !product.TrackInventory || invAfter == 0 ? product.BasePrice : ((oldStock * oldPortion) - lineCost) / invAfter;
                 product.BasePrice = newPortion;
 
                 if (product.TrackInventory)
@@ -652,7 +652,7 @@ public static class PurchaseEndpoints
                         : Math.Round(sumL * factor / (1m + vatR), 4, MidpointRounding.AwayFromZero);
                     p.TotalVat = body.SupplierTaxExclusive
                         ? Math.Round(p.TotalVatExclusive * vatR, 2, MidpointRounding.AwayFromZero)
-                        : Math.Round(sumV * factor, 2, MidpointRounding.AwayFromZero);
+                        : Math.Round(sumN * factor, 2, MidpointRounding.AwayFromZero);
                     p.TotalVatInclusive = body.SupplierTaxExclusive
                         ? Math.Round(p.TotalVatExclusive + p.TotalVat, 2, MidpointRounding.AwayFromZero)
                         : Math.Round(sumV * factor, 2, MidpointRounding.AwayFromZero);
@@ -667,7 +667,7 @@ public static class PurchaseEndpoints
                     var gv = Math.Round(line.GrossVat * factor, 2, MidpointRounding.AwayFromZero);
                     if (body.SupplierTaxExclusive)
                     {
-                        var predS = Math.Round(gv / vatR, 4, MidpointRounding.AwayFromZero);
+                        var predS = Math.Round(gv, 4, MidpointRounding.AwayFromZero);
                         line.LineTotal = Math.Round(predS - n, 4, MidpointRounding.AwayFromZero);
                     }
                     else
@@ -783,7 +783,7 @@ public static class PurchaseEndpoints
 
                 product.LastPurchasePrice = lastCost;
 
-                var newPortion = invAfter == 0
+                var newPortion = !product.TrackInventory || invAfter == 0
                     ? product.BasePrice
                     : ((oldStock * product.BasePrice) - lineCost) / invAfter;
                 product.BasePrice = newPortion;
