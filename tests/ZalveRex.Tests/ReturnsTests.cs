@@ -62,6 +62,12 @@ public class ReturnsTests(ServiceFixture service) : IClassFixture<ServiceFixture
                 cashier.CreateReturnAsync(sale.Id, request with { ApproverUsername = user, ApproverPassword = password }));
             Assert.Contains(refused.Errors, e => e.Contains("manager") || e.Contains("approve"));
         }
+        // The fifth wrong password in a row locks the manager, even though each try's return is refused.
+        for (var i = 0; i < 4; i++)
+            await Assert.ThrowsAsync<ApiRequestException>(() =>
+                cashier.CreateReturnAsync(sale.Id, request with { ApproverPassword = "wrong-pass" }));
+        var locked = await Assert.ThrowsAsync<ApiRequestException>(() => cashier.CreateReturnAsync(sale.Id, request));
+        Assert.Contains(locked.Errors, e => e.Contains("Too many wrong passwords"));
         Assert.Single((await cashier.GetSaleReturnsAsync(sale.Id))!);
     }
 

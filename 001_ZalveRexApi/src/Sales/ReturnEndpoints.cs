@@ -258,9 +258,13 @@ public static class ReturnEndpoints
         {
             var (approver, error) = await CheckApproverAsync(db, request.ApproverUsername, request.ApproverPassword, ct);
             if (approver is null)
+            {
+                // Keeps the failed-password count and any lock; nothing else has changed yet.
+                await transaction.CommitAsync(ct);
                 return Results.Json(
                     new { error, needsApproval = true, reason = approvalReason },
                     statusCode: StatusCodes.Status403Forbidden);
+            }
             approvedBy = approver;
         }
 
