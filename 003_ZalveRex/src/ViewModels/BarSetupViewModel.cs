@@ -240,7 +240,8 @@ public sealed class BarSetupViewModel : ViewModelBase
             await Choices.LoadAsync();
 
             var categories = await _categoriesApi.GetCategoriesAsync();
-            Replace(HourCategories, categories.Where(c => c.IsActive).OrderBy(c => c.Name).Select(c => new CheckOption(c.Id, c.Name)));
+            var ticked = HourCategories.Where(c => c.IsChecked).Select(c => (Guid)c.Value).ToList();
+            Replace(HourCategories, categories.Where(c => c.IsActive).OrderBy(c => c.Name).Select(c => new CheckOption(c.Id, c.Name) { IsChecked = ticked.Contains(c.Id) }));
 
             var settings = PrinterSettings.Load();
             // The leading empty entry lets a station have no printer; SavePrinters stores an empty
