@@ -26,6 +26,7 @@ public sealed class CustomersViewModel : ViewModelBase
     private bool _formIsActive = true;
     private string _paymentAmountText = "";
     private string _paymentReference = "";
+    private int _unpaidSalesLoad;
 
     public CustomersViewModel(CustomersApiClient customersApi, SalesApiClient salesApi)
     {
@@ -139,12 +140,14 @@ public sealed class CustomersViewModel : ViewModelBase
 
     private async Task LoadUnpaidSalesAsync()
     {
+        var load = ++_unpaidSalesLoad;
         UnpaidSales.Clear();
         if (SelectedCustomer == null) return;
 
         try
         {
             var sales = await _salesApi.GetSalesAsync(SelectedCustomer.Id, true);
+            if (load != _unpaidSalesLoad) return;
             foreach (var sale in sales) UnpaidSales.Add(sale);
         }
         catch (Exception ex)
