@@ -62,6 +62,7 @@ public sealed class JobLineItem : Bindable
             // with the total.
             Set(ref _quantity, value);
             Raise(nameof(LineTotal));
+            Raise(nameof(TaxAmount));
             Raise(nameof(StockText));
             Raise(nameof(IsShort));
         }
@@ -79,6 +80,7 @@ public sealed class JobLineItem : Bindable
             }
             Set(ref _unitPrice, value);
             Raise(nameof(LineTotal));
+            Raise(nameof(TaxAmount));
         }
     }
 
