@@ -99,9 +99,8 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
                 await Sales.LoadJobCardAsync(job);
             };
         }
-        // A till-only user has exactly Sales and Quotations, so two or fewer sections means no
-        // back office to add Expiry to.
-        if (expiry is not null && Sections.Count > 2) // only where there are back-office sections
+        // A till-only user has no back office to add Expiry to, whatever the count of sections.
+        if (expiry is not null && (auth.IsAdmin || auth.UsesBackOffice)) // only where there are back-office sections
         {
             var at = Sections.IndexOf("Inventory");
             Sections.Insert(at < 0 ? Sections.Count : at + 1, "Expiry");
