@@ -84,6 +84,7 @@ public sealed class PartsCounterViewModel : ViewModelBase
             // old text.
             if (!SetField(ref _plate, value ?? "")) return;
             PlateInfo = "";
+            _carYear = null;
             OnPropertyChanged(nameof(CanSaveCar));
         }
     }
@@ -136,6 +137,7 @@ public sealed class PartsCounterViewModel : ViewModelBase
             CustomerVehicleDto? car = await _autoShop.FindCarAsync(plate);
             if (car is null)
             {
+                _carYear = null;
                 PlateInfo = "New car. Choose the make and model, then Save car.";
                 OnPropertyChanged(nameof(CanSaveCar));
                 return;
