@@ -196,6 +196,11 @@ public sealed class ProductsViewModel : INotifyPropertyChanged
         {
             // Inactive units are left out both of the summary and of the form.
             var units = (await Pharmacy.GetLooseAsync(packId)).Where(u => u.IsActive).ToList();
+            // The user may have opened another product meanwhile; this result belongs to the old one.
+            if (_editingProduct?.Id != packId)
+            {
+                return;
+            }
             // Not having any is the normal case (a whole-pack-only pharmacy): say so in calm
             // words rather than printing the word "none".
             LooseText = units.Count == 0
@@ -214,7 +219,10 @@ public sealed class ProductsViewModel : INotifyPropertyChanged
         catch (Exception ex)
         {
             // No stack in the panel: "Describe" already gives a shopkeeper-readable line.
-            LooseText = "Could not load the loose units. " + Describe(ex);
+            if (_editingProduct?.Id == packId)
+            {
+                LooseText = "Could not load the loose units. " + Describe(ex);
+            }
         }
     }
 
@@ -1053,6 +1061,9 @@ public sealed class ProductsViewModel : INotifyPropertyChanged
         FormDoseForm = product.Pharmacy?.Form ?? "";
         FormPrescriptionOnly = product.Pharmacy?.PrescriptionOnly ?? false;
         LooseText = "";
+        LooseUnit = "Tablet";
+        LoosePerPack = "";
+        LoosePrice = "";
         if (IsPharmacy && !product.IsService)
         {
             // Not awaited, so the form opens at once. LoadLooseAsync reports its own failures in
