@@ -235,8 +235,9 @@ public sealed class RoomsViewModel : ViewModelBase
 
             // Show the day of the booking, so the booking just saved is on screen.
             Day = saved.StartsAt.LocalDateTime.Date;
-            // Clearing the edit lets the reload reset the form for a new booking.
+            // Clearing the edit and the selection lets the reload reset the form for a new booking.
             _editingId = null;
+            _selectedBooking = null;
             // RunAsync has already set IsBusy, so LoadAsync would return at once without this
             // line.
             IsBusy = false;   // so the reload below is not skipped
