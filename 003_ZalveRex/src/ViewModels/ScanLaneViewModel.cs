@@ -184,8 +184,8 @@ public sealed class ScanLaneViewModel : ViewModelBase
         await _till.ScanAsync(text);
 
         // The quantity goes on the line it just rang up, not on a line that was already there.
-        if (quantity is > 1 && _till.Cart.Sum(l => l.Quantity) == itemsBefore + 1 && _till.SelectedLine is { } last)
-            last.Quantity += quantity.Value - 1;
+        if (quantity is { } q && q != 1 && _till.Cart.Sum(l => l.Quantity) == itemsBefore + 1 && _till.SelectedLine is { } last)
+            last.Quantity += q - 1;
     }
 
     private void Add(ProductDto product)
