@@ -258,8 +258,8 @@ public sealed class TabsViewModel : ViewModelBase
                     // hands it back as if it had just been opened.
                     await LoadAsync();
                     SelectedTab = Tabs.FirstOrDefault(t => t.Id == same.Id);
-                    if (PickMode && Tab is { } existing)
-                        Choose(TabsAction.AddItems, [], existing);
+                    if (PickMode && SelectedTab is not null)
+                        Choose(TabsAction.AddItems, [], await _api.GetTabAsync(same.Id));
                     return;
                 }
 
