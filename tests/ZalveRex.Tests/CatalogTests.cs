@@ -3,7 +3,7 @@ using ZalveRex.Services;
 
 namespace ZalveRex.Tests;
 
-/// <summary>Products, categories, tax categories and pictures (issue 7, jobs 1-4).</summary>
+/// <summary>Products, categories, tax categories and pictures.</summary>
 public class CatalogTests(ServiceFixture service) : IClassFixture<ServiceFixture>
 {
     private ProductsApiClient Products => new(service.Admin);

@@ -5,7 +5,7 @@ using ZalveRex.ViewModels;
 namespace ZalveRex.Tests;
 
 /// <summary>
-/// Issue 3 point 9: the client's own money rules, in its WPF-free view model files: basket lines,
+/// The client's own money rules, in its WPF-free view model files: basket lines,
 /// refunds, and what is left to pay with the change.
 /// </summary>
 public class ClientRulesTests

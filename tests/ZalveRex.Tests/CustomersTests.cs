@@ -2,7 +2,7 @@ using ZalveRex.Services;
 
 namespace ZalveRex.Tests;
 
-/// <summary>Issue 8, job 4: customers, their balances and account payments.</summary>
+/// <summary>Customers, their balances and account payments.</summary>
 public class CustomersTests(ServiceFixture service) : IClassFixture<ServiceFixture>
 {
     private CustomersApiClient Customers => new(service.Admin);

@@ -9,7 +9,7 @@ using ZXing;
 namespace ZalveRex.Tests;
 
 /// <summary>
-/// Issue 4: each printed document, built by its own code on the QuestPDF stand-in from input made
+/// Each printed document, built by its own code on the QuestPDF stand-in from input made
 /// here, shows what the input holds: pages follow lines, receipts grow with their lines, codes read back.
 /// </summary>
 public class DocumentTests

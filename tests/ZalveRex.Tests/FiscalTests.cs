@@ -31,7 +31,7 @@ public class FiscalService : ServiceFixture, IAsyncLifetime
     }
 }
 
-/// <summary>Issue 13: fiscal settings, codes, and sales and returns signed by FiscalWorker.</summary>
+/// <summary>Fiscal settings, codes, and sales and returns signed by FiscalWorker.</summary>
 public class FiscalTests(FiscalService service) : IClassFixture<FiscalService>
 {
     private FiscalApiClient Fiscal => new(service.Admin);

@@ -5,7 +5,7 @@ using ZalveRex.Services;
 
 namespace ZalveRex.Tests;
 
-/// <summary>Shop-floor reports, counts, the manager's answer and the losses (issue 12, job 2).</summary>
+/// <summary>Shop-floor reports, counts, the manager's answer and the losses.</summary>
 public class FloorTests(ServiceFixture service) : IClassFixture<ServiceFixture>
 {
     [Fact]

@@ -8,7 +8,7 @@ public class AutoShopService : ServiceFixture
     protected override string BusinessType => "AutoShop";
 }
 
-/// <summary>Auto parts, job cards invoiced through a sale, and the car register (issue 7 job 1, issue 12 job 4).</summary>
+/// <summary>Auto parts, job cards invoiced through a sale, and the car register.</summary>
 public class JobCardTests(AutoShopService service) : IClassFixture<AutoShopService>
 {
     private AutoShopApiClient Shop => new(service.Admin);

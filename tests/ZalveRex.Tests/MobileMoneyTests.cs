@@ -3,7 +3,7 @@ using ZalveRex.ViewModels;
 
 namespace ZalveRex.Tests;
 
-/// <summary>Issue 8, job 6: mobile money through the built-in practice provider (no network).</summary>
+/// <summary>Mobile money through the built-in practice provider (no network).</summary>
 public class MobileMoneyTests(ServiceFixture service) : IClassFixture<ServiceFixture>
 {
     private MobileMoneyApiClient Money => new(service.Admin);

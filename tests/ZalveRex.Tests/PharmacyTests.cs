@@ -7,7 +7,7 @@ public class PharmacyService : ServiceFixture
     protected override string BusinessType => "Pharmacy";
 }
 
-/// <summary>Batches and expiry, prescription-only medicine and loose units (issue 12, job 3).</summary>
+/// <summary>Batches and expiry, prescription-only medicine and loose units.</summary>
 public class PharmacyTests(PharmacyService service) : IClassFixture<PharmacyService>
 {
     private PharmacyApiClient Pharmacy => new(service.Admin);

@@ -4,7 +4,7 @@ using ZalveRex.Services;
 
 namespace ZalveRex.Tests;
 
-/// <summary>Issue 8, job 5: sales phones, from the owner's settings to a phone's sale.</summary>
+/// <summary>Sales phones, from the owner's settings to a phone's sale.</summary>
 public class PhoneSalesTests(ServiceFixture service) : IClassFixture<ServiceFixture>
 {
     private sealed record Paired(Guid PhoneId, string Key, int Number, string Name);

@@ -2,7 +2,7 @@ using ZalveRex.Services;
 
 namespace ZalveRex.Tests;
 
-/// <summary>Issue 9, jobs 1 to 3: suppliers, purchases and the buying helpers.</summary>
+/// <summary>Suppliers, purchases and the buying helpers.</summary>
 public class PurchasesTests(ServiceFixture service) : IClassFixture<ServiceFixture>
 {
     private SuppliersApiClient Suppliers => new(service.Admin);

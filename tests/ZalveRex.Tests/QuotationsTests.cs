@@ -2,7 +2,7 @@ using ZalveRex.Services;
 
 namespace ZalveRex.Tests;
 
-/// <summary>Issue 9, job 4: quotations (on for a supermarket by default).</summary>
+/// <summary>Quotations (on for a supermarket by default).</summary>
 public class QuotationsTests(ServiceFixture service) : IClassFixture<ServiceFixture>
 {
     private QuotationsApiClient Quotations => new(service.Admin);

@@ -4,7 +4,7 @@ using ZalveRex.Services;
 
 namespace ZalveRex.Tests;
 
-/// <summary>Issue 10: the sales summary, top products, balances and the tabular reports.</summary>
+/// <summary>The sales summary, top products, balances and the tabular reports.</summary>
 public class ReportsTests(ServiceFixture service) : IClassFixture<ServiceFixture>
 {
     private ReportsApiClient Reports => new(service.Admin);

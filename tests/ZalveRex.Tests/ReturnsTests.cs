@@ -3,7 +3,7 @@ using ZalveRex.ViewModels;
 
 namespace ZalveRex.Tests;
 
-/// <summary>Issue 8, job 3: returns and credit notes.</summary>
+/// <summary>Returns and credit notes.</summary>
 public class ReturnsTests(ServiceFixture service) : IClassFixture<ServiceFixture>
 {
     private SalesApiClient Sales => new(service.Admin);

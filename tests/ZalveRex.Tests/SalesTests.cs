@@ -32,7 +32,7 @@ internal static class Shop
     public static PaymentDto Cash(decimal amount) => new(PaymentMethods.Cash, amount, null);
 }
 
-/// <summary>Issue 8, jobs 1 and 2: ringing up sales, the history, paying what a sale owes.</summary>
+/// <summary>Ringing up sales, the history, paying what a sale owes.</summary>
 public class SalesTests(ServiceFixture service) : IClassFixture<ServiceFixture>
 {
     private SalesApiClient Sales => new(service.Admin);

@@ -5,7 +5,7 @@ using ZalveRex.Services;
 
 namespace ZalveRex.Tests;
 
-/// <summary>The people list, handovers, tips, the tip mode and one's own shift (issue 12, job 1).</summary>
+/// <summary>The people list, handovers, tips, the tip mode and one's own shift.</summary>
 public class StaffTests(ServiceFixture service) : IClassFixture<ServiceFixture>
 {
     /// <summary>A new staff member in a new position with these permissions, signed in.</summary>

@@ -2,7 +2,7 @@ using ZalveRex.Services;
 
 namespace ZalveRex.Tests;
 
-/// <summary>The stock list, movements, manual changes and the reasons (issue 7, job 5).</summary>
+/// <summary>The stock list, movements, manual changes and the reasons.</summary>
 public class StockTests(ServiceFixture service) : IClassFixture<ServiceFixture>
 {
     private InventoryApiClient Inventory => new(service.Admin);

@@ -10,7 +10,7 @@ using ZalveRex.Services;
 
 namespace ZalveRex.Tests;
 
-/// <summary>Issue 5: tills paired, renamed, switched off and removed; the till port's key check; discovery.</summary>
+/// <summary>Tills paired, renamed, switched off and removed; the till port's key check; discovery.</summary>
 public class TillsTests(AccessService service) : IClassFixture<AccessService>
 {
     private sealed record PairAnswer(Guid TillId, string TillKey, string Name, string BusinessName, string? ServerName);

@@ -7,7 +7,7 @@ using ZalveRex.Services;
 
 namespace ZalveRex.Tests;
 
-/// <summary>A bar (staff phones are for bars) with its till port on, for issue 5's tests.</summary>
+/// <summary>A bar (staff phones are for bars) with its till port on.</summary>
 public class AccessService : ServiceFixture
 {
     public const int TillPort = 5443;
@@ -48,7 +48,7 @@ public class AccessService : ServiceFixture
     }
 }
 
-/// <summary>Issue 5: sign-in, staff accounts, positions and grants, shop access, phone link, remote access.</summary>
+/// <summary>Sign-in, staff accounts, positions and grants, shop access, phone link, remote access.</summary>
 public class UsersTests(AccessService service) : IClassFixture<AccessService>
 {
     private static async Task<HttpStatusCode> StatusAsync(HttpClient client, string path)

@@ -12,7 +12,7 @@ using Npgsql;
 /// Program.cs by save_point) is untouched - that is about losing history the user
 /// didn't agree to lose, and bringing things over deletes nothing. Anything the
 /// user should never see twice is worked out by a constraint the database itself
-/// already has (below.md Part B): codes and barcodes are unique, two sales can't
+/// already has: codes and barcodes are unique, two sales can't
 /// both get invoice number 104. So a clash gets a number that's genuinely free
 /// here, and a row that exists already is matched rather than added twice.
 /// </summary>
@@ -144,7 +144,7 @@ public static partial class BackupMerge
         // thing (one product, one MORE barcode). So the things pointed at come
         // over too - with the row, so the barcode keeps what it pointed at.
         // Asked of the database's own table list, so a new table is handled
-        // without this file being told about it (the rule from Part B). To a
+        // without this file being told about it. To a
         // fixpoint, because an item's class has a parent of its own.
         bool grew = true;
         while (grew)
