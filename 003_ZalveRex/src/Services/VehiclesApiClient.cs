@@ -1,18 +1,30 @@
+using System.Net.Http;
 using System.Net.Http.Json;
 
 namespace ZalveRex.Services;
 
-public sealed record CustomerVehicleDto(
-    string Plate, string? Make, string? Model, int? Year,
-    Guid? CustomerId, string? CustomerName, string? CustomerPhone, string? Note)
-{
-    /// <summary>
-    /// Blank parts are dropped, so Make "Ford", no Model, Year 2019 gives "Ford 2019"; all missing
-    /// gives an empty string.
-    /// </summary>
-    public string CarText => string.Join(" ", new[] { Make, Model, Year?.ToString() }
-        .Where(s => !string.IsNullOrWhiteSpace(s)));
-}
+public sealed record VehicleMakeDto(string Name, IReadOnlyList<string> Models);
 
-public sealed record SaveCustomerVehicleDto(
-    string? Make, string? Model, int? Year, Guid? CustomerId, string? Note);
+public sealed class VehiclesApiClient
+{
+    private readonly HttpClient _httpClient;
+
+    public VehiclesApiClient(HttpClient httpClient)
+    {
+        _httpClient = httpClient;
+    }
+
+    public async Task<IReadOnlyList<VehicleMakeDto>> GetMakesAsync(CancellationToken cancellationToken = default)
+    {
+        // The relative "vehicles" path resolves against the supplied client's BaseAddress.
+        using var response = await _httpClient.GetAsync("vehicles", cancellationToken);
+
+        if (!response.IsSuccessStatusCode)
+        {
+            throw await ApiRequestException.FromResponseAsync(response, cancellationToken);
+        }
+
+        // A JSON null body becomes an empty list, so callers never receive null.
+        return await response.Content.ReadFromJsonAsync<List<VehicleMakeDto>>(cancellationToken) ?? new();
+    }
+}
