@@ -2,10 +2,9 @@ using System.Net.Http.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Npgsql;
-using ZalveRex.Api.Data;
 using ZalveRex.Contracts;
 using ZalveRex.Net;
 using ZalveRex.Services;
@@ -59,6 +58,7 @@ public class ServiceFixture : IAsyncLifetime
             web.UseSetting("ConnectionStrings:Daltano", ConnectionString);
             web.UseSetting("Tills:Enabled", "false");
             web.UseSetting("Licensing:ServerUrl", HubUrl);
+            web.ConfigureLogging(logging => logging.AddProvider(new StartupWatch(_started)));
             foreach (var (key, value) in Settings())
                 web.UseSetting(key, value);
         });
@@ -91,20 +91,28 @@ public class ServiceFixture : IAsyncLifetime
         for (var i = 0; i < 240; i++)
         {
             var health = await client.GetFromJsonAsync<HealthReply>("health");
-            if (health?.Status == "Healthy" && await NoPendingMigrationsAsync())
+            if (health?.Status == "Healthy" && _started.Task.IsCompleted)
                 return;
             await Task.Delay(500);
         }
         throw new TimeoutException("The service did not become healthy.");
     }
 
-    // DatabaseStartup's readiness is static, so a second fixture in the same run is also checked
-    // against its own database's migrations.
-    private async Task<bool> NoPendingMigrationsAsync()
+    // DatabaseStartup's readiness is static, so a second fixture in the same run also waits for
+    // its own service's startup (migrations and job titles) to log that its database is ready;
+    // setup made before that would race the startup's seeding of the job titles.
+    private readonly TaskCompletionSource _started = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    private sealed class StartupWatch(TaskCompletionSource started) : ILoggerProvider, ILogger
     {
-        using var scope = Factory.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<DaltanoDbContext>();
-        return !(await db.Database.GetPendingMigrationsAsync()).Any();
+        public ILogger CreateLogger(string category) => this;
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel level) => true;
+        public void Log<TState>(LogLevel level, EventId id, TState state, Exception? error, Func<TState, Exception?, string> format)
+        {
+            if (format(state, error).StartsWith("Database ready")) started.TrySetResult();
+        }
+        public void Dispose() { }
     }
 
     public async Task DisposeAsync()
