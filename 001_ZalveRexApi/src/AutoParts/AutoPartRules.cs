@@ -19,10 +19,6 @@ public sealed record AutoPartDto(
 public static class AutoPartRules
 {
     public const int MaxFitments = 100;
-    /// <summary>
-    /// Make and model names are capped at this length, which happens to equal the fitment cap.
-    /// </summary>
-    private const int DescriptionLength = MaxFitments;
 
     /// <summary>
     /// Returns null for any business that is not an auto shop, adding no errors, so auto part input
@@ -57,8 +53,8 @@ public static class AutoPartRules
                 errors["autoPart.fitments"] = ["Each vehicle needs a make."];
                 continue;
             }
-            CheckLength(make, DescriptionLength, "autoPart.fitments", "Make", errors);
-            CheckLength(model, DescriptionLength, "autoPart.fitments", "Model", errors);
+            CheckLength(make, VehicleMake.NameMaxLength, "autoPart.fitments", "Make", errors);
+            CheckLength(model, VehicleModel.NameMaxLength, "autoPart.fitments", "Model", errors);
             CheckLength(note, AutoPartFitment.NoteMaxLength, "autoPart.fitments", "Note", errors);
 
             // The same vehicle twice on one part is one fitment, not two.

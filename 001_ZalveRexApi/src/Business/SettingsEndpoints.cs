@@ -52,8 +52,8 @@ public static class SettingsEndpoints
         if (name is not null)
         {
             if (name.Length == 0) errors["businessName"] = ["Enter the business name."];
-            else if (name.Length > 200)
-                errors["businessName"] = [$"The business name can be at most {200} characters."];
+            else if (name.Length > BusinessSettings.BusinessNameMaxLength)
+                errors["businessName"] = [$"The business name can be at most {BusinessSettings.BusinessNameMaxLength} characters."];
         }
 
         if (errors.Count > 0) return Results.ValidationProblem(errors);

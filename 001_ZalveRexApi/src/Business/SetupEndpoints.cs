@@ -60,8 +60,8 @@ public static class SetupEndpoints
         var name = request.BusinessName?.Trim() ?? "";
         var errors = new Dictionary<string, string[]>();
         if (name.Length == 0) errors["businessName"] = ["Business name is required."];
-        else if (name.Length > 200)
-            errors["businessName"] = [$"Business name must be at most {200} characters."];
+        else if (name.Length > BusinessSettings.BusinessNameMaxLength)
+            errors["businessName"] = [$"Business name must be at most {BusinessSettings.BusinessNameMaxLength} characters."];
 
         var businessType = ParseBusinessType(request.BusinessType);
         if (businessType is null)

@@ -141,7 +141,7 @@ public static class FloorEndpoints
             // The check runs only when decoding succeeded, so a bad base64 string keeps its own
             // message. When both the size and the header fail, this message replaces the earlier
             // one under the same key.
-            if (photo is not null && (photo.Length > 400 * 1024 || !IsJpegOrPng(photo)))
+            if (photo is not null && (photo.Length > FloorReport.MaxPhotoBytes || !IsJpegOrPng(photo)))
                 errors["photo"] = ["The photo must be a JPEG or PNG under 400 KB."];
         }
 
@@ -378,7 +378,7 @@ public static class FloorEndpoints
                     ProductId = report.ProductId,
                     Type = reason.Type,
                     ReasonCode = reason.Code,
-                    Reason = Clip("Reported by " + by + (report.Kind == FloorReportKind.Count ? $": counted {report.Quantity:0.###}, system {report.SystemQuantity:0.###}" : "") + (report.Note is null ? "" : " (" + report.Note + ")"), 255)!,
+                    Reason = Clip("Reported by " + by + (report.Kind == FloorReportKind.Count ? $": counted {report.Quantity:0.###}, system {report.SystemQuantity:0.###}" : "") + (report.Note is null ? "" : " (" + report.Note + ")"), StockMovement.ReasonMaxLength)!,
                     Quantity = change,
                     ShopId = report.ShopId,
                     UserId = me,
@@ -530,7 +530,7 @@ public static class FloorEndpoints
     /// <summary>
     /// Whitespace-only text becomes null. Longer text is cut, by default to 300 characters.
     /// </summary>
-    private static string? Clip(string? value, int max = 300)
+    private static string? Clip(string? value, int max = FloorReport.NoteMaxLength)
     {
         var v = value?.Trim();
         return string.IsNullOrEmpty(v) ? null : (v.Length > max ? v[..max] : v);

@@ -112,7 +112,7 @@ public static class InventoryEndpoints
         if (productId is null) errors["productId"] = ["Choose a product."];
         if (!Money.HasAtMostThreeDecimals(quantity)) errors["quantity"] = ["Quantity can have at most 3 decimal places."];
         if (stockReason.NoteRequired && reason is null) errors["note"] = [$"A note is required for {stockReason.Name}."];
-        else if (reason is not null && reason.Length > 255) errors["reason"] = [$"Reason must be at most {255} characters."];
+        else if (reason is not null && reason.Length > StockMovement.ReasonMaxLength) errors["reason"] = [$"Reason must be at most {StockMovement.ReasonMaxLength} characters."];
 
         // Nothing is read or written until every validation error has been gathered.
         if (errors.Count > 0) return TypedResults.ValidationProblem(errors);

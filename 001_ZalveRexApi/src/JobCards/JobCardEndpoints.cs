@@ -242,8 +242,8 @@ public static class JobCardEndpoints
             !Enum.TryParse(request.Method, ignoreCase: true, out method))
             errors["method"] = ["Cash, MobileMoney or Card."];
 
-        if (reference is not null && reference.Length > 100)
-            errors["reference"] = [$"Reference: at most {100} characters."];
+        if (reference is not null && reference.Length > JobCard.ReferenceMaxLength)
+            errors["reference"] = [$"Reference: at most {JobCard.ReferenceMaxLength} characters."];
 
         if (errors.Count > 0)
             return Results.ValidationProblem(errors);
@@ -301,14 +301,14 @@ public static class JobCardEndpoints
 
         if (name is null)
             errors["customerName"] = ["Type the customer's or garage's name."];
-        else if (name.Length > 200)
-            errors["customerName"] = [$"Name: at most {200} characters."];
+        else if (name.Length > JobCard.NameMaxLength)
+            errors["customerName"] = [$"Name: at most {JobCard.NameMaxLength} characters."];
 
-        if (phone is not null && phone.Length > 50)
-            errors["customerPhone"] = [$"Phone: at most {50} characters."];
+        if (phone is not null && phone.Length > JobCard.PhoneMaxLength)
+            errors["customerPhone"] = [$"Phone: at most {JobCard.PhoneMaxLength} characters."];
 
-        if (note is not null && note.Length > 1000)
-            errors["note"] = [$"Note: at most {1000} characters."];
+        if (note is not null && note.Length > JobCard.NoteMaxLength)
+            errors["note"] = [$"Note: at most {JobCard.NoteMaxLength} characters."];
 
         if (plate is not null)
         {
@@ -330,8 +330,8 @@ public static class JobCardEndpoints
         if (request.Mileage is < 0 or > 5_000_000)
             errors["mileage"] = ["Mileage: a number of km."];
 
-        if (lines.Count > 100)
-            errors["lines"] = [$"A job card can have at most {100} lines."];
+        if (lines.Count > JobCard.MaxLines)
+            errors["lines"] = [$"A job card can have at most {JobCard.MaxLines} lines."];
 
         var ids = lines.Where(l => l.ProductId is not null).Select(l => l.ProductId!.Value).Distinct().ToList();
 

@@ -108,7 +108,7 @@ public static class PharmacyRules
         if (string.IsNullOrEmpty(t)) return null;
         // An overlong value is still returned so every field is checked in one pass; the caller
         // must look at errors before using the result.
-        if (t.Length > 100) errors["pharmacy." + field] = [$"At most {100} characters."];
+        if (t.Length > PharmacyDetails.TextMaxLength) errors["pharmacy." + field] = [$"At most {PharmacyDetails.TextMaxLength} characters."];
         return t;
     }
 

@@ -40,7 +40,7 @@ public sealed class Quotation
     /// </summary>
     public Customer? Customer { get; set; }
 
-    /// <summary>Snapshot, row speed (B-028 principle). The receiving party's
+    /// <summary>Snapshot, row speed. The receiving party's
     /// name, settled by the browser before submit (typed, else the named
     /// saved customer's). Required and non-blank — the handler rejects
     /// anything else.</summary>

@@ -175,9 +175,9 @@ public static class QuotationEndpoints
             errors["validDays"] = ["Validity must be between 1 and 365 days."];
         }
 
-        if (note is not null && note.Length > 500)
+        if (note is not null && note.Length > Quotation.NoteMaxLength)
         {
-            errors["note"] = [$"Note must be at most {500} characters."];
+            errors["note"] = [$"Note must be at most {Quotation.NoteMaxLength} characters."];
         }
 
         // A customer id alone is enough. A name is needed only when no customer is selected.
@@ -186,19 +186,19 @@ public static class QuotationEndpoints
             errors["customerName"] = ["Enter the customer or company name."];
         }
 
-        if (customerName is not null && customerName.Length > 200)
+        if (customerName is not null && customerName.Length > Quotation.CustomerNameMaxLength)
         {
-            errors["customerName"] = [$"Customer name must be at most {200} characters."];
+            errors["customerName"] = [$"Customer name must be at most {Quotation.CustomerNameMaxLength} characters."];
         }
 
-        if (customerAddress is not null && customerAddress.Length > 500)
+        if (customerAddress is not null && customerAddress.Length > Quotation.CustomerAddressMaxLength)
         {
-            errors["customerAddress"] = [$"Address must be at most {500} characters."];
+            errors["customerAddress"] = [$"Address must be at most {Quotation.CustomerAddressMaxLength} characters."];
         }
 
-        if (customerPhone is not null && customerPhone.Length > 50)
+        if (customerPhone is not null && customerPhone.Length > Quotation.CustomerPhoneMaxLength)
         {
-            errors["customerPhone"] = [$"Phone must be at most {50} characters."];
+            errors["customerPhone"] = [$"Phone must be at most {Quotation.CustomerPhoneMaxLength} characters."];
         }
 
         if (errors.Count > 0)

@@ -145,11 +145,11 @@ public static class PhoneSales
         Guid? shopId = request.ShopId is { } sid && await db.Shops.AnyAsync(s => s.Id == sid && s.IsActive, ct) ? sid : null;
         var name = (request.Name ?? "").Trim();
         // Cut to 60 characters, the column's limit.
-        if (name.Length > 60) name = name[..60];
+        if (name.Length > SalesPhone.NameMaxLength) name = name[..SalesPhone.NameMaxLength];
         var deviceId = (request.DeviceId ?? "").Trim();
         // Ids longer than 64 characters, the column's limit, are dropped rather than cut. Without
         // an id every pairing makes a new phone.
-        if (deviceId.Length is 0 or > 64) deviceId = "";
+        if (deviceId.Length is 0 or > SalesPhone.DeviceIdMaxLength) deviceId = "";
 
         var (key, keyHash) = PasswordHasher.NewToken();
 

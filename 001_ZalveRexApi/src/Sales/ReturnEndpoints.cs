@@ -166,8 +166,8 @@ public static class ReturnEndpoints
             errors["reasonCode"] = ["Choose why the goods came back."];
         else if (reason == "07" && note is null)
             errors["note"] = ["Say why the goods came back."];
-        if (note is not null && note.Length > 300)
-            errors["note"] = [$"The note can have at most {300} characters."];
+        if (note is not null && note.Length > SaleReturn.NoteMaxLength)
+            errors["note"] = [$"The note can have at most {SaleReturn.NoteMaxLength} characters."];
 
         if (lineRequests.Count == 0)
             errors["lines"] = ["Choose what is coming back."];

@@ -132,18 +132,18 @@ public static class ShopEndpoints
         {
             errors["code"] = ["A short code is required, e.g. MAT."];
         }
-        else if (code.Length > 10)
+        else if (code.Length > Shop.CodeMaxLength)
         {
-            errors["code"] = [$"Code must be at most {10} characters."];
+            errors["code"] = [$"Code must be at most {Shop.CodeMaxLength} characters."];
         }
 
         if (name.Length == 0)
         {
             errors["name"] = ["Shop name is required."];
         }
-        else if (name.Length > 100)
+        else if (name.Length > Shop.NameMaxLength)
         {
-            errors["name"] = [$"Name must be at most {100} characters."];
+            errors["name"] = [$"Name must be at most {Shop.NameMaxLength} characters."];
         }
         else if (string.Equals(name, "Main shop", StringComparison.OrdinalIgnoreCase))
         {
@@ -156,9 +156,9 @@ public static class ShopEndpoints
             errors["address"] = ["Address must be at most 300 characters."];
         }
 
-        if (phone is { Length: > 50 })
+        if (phone is { Length: > Shop.PhoneMaxLength })
         {
-            errors["phone"] = [$"Phone must be at most {50} characters."];
+            errors["phone"] = [$"Phone must be at most {Shop.PhoneMaxLength} characters."];
         }
 
         if (requireActiveFlag && request.IsActive is null)

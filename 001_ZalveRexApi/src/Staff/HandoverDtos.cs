@@ -1,10 +1,10 @@
 namespace ZalveRex.Api.Staff;
 
-/// <summary>Money sent to another cashier's account (spec §12).</summary>
+/// <summary>Money sent to another cashier's account.</summary>
 public sealed record SendHandoverRequest(
     /// <summary>Who the money is sent to.</summary>
     Guid? ToUserId,
-    /// <summary>How much — a whole-shilling float has no fractions (spec §8.4).</summary>
+    /// <summary>How much — a whole-shilling float has no fractions.</summary>
     decimal? Amount,
     /// <summary>Why — required, so a dispute always has a story behind it.</summary>
     string Note,
@@ -20,7 +20,7 @@ public sealed record AnswerHandoverRequest(
     /// <summary>Optional: why it was declined, or a note on the receipt.</summary>
     string? Note);
 
-/// <summary>A handover and where it stands (spec §12).</summary>
+/// <summary>A handover and where it stands.</summary>
 public sealed record HandoverResponse(
     Guid Id,
     Guid FromUserId,

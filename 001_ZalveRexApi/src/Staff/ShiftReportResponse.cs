@@ -3,7 +3,7 @@ using ZalveRex.Api.Sales;
 
 namespace ZalveRex.Api.Staff
 {
-    /// <summary>A staff member's own shift report for a window (§10.1). Everything is computed on the
+    /// <summary>A staff member's own shift report for a window. Everything is computed on the
     /// server from the shared tables; the client only displays it.</summary>
     /// <param name="UserId">The member the report is about.</param>
     /// <param name="From">Window start (the member's shift start by default).</param>

@@ -136,14 +136,14 @@ public static class StaffEndpoints
             FromUserId = me,
             ToUserId = to.Id,
             Amount = request.Amount.Value,
-            Note = Clip(request.Note, 200),
+            Note = Clip(request.Note, Handover.NoteMaxLength),
             SentAt = DateTimeOffset.UtcNow,
             Method = method,
             OwnNumber = ownNumber,
             Reference = Clip(request.Reference, 40),
             TabId = request.TabId,
             SaleId = request.SaleId,
-            Label = Clip(request.Label, 80),
+            Label = Clip(request.Label, Handover.LabelMaxLength),
         };
         db.Handovers.Add(handover);
         await db.SaveChangesAsync(ct);
@@ -172,7 +172,7 @@ public static class StaffEndpoints
 
         handover.Status = answer;
         handover.AnsweredAt = DateTimeOffset.UtcNow;
-        handover.AnswerNote = Clip(request?.Note, 200);
+        handover.AnswerNote = Clip(request?.Note, Handover.NoteMaxLength);
         await db.SaveChangesAsync(ct);
 
         var names = await NamesAsync(db, [handover.FromUserId, handover.ToUserId], ct);
@@ -242,7 +242,7 @@ public static class StaffEndpoints
             Amount = request.Amount.Value,
             Method = method,
             SaleId = request.SaleId,
-            Note = Clip(request.Note, 200),
+            Note = Clip(request.Note, Tip.NoteMaxLength),
             ReceivedAt = DateTimeOffset.UtcNow,
             // A cash tip is already in the person's hand; nothing is owed.
             PaidOutAt = method == PaymentMethod.Cash ? DateTimeOffset.UtcNow : null,

@@ -1,6 +1,6 @@
 namespace ZalveRex.Api.Staff;
 
-/// <summary>Someone a handover may go to — cashiers only, by design (spec §12).</summary>
+/// <summary>Someone a handover may go to — cashiers only, by design.</summary>
 public sealed record StaffPersonResponse(
     Guid Id,
     string Name,

@@ -10,7 +10,7 @@ using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.EntityFrameworkCore;
 
 /// <summary>
-/// Supplier CRUD with account balances, and payment of a supplier's outstanding balance (3.5).
+/// Supplier CRUD with account balances, and payment of a supplier's outstanding balance.
 /// All routes require the Purchases permission.
 /// </summary>
 public static class SupplierEndpoints
@@ -151,7 +151,7 @@ public static class SupplierEndpoints
     }
 
     /// <summary>
-    /// Pay a lump sum against a supplier's credit purchases, oldest owed purchase first (3.5).
+    /// Pay a lump sum against a supplier's credit purchases, oldest owed purchase first.
     /// Each slice becomes a supplier payment row of the chosen method. The response returns a
     /// mini allocation summary so the UI can show what was settled.
     /// </summary>
@@ -240,7 +240,7 @@ public static class SupplierEndpoints
         var unallocated = payment.Amount;
         var allocations = new List<SupplierPaymentAllocationResponse>();
 
-        foreach (var (purchase, owing2) in owing)
+        foreach (var (purchase, outstanding) in owing)
         {
             // The loop stops once the payment is used up. Because the amount was checked against
             // the total owed, it never finishes with money left over.
@@ -252,7 +252,7 @@ public static class SupplierEndpoints
             // Each slice is the smaller of what this purchase still owes and what is left of the
             // payment. For example, owing 300 and 500 with a payment of 600 gives slices of 300
             // and 300, leaving 200 owed on the second purchase.
-            var slice = Math.Min(owing2, unallocated);
+            var slice = Math.Min(outstanding, unallocated);
             unallocated -= slice;
 
             db.SupplierPayments.Add(new SupplierPayment
@@ -271,7 +271,7 @@ public static class SupplierEndpoints
                 purchase.Id,
                 purchase.Number,
                 slice,
-                owing2 - slice));
+                outstanding - slice));
         }
 
         // All slice rows are saved together and then committed, so a failure part way leaves no
@@ -322,21 +322,21 @@ public static class SupplierEndpoints
         {
             errors["name"] = ["Supplier name is required."];
         }
-        else if (name.Length > 200)
+        else if (name.Length > Supplier.NameMaxLength)
         {
-            errors["name"] = [$"Name must be at most {200} characters."];
+            errors["name"] = [$"Name must be at most {Supplier.NameMaxLength} characters."];
         }
 
-        CheckLength("contactName", "Contact name", request.ContactName, 200);
-        CheckLength("phone", "Phone", request.Phone, 50);
-        CheckLength("mobile", "Mobile", request.Mobile, 50);
-        CheckLength("email", "Email", request.Email, 200);
-        CheckLength("addressLine1", "Address line 1", request.AddressLine1, 100);
-        CheckLength("addressLine2", "Address line 2", request.AddressLine2, 100);
-        CheckLength("township", "Township", request.Township, 100);
-        CheckLength("city", "City", request.City, 100);
-        CheckLength("country", "Country", request.Country, 100);
-        CheckLength("notes", "Notes", request.Notes, 1000);
+        CheckLength("contactName", "Contact name", request.ContactName, Supplier.NameMaxLength);
+        CheckLength("phone", "Phone", request.Phone, Supplier.PhoneMaxLength);
+        CheckLength("mobile", "Mobile", request.Mobile, Supplier.PhoneMaxLength);
+        CheckLength("email", "Email", request.Email, Supplier.EmailMaxLength);
+        CheckLength("addressLine1", "Address line 1", request.AddressLine1, Supplier.FieldMaxLength);
+        CheckLength("addressLine2", "Address line 2", request.AddressLine2, Supplier.FieldMaxLength);
+        CheckLength("township", "Township", request.Township, Supplier.FieldMaxLength);
+        CheckLength("city", "City", request.City, Supplier.FieldMaxLength);
+        CheckLength("country", "Country", request.Country, Supplier.FieldMaxLength);
+        CheckLength("notes", "Notes", request.Notes, Supplier.NotesMaxLength);
 
         var email = Clean(request.Email);
 

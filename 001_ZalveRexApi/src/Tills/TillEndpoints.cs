@@ -107,9 +107,9 @@ public static class TillEndpoints
             // but the limit below still applies.
             name = request.MachineName?.Trim() ?? "Till";
         }
-        if (name.Length > 100)
+        if (name.Length > Till.NameMaxLength)
         {
-            name = name[..100];
+            name = name[..Till.NameMaxLength];
         }
 
         // The code is used up here even when the plan check below fails, so a till turned away for
@@ -163,7 +163,7 @@ public static class TillEndpoints
         if (request.Name is not null)
         {
             var name = request.Name.Trim();
-            if (name.Length == 0 || name.Length > 100)
+            if (name.Length == 0 || name.Length > Till.NameMaxLength)
             {
                 return Results.ValidationProblem(new Dictionary<string, string[]>
                 {

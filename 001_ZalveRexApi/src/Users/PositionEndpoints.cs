@@ -59,7 +59,7 @@ public static class PositionEndpoints
         var allowed = await AllowedAsync(db, request.Permissions, ct);
 
         if (name.Length == 0) errors["name"] = ["Give the position a name, e.g. Bartender."];
-        else if (name.Length > 60) errors["name"] = [$"At most {60} characters."];
+        else if (name.Length > StaffPosition.NameMaxLength) errors["name"] = [$"At most {StaffPosition.NameMaxLength} characters."];
         // Keys unknown to this edition are dropped before this count, so a request with only
         // foreign keys fails here rather than saving an empty position.
         if (allowed.Count == 0) errors["permissions"] = ["Tick at least one thing this position may do."];
@@ -198,8 +198,8 @@ public static class PositionEndpoints
 
 	        // Clipped before the validation return, but only stored on success. Blank text is
 	        // stored as null, and longer text is cut to 100 or 200 characters without an error.
-	        var label = Clip(request.Label, 100);
-	        var reason = Clip(request.Reason, 200);
+	        var label = Clip(request.Label, PermissionGrant.LabelMaxLength);
+	        var reason = Clip(request.Reason, PermissionGrant.ReasonMaxLength);
 
 	        if (errors.Count > 0) return Results.ValidationProblem(errors);
 

@@ -15,9 +15,9 @@ internal static class UserRules
         {
             errors["username"] = ["User name is required."];
         }
-        else if (v.Length > 50)
+        else if (v.Length > User.UsernameMaxLength)
         {
-            errors["username"] = [$"User name must be at most {50} characters."];
+            errors["username"] = [$"User name must be at most {User.UsernameMaxLength} characters."];
         }
         else if (!v.All(c => char.IsLetterOrDigit(c) || c is '-' or '.' or '_'))
         {
@@ -30,9 +30,9 @@ internal static class UserRules
     {
         // A blank or missing display name falls back to the already normalised username.
         string v = string.IsNullOrWhiteSpace(value) ? username : value.Trim();
-        if (v.Length > 100)
+        if (v.Length > User.DisplayNameMaxLength)
         {
-            errors["displayName"] = [$"Name must be at most {100} characters."];
+            errors["displayName"] = [$"Name must be at most {User.DisplayNameMaxLength} characters."];
         }
         return v;
     }
@@ -41,13 +41,13 @@ internal static class UserRules
     {
         // Lengths are UTF-16 chars, and 6 to 128 are both accepted. Null or empty fails the
         // minimum rule.
-        if (string.IsNullOrEmpty(password) || password.Length < 6)
+        if (string.IsNullOrEmpty(password) || password.Length < User.MinPasswordLength)
         {
-            errors[key] = [$"The password must have at least {6} characters."];
+            errors[key] = [$"The password must have at least {User.MinPasswordLength} characters."];
         }
-        else if (password.Length > 128)
+        else if (password.Length > User.MaxPasswordLength)
         {
-            errors[key] = [$"The password must have at most {128} characters."];
+            errors[key] = [$"The password must have at most {User.MaxPasswordLength} characters."];
         }
     }
 
