@@ -323,8 +323,8 @@ public partial class App : Application
         if (auth.IsAdmin && BusinessRules.TaxStatus == "NotSet")
         {
             // The splash's visibility is remembered so it is shown again only if it was showing.
-            bool was = splash.IsLoaded && splash.IsVisible;
-            if (was) splash.Hide();
+            bool wasVisible = splash.IsLoaded && splash.IsVisible;
+            if (wasVisible) splash.Hide();
 
             var taxPick = new PickListWindow("How is the business registered with ZRA? (it decides whether tax is charged)",
                 TaxStatuses.Choices.Select(c => new PickListItem(c.Item1, c.Item2)).ToList())
@@ -351,7 +351,7 @@ public partial class App : Application
                 }
             }
 
-            if (was) splash.Show();
+            if (wasVisible) splash.Show();
         }
 
         // The business's logo. Failures are ignored; a picture problem mustn't keep anyone out.
@@ -378,7 +378,7 @@ public partial class App : Application
         // may use several.
         var choices = shopSession.AvailableChoices;
         // With no choices, or several, this starts as null.
-        var onlyShop = choices.Count == 1 ? choices[0] : null;
+        var chosenShop = choices.Count == 1 ? choices[0] : null;
 
         if (shopSession.IsMultiShop && choices.Count > 1)
         {
@@ -390,12 +390,12 @@ public partial class App : Application
             { WindowStartupLocation = WindowStartupLocation.CenterScreen };
             // Cancelling the pick falls back to the first choice, so a multi-shop sign-in always
             // works in some shop.
-            onlyShop = pick.ShowDialog() == true ? pick.Chosen?.Value as ShopChoice : choices[0];
+            chosenShop = pick.ShowDialog() == true ? pick.Chosen?.Value as ShopChoice : choices[0];
 
             if (wasVisible) splash.Show();
         }
         // Null when there are no choices, which leaves the session not tied to one shop.
-        shopSession.Use(onlyShop?.Shop);
+        shopSession.Use(chosenShop?.Shop);
 
         // Decides which menu the operator is offered. Set before anything is built.
         UserRoles.IsBar = profile.BusinessType == "BarRestaurant";
@@ -604,7 +604,7 @@ public partial class App : Application
                         // failure.
                         bool needsStart = !triedStart && mainComputer
                             && error is HttpRequestException
-                            && await ServerControl.StateAsync("ZalveRexApi") == "Stopped";
+                            && await ServerControl.StateAsync(ServerControl.ApiService) == "Stopped";
                         if (needsStart)
                         {
                             triedStart = true;

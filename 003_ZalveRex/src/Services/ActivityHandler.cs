@@ -31,7 +31,7 @@ public sealed partial class ActivityHandler : DelegatingHandler
         var response = await base.SendAsync(request, cancellationToken);
 
         // An expired till key (user removed or role changed while this
-        // till was running, dev/104) must end the running POS session at
+        // till was running) must end the running POS session at
         // the next server round-trip.
         if (response.StatusCode == HttpStatusCode.Unauthorized
             && request.Headers.Authorization != null

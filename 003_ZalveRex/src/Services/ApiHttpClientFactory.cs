@@ -22,7 +22,7 @@ public static class ApiHttpClientFactory
 
     /// <summary>
     /// A client straight to the pinned HTTPS URL a till paired to: every request carries that
-    /// till's own key, and the certificate must be the one the master generated (dev/106).
+    /// till's own key, and the certificate must be the one the master generated.
     /// </summary>
     public static HttpClient CreateForTill(TillPairing pairing)
     {

@@ -25,7 +25,7 @@ public static class ImageTools
     /// The picture at most 1200 px and its thumbnail at most 300 px on the long side, both JPEG
     /// (the service takes up to 2 MB and 200 KB).
     /// </summary>
-    public static (byte[] Full, byte[] Medium) PrepareForUpload(string path)
+    public static (byte[] Full, byte[] Thumbnail) PrepareForUpload(string path)
     {
         var source = ToBitmap(File.ReadAllBytes(path));
         return (Jpeg(source, 1200, 85), Jpeg(source, 300, 80));

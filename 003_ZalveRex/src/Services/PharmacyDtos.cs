@@ -1,12 +1,12 @@
 namespace ZalveRex.Services;
 
-// 1. Pharmacy metadata
+// Pharmacy metadata
 public sealed record PharmacyDto(string GenericName = "", string Strength = "", string Form = "", bool PrescriptionOnly = false);
 
-// 2. Prescription header
+// Prescription header
 public sealed record PrescriptionDto(string PatientName = "", string PrescriberName = "", string Reference = "", string Note = "");
 
-// 3. Stock report row
+// Stock report row
 public sealed record BatchDto(Guid Id, Guid ProductId, long ProductNumber, string ProductName, string BatchNumber, DateOnly ExpiryDate, int DaysLeft,
     decimal Quantity, decimal ReceivedQuantity, decimal Value, string ShopName, DateTimeOffset ReceivedAt)
 {
@@ -35,8 +35,8 @@ public sealed record BatchDto(Guid Id, Guid ProductId, long ProductNumber, strin
     public string ValueText => $"K {Value:N2}";
 }
 
-// 4a. Loose units a shop can sell a product in
+// Loose units a shop can sell a product in
 public sealed record LooseUnitDto(Guid ProductId, long ProductNumber, string Name, string UnitName, decimal UnitsPerPack, decimal Price, bool IsActive);
 
-// 4b. Write-off
+// Write-off
 public sealed record WriteOffDto(Guid Id, decimal Quantity);

@@ -74,14 +74,14 @@ public sealed class KitchenViewModel : ViewModelBase
             WindowFront.SetReady(orders.Count(o => o.IsReady));
             // The known set holds every order id, not just cooking ones. An order that comes back
             // to cooking from ready or served is already known and doesn't beep.
-            var now = orders.Select(o => o.Id).ToHashSet();
+            var currentIds = orders.Select(o => o.Id).ToHashSet();
             if (_known is not null && orders.Any(o => o.IsCooking && !_known.Contains(o.Id)))
             {
                 SystemSounds.Exclamation.Play();
             }
             // Only replaced after a successful fetch; a failed load keeps the old set, so orders
             // arriving during an outage still beep once it recovers.
-            _known = now;
+            _known = currentIds;
 
             Fill(Cooking, orders.Where(o => o.IsCooking));
             Fill(Ready, orders.Where(o => o.IsReady));

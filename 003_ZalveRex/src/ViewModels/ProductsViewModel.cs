@@ -415,10 +415,10 @@ public sealed class ProductsViewModel : INotifyPropertyChanged
         }
 
         byte[] full;
-        byte[] medium;
+        byte[] thumbnail;
         try
         {
-            (full, medium) = ImageTools.PrepareForUpload(path);
+            (full, thumbnail) = ImageTools.PrepareForUpload(path);
         }
         catch (Exception)
         {
@@ -430,7 +430,7 @@ public sealed class ProductsViewModel : INotifyPropertyChanged
         ImageStatus = "Uploading picture...";
         try
         {
-            var result = await _images.Api.UploadAsync(product.Id, full, medium);
+            var result = await _images.Api.UploadAsync(product.Id, full, thumbnail);
             // The cached bytes for this product are dropped before the new version is recorded, so
             // the next read cannot show the old picture.
             _images.Forget(product.Id);

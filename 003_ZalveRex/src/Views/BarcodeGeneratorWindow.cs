@@ -38,7 +38,7 @@ public partial class BarcodeGeneratorWindow : Window
 
         // Start with the current product digits when it already has such a code.
         if (existingBarcode is not null && existingBarcode.Length == 13
-            && existingBarcode.StartsWith("675530", StringComparison.Ordinal)
+            && existingBarcode.StartsWith(Ean13.InStorePrefix, StringComparison.Ordinal)
             && Ean13.IsValid(existingBarcode))
         {
             DigitsBox.Text = existingBarcode[6..12];
