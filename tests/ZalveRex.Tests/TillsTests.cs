@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using ZalveRex.Api.Tills;
 using ZalveRex.Services;
@@ -31,7 +30,7 @@ public class TillsTests(AccessService service) : IClassFixture<AccessService>
     /// <summary>A call that came in on the till port (the connection's local port is what the middleware reads).</summary>
     private async Task<(HttpStatusCode Status, string Body)> OnTillPortAsync(string path, string? key)
     {
-        var context = await ((TestServer)service.Factory.Server).SendAsync(c =>
+        var context = await service.Factory.Server.SendAsync(c =>
         {
             c.Connection.LocalPort = AccessService.TillPort;
             c.Request.Method = "GET";

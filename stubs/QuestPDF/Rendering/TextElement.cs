@@ -20,18 +20,18 @@ internal static partial class Fonts
     /// <summary>The font for a resolved style: 12 points, regular and upright unless set.</summary>
     public static SKFont Get(TextStyle style)
     {
-        var key = (style.Weight ?? 400, style.IsItalic ?? false, style.Size ?? 12);
+        var key = (Weight: style.Weight ?? 400, Italic: style.IsItalic ?? false, Size: style.Size ?? 12);
         cache ??= [];
         if (!cache.TryGetValue(key, out var font))
         {
-            var typeface = Typefaces.GetOrAdd((key.Item1, key.Item2), k =>
+            var typeface = Typefaces.GetOrAdd((key.Weight, key.Italic), k =>
             {
                 var fontStyle = new SKFontStyle(k.Weight, (int)SKFontStyleWidth.Normal,
                     k.Italic ? SKFontStyleSlant.Italic : SKFontStyleSlant.Upright);
                 return Families.Select(f => SKFontManager.Default.MatchFamily(f, fontStyle)).FirstOrDefault(t => t is not null)
                     ?? SKFontManager.Default.MatchFamily(null, fontStyle) ?? SKTypeface.Default;
             });
-            font = new SKFont(typeface, key.Item3)
+            font = new SKFont(typeface, key.Size)
             {
                 Subpixel = true,
                 Edging = SKFontEdging.Antialias,
@@ -39,7 +39,7 @@ internal static partial class Fonts
                 LinearMetrics = true,
                 Hinting = SKFontHinting.None,
                 // A machine with no bold face gets a thickened regular one.
-                Embolden = key.Item1 >= 600 && typeface.FontWeight < 600,
+                Embolden = key.Weight >= 600 && typeface.FontWeight < 600,
             };
             cache[key] = font;
         }
