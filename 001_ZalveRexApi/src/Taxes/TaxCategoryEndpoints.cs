@@ -100,7 +100,6 @@ public static class TaxCategoryEndpoints
         SaveTaxCategoryRequest request, bool requireActiveFlag)
     {
         const int maxRatePercent = 100;
-        const int nameMaxLength = 100;
         var errors = new Dictionary<string, string[]>();
 
         // The cleaned name is returned to callers and stored, so the length check applies to what
@@ -108,8 +107,8 @@ public static class TaxCategoryEndpoints
         string name = Category.Clean(request.Name);
         if (name.Length == 0)
             errors["name"] = ["Tax name is required."];
-        else if (name.Length > nameMaxLength)
-            errors["name"] = [$"Tax name must be at most {nameMaxLength} characters."];
+        else if (name.Length > TaxCategory.NameMaxLength)
+            errors["name"] = [$"Tax name must be at most {TaxCategory.NameMaxLength} characters."];
 
         if (request.RatePercent is null || request.RatePercent < 0m || request.RatePercent > maxRatePercent)
             errors["ratePercent"] = [$"Rate must be between 0 and {maxRatePercent} percent."];
