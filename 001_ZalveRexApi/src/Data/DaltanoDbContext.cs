@@ -180,7 +180,7 @@ public sealed class DaltanoDbContext : DbContext
             m.Property(s => s.Quantity).HasPrecision(18, 6);
             m.HasIndex(s => s.TabId);
             // Where the stock went — free text, and the fixed vocabulary the filter keys on.
-            m.Property(s => s.Reason).HasMaxLength(255);
+            m.Property(s => s.Reason).HasMaxLength(StockMovement.ReasonMaxLength);
             m.Property(s => s.ReasonCode).HasMaxLength(32);
             // Restrict deletion: stock history here is immutable and must be preserved.
             m.HasOne<Product>().WithMany().HasForeignKey(s => s.ProductId).OnDelete(DeleteBehavior.Restrict);
@@ -195,9 +195,9 @@ public sealed class DaltanoDbContext : DbContext
         {
             user.ToTable("users");
             user.HasKey(u => u.Id);
-            user.Property(u => u.Username).HasMaxLength(50).IsRequired();
+            user.Property(u => u.Username).HasMaxLength(User.UsernameMaxLength).IsRequired();
             user.HasIndex(u => u.Username).IsUnique();
-            user.Property(u => u.DisplayName).HasMaxLength(100).IsRequired();
+            user.Property(u => u.DisplayName).HasMaxLength(User.DisplayNameMaxLength).IsRequired();
             user.Property(u => u.PasswordHash).HasMaxLength(200).IsRequired();
             user.Property(u => u.Role).HasConversion<string>().HasMaxLength(20);
             user.Property(u => u.ShopIds);
@@ -210,7 +210,7 @@ public sealed class DaltanoDbContext : DbContext
         {
             position.ToTable("staff_positions");
             position.HasKey(p => p.Id);
-            position.Property(p => p.Name).HasMaxLength(60).IsRequired();
+            position.Property(p => p.Name).HasMaxLength(StaffPosition.NameMaxLength).IsRequired();
             position.Property(p => p.Permissions);
         });
 
@@ -219,8 +219,8 @@ public sealed class DaltanoDbContext : DbContext
             grant.ToTable("permission_grants");
             grant.HasKey(g => g.Id);
             grant.Property(g => g.Permissions);
-            grant.Property(g => g.Label).HasMaxLength(100);
-            grant.Property(g => g.Reason).HasMaxLength(200);
+            grant.Property(g => g.Label).HasMaxLength(PermissionGrant.LabelMaxLength);
+            grant.Property(g => g.Reason).HasMaxLength(PermissionGrant.ReasonMaxLength);
             // UserId first, then RemovedAt, so a user's active grants (null RemovedAt) are found
             // by index.
             grant.HasIndex(g => new { g.UserId, g.RemovedAt });
@@ -262,10 +262,10 @@ public sealed class DaltanoDbContext : DbContext
         {
             shop.ToTable("shops");
             shop.HasKey(s => s.Id);
-            shop.Property(s => s.Code).HasMaxLength(10).IsRequired();
-            shop.Property(s => s.Name).HasMaxLength(100).IsRequired();
-            shop.Property(s => s.Address).HasMaxLength(300);
-            shop.Property(s => s.Phone).HasMaxLength(50);
+            shop.Property(s => s.Code).HasMaxLength(Shop.CodeMaxLength).IsRequired();
+            shop.Property(s => s.Name).HasMaxLength(Shop.NameMaxLength).IsRequired();
+            shop.Property(s => s.Address).HasMaxLength(Shop.AddressMaxLength);
+            shop.Property(s => s.Phone).HasMaxLength(Shop.PhoneMaxLength);
             // Unique code, so two shops can't share one.
             shop.HasIndex(s => s.Code).IsUnique();
         });
@@ -295,18 +295,18 @@ public sealed class DaltanoDbContext : DbContext
         {
             supplier.ToTable("suppliers");
             supplier.HasKey(s => s.Id);
-            supplier.Property(s => s.Name).HasMaxLength(200).IsRequired();
+            supplier.Property(s => s.Name).HasMaxLength(Supplier.NameMaxLength).IsRequired();
             supplier.Property(s => s.ContactName).HasMaxLength(200);
-            supplier.Property(s => s.Phone).HasMaxLength(50);
+            supplier.Property(s => s.Phone).HasMaxLength(Supplier.PhoneMaxLength);
             supplier.Property(s => s.Mobile).HasMaxLength(50);
-            supplier.Property(s => s.Email).HasMaxLength(200);
+            supplier.Property(s => s.Email).HasMaxLength(Supplier.EmailMaxLength);
             supplier.Property(s => s.AddressLine1).HasMaxLength(100);
             supplier.Property(s => s.AddressLine2).HasMaxLength(100);
             supplier.Property(s => s.Township).HasMaxLength(100);
             supplier.Property(s => s.City).HasMaxLength(100);
             supplier.Property(s => s.Country).HasMaxLength(100);
             supplier.Property(s => s.CreditLimit).HasPrecision(18, 2);
-            supplier.Property(s => s.Notes).HasMaxLength(1000);
+            supplier.Property(s => s.Notes).HasMaxLength(Supplier.NotesMaxLength);
             supplier.HasIndex(s => s.Name);
         });
 
@@ -321,8 +321,8 @@ public sealed class DaltanoDbContext : DbContext
             purchase.Property(p => p.Number).UseIdentityAlwaysColumn();
             purchase.HasIndex(p => p.Number).IsUnique();
             purchase.HasIndex(p => p.PurchaseDate);
-            purchase.Property(p => p.Reference).HasMaxLength(100);
-            purchase.Property(p => p.Note).HasMaxLength(500);
+            purchase.Property(p => p.Reference).HasMaxLength(Purchase.ReferenceMaxLength);
+            purchase.Property(p => p.Note).HasMaxLength(Purchase.NoteMaxLength);
             purchase.Property(p => p.Total).HasPrecision(18, 2);
             purchase.Property(p => p.Version).IsRowVersion();
             purchase.HasOne(p => p.Supplier).WithMany()
@@ -367,10 +367,10 @@ public sealed class DaltanoDbContext : DbContext
         {
             customer.ToTable("customers");
             customer.HasKey(c => c.Id);
-            customer.Property(c => c.Name).HasMaxLength(200).IsRequired();
-            customer.Property(c => c.Phone).HasMaxLength(50);
-            customer.Property(c => c.Email).HasMaxLength(200);
-            customer.Property(c => c.Notes).HasMaxLength(1000);
+            customer.Property(c => c.Name).HasMaxLength(Customer.NameMaxLength).IsRequired();
+            customer.Property(c => c.Phone).HasMaxLength(Customer.PhoneMaxLength);
+            customer.Property(c => c.Email).HasMaxLength(Customer.EmailMaxLength);
+            customer.Property(c => c.Notes).HasMaxLength(Customer.NotesMaxLength);
             customer.HasIndex(c => c.Name);
         });
 
@@ -417,7 +417,7 @@ public sealed class DaltanoDbContext : DbContext
             r.HasIndex(x => x.CreatedAt);
             // Five characters at most. A longer reason code fails on save.
             r.Property(x => x.ReasonCode).HasMaxLength(5).IsRequired();
-            r.Property(x => x.Note).HasMaxLength(300);
+            r.Property(x => x.Note).HasMaxLength(SaleReturn.NoteMaxLength);
             r.Property(x => x.Total).HasPrecision(18, 2);
             r.Property(x => x.TaxTotal).HasPrecision(18, 2);
             r.Property(x => x.OffAccount).HasPrecision(18, 2);
@@ -495,7 +495,7 @@ public sealed class DaltanoDbContext : DbContext
             tax.ToTable("tax_categories", t => t.HasCheckConstraint(
                 "ck_tax_categories_rate_range", "\"RatePercent\" >= 0 AND \"RatePercent\" <= 100"));
             tax.HasKey(t => t.Id);
-            tax.Property(t => t.Name).HasMaxLength(100).IsRequired();
+            tax.Property(t => t.Name).HasMaxLength(TaxCategory.NameMaxLength).IsRequired();
             tax.Property(t => t.NormalizedName).HasMaxLength(100).IsRequired();
             // One tax per normalised name — an exact match, so "VAT 18%" once.
             tax.HasIndex(t => t.NormalizedName).IsUnique();
@@ -512,10 +512,10 @@ public sealed class DaltanoDbContext : DbContext
             // always-identity, so only the database issues it.
             quotation.Property(q => q.Number).UseIdentityAlwaysColumn();
             quotation.HasIndex(q => q.Number).IsUnique();
-            quotation.Property(q => q.CustomerName).HasMaxLength(200);
-            quotation.Property(q => q.CustomerAddress).HasMaxLength(500);
-            quotation.Property(q => q.CustomerPhone).HasMaxLength(50);
-            quotation.Property(q => q.Note).HasMaxLength(500);
+            quotation.Property(q => q.CustomerName).HasMaxLength(Quotation.CustomerNameMaxLength);
+            quotation.Property(q => q.CustomerAddress).HasMaxLength(Quotation.CustomerAddressMaxLength);
+            quotation.Property(q => q.CustomerPhone).HasMaxLength(Quotation.CustomerPhoneMaxLength);
+            quotation.Property(q => q.Note).HasMaxLength(Quotation.NoteMaxLength);
             quotation.Property(q => q.Subtotal).HasPrecision(18, 2);
             quotation.Property(q => q.DiscountTotal).HasPrecision(18, 2);
             quotation.Property(q => q.Total).HasPrecision(18, 2);
@@ -548,7 +548,7 @@ public sealed class DaltanoDbContext : DbContext
         {
             till.ToTable("tills");
             till.HasKey(t => t.Id);
-            till.Property(t => t.Name).HasMaxLength(100).IsRequired();
+            till.Property(t => t.Name).HasMaxLength(Till.NameMaxLength).IsRequired();
             till.Property(t => t.MachineName).HasMaxLength(100);
             till.Property(t => t.KeyHash).HasMaxLength(64).IsRequired();
             // The unique index on the key hash means no two tills can hold the same key hash.
@@ -578,13 +578,13 @@ public sealed class DaltanoDbContext : DbContext
             settings.ToTable("business_settings", t => t.HasCheckConstraint("ck_business_settings_single_row", "\"Id\" = 1"));
             settings.HasKey(s => s.Id);
             settings.Property(s => s.Id).ValueGeneratedNever();
-            settings.Property(s => s.BusinessName).HasMaxLength(200).IsRequired();
+            settings.Property(s => s.BusinessName).HasMaxLength(ZalveRex.Api.Business.BusinessSettings.BusinessNameMaxLength).IsRequired();
             settings.Property(s => s.BusinessType).HasConversion<string>().HasMaxLength(32);
-            settings.Property(s => s.Phone).HasMaxLength(32);
-            settings.Property(s => s.Town).HasMaxLength(100);
-            settings.Property(s => s.PhoneAddress).HasMaxLength(300);
+            settings.Property(s => s.Phone).HasMaxLength(ZalveRex.Api.Business.BusinessSettings.PhoneMaxLength);
+            settings.Property(s => s.Town).HasMaxLength(ZalveRex.Api.Business.BusinessSettings.TownMaxLength);
+            settings.Property(s => s.PhoneAddress).HasMaxLength(ZalveRex.Api.Business.BusinessSettings.PhoneAddressMaxLength);
             // Comma-joined requested service codes.
-            settings.Property(s => s.RequestedServices).HasMaxLength(200);
+            settings.Property(s => s.RequestedServices).HasMaxLength(ZalveRex.Api.Business.BusinessSettings.RequestedServicesMaxLength);
             settings.Property(s => s.CurrencyCode).HasMaxLength(3).IsRequired();
             settings.Property(s => s.LogoContentType).HasMaxLength(32);
             // Not persisted columns.
@@ -705,7 +705,7 @@ public sealed class DaltanoDbContext : DbContext
             report.Property(r => r.AppliedQuantity).HasPrecision(18, 3);
             report.Property(r => r.Kind).HasConversion<string>().HasMaxLength(20);
             report.Property(r => r.Status).HasConversion<string>().HasMaxLength(20);
-            report.Property(r => r.Note).HasMaxLength(300);
+            report.Property(r => r.Note).HasMaxLength(FloorReport.NoteMaxLength);
             report.Property(r => r.AnswerNote).HasMaxLength(300);
             // Derived in code, not stored.
             report.Ignore(r => r.ChangesStock);
@@ -726,7 +726,7 @@ public sealed class DaltanoDbContext : DbContext
             handover.ToTable("staff_handovers");
             handover.HasKey(h => h.Id);
             handover.Property(h => h.Amount).HasPrecision(18, 2);
-            handover.Property(h => h.Note).HasMaxLength(200);
+            handover.Property(h => h.Note).HasMaxLength(Handover.NoteMaxLength);
             handover.Property(h => h.AnswerNote).HasMaxLength(200);
             handover.Property(h => h.Status).HasConversion<string>().HasMaxLength(20);
             // Leading column is the user, so listing one staffer's handovers by status is a seek
@@ -737,7 +737,7 @@ public sealed class DaltanoDbContext : DbContext
             // How the money changed hands, and where the slip points.
             handover.Property(h => h.Method).HasConversion<string>().HasMaxLength(20).HasDefaultValue(PaymentMethod.Cash);
             handover.Property(h => h.Reference).HasMaxLength(40);
-            handover.Property(h => h.Label).HasMaxLength(80);
+            handover.Property(h => h.Label).HasMaxLength(Handover.LabelMaxLength);
             handover.HasIndex(h => h.TabId);
         });
 
@@ -747,7 +747,7 @@ public sealed class DaltanoDbContext : DbContext
             tip.ToTable("staff_tips");
             tip.HasKey(t => t.Id);
             tip.Property(t => t.Amount).HasPrecision(18, 2);
-            tip.Property(t => t.Note).HasMaxLength(200);
+            tip.Property(t => t.Note).HasMaxLength(Tip.NoteMaxLength);
             tip.Property(t => t.Method).HasConversion<string>().HasMaxLength(20);
             // Pairs a user with PaidOutAt, so unpaid tips (null PaidOutAt) for one staffer are
             // found by index.
@@ -765,7 +765,7 @@ public sealed class DaltanoDbContext : DbContext
             part.HasKey(a => a.ProductId);
             part.Property(a => a.PartNumber).HasMaxLength(255);
             part.Property(a => a.OemNumber).HasMaxLength(255);
-            part.Property(a => a.Brand).HasMaxLength(100);
+            part.Property(a => a.Brand).HasMaxLength(ZalveRex.Api.AutoParts.AutoPartDetails.BrandMaxLength);
             // Plain indexes for exact part/OEM lookups.
             part.HasIndex(a => a.PartNumber);
             part.HasIndex(a => a.OemNumber);
@@ -776,7 +776,7 @@ public sealed class DaltanoDbContext : DbContext
         {
             fitment.ToTable("auto_part_fitments");
             fitment.HasKey(f => f.Id);
-            fitment.Property(f => f.Note).HasMaxLength(255);
+            fitment.Property(f => f.Note).HasMaxLength(AutoPartFitment.NoteMaxLength);
             // A make or model still fitted to a part can't be deleted.
             fitment.HasOne(f => f.Make).WithMany().HasForeignKey(f => f.MakeId).OnDelete(DeleteBehavior.Restrict);
             // Restrict on both the make and the model keeps a make or model in use by a fitment
@@ -790,7 +790,7 @@ public sealed class DaltanoDbContext : DbContext
         {
             make.ToTable("vehicle_makes");
             make.HasKey(m => m.Id);
-            make.Property(m => m.Name).HasMaxLength(100).IsRequired();
+            make.Property(m => m.Name).HasMaxLength(VehicleMake.NameMaxLength).IsRequired();
             make.Property(m => m.NormalizedName).HasMaxLength(100).IsRequired();
             // Make names are unique after normalisation.
             make.HasIndex(m => m.NormalizedName).IsUnique();
@@ -802,7 +802,7 @@ public sealed class DaltanoDbContext : DbContext
         {
             model.ToTable("vehicle_models");
             model.HasKey(m => m.Id);
-            model.Property(m => m.Name).HasMaxLength(100).IsRequired();
+            model.Property(m => m.Name).HasMaxLength(VehicleModel.NameMaxLength).IsRequired();
             model.Property(m => m.NormalizedName).HasMaxLength(100).IsRequired();
             // Model names are unique within a make only, so the same model name may exist under
             // two makes.

@@ -113,7 +113,7 @@ public static class JobCardModel
 			job.Property((JobCard j) => j.Plate).HasMaxLength(20);
 			job.Property((JobCard j) => j.VehicleMake).HasMaxLength(100);
 			job.Property((JobCard j) => j.VehicleModel).HasMaxLength(100);
-			job.Property((JobCard j) => j.Note).HasMaxLength(1000);
+			job.Property((JobCard j) => j.Note).HasMaxLength(JobCard.NoteMaxLength);
 			job.Property((JobCard j) => j.Deposit).HasPrecision(18, 2);
 			job.Property((JobCard j) => j.DepositMethod).HasConversion<string>().HasMaxLength(20);
 			job.Property((JobCard j) => j.DepositReference).HasMaxLength(100);
@@ -145,8 +145,8 @@ public static class JobCardModel
 			line.HasKey((JobCardLine l) => l.Id);
 			line.Property((JobCardLine l) => l.Kind).HasConversion<string>().HasMaxLength(16);
 			line.Property((JobCardLine l) => l.Sku).HasMaxLength(64);
-			line.Property((JobCardLine l) => l.Description).HasMaxLength(200).IsRequired();
-			line.Property((JobCardLine l) => l.Mechanic).HasMaxLength(100);
+			line.Property((JobCardLine l) => l.Description).HasMaxLength(JobCardLine.DescriptionMaxLength).IsRequired();
+			line.Property((JobCardLine l) => l.Mechanic).HasMaxLength(JobCardLine.MechanicMaxLength);
 			// Quantity keeps three decimals, such as 1.250 for fractional amounts. Prices keep
 			// two.
 			line.Property((JobCardLine l) => l.Quantity).HasPrecision(18, 3);
@@ -160,14 +160,14 @@ public static class JobCardModel
 		{
 			car.ToTable("customer_vehicles");
 			car.HasKey((CustomerVehicle c) => c.Id);
-			car.Property((CustomerVehicle c) => c.Plate).HasMaxLength(20).IsRequired();
+			car.Property((CustomerVehicle c) => c.Plate).HasMaxLength(CustomerVehicle.PlateMaxLength).IsRequired();
 			// A plate can belong to only one vehicle record. A second vehicle with the same plate
 			// fails on save.
 			car.HasIndex((CustomerVehicle c) => c.Plate).IsUnique();
 			car.Property((CustomerVehicle c) => c.PlateText).HasMaxLength(20).IsRequired();
 			car.Property((CustomerVehicle c) => c.Make).HasMaxLength(100).IsRequired();
 			car.Property((CustomerVehicle c) => c.Model).HasMaxLength(100);
-			car.Property((CustomerVehicle c) => c.Note).HasMaxLength(300);
+			car.Property((CustomerVehicle c) => c.Note).HasMaxLength(CustomerVehicle.NoteMaxLength);
 			// Deleting a customer keeps their vehicles and clears the CustomerId link.
 			car.HasOne((CustomerVehicle c) => c.Customer).WithMany().HasForeignKey((CustomerVehicle c) => c.CustomerId)
 				.OnDelete(DeleteBehavior.SetNull);
