@@ -32,7 +32,7 @@ public static partial class TabularReports
         if (reasonCode is not null)
             filterLabels.Add($"Reason: {StockReasons.Find(reasonCode).Name}");
 
-        var raw = await db.Shops.AsNoTracking().OrderBy(s => s.Name).Select(s => new { s.Id, s.Name }).ToListAsync(cancellationToken);
+        var shops = await db.Shops.AsNoTracking().OrderBy(s => s.Name).Select(s => new { s.Id, s.Name }).ToListAsync(cancellationToken);
         // A blank shop or "all" in any case selects every shop; "main" selects the main shop,
         // which has a null shop id.
         var allShops = string.IsNullOrWhiteSpace(shop) || shop.Trim().Equals("all", StringComparison.OrdinalIgnoreCase);
@@ -41,15 +41,15 @@ public static partial class TabularReports
         {
             // A shop value that is neither a Guid nor a listed shop id is rejected; the main shop
             // is never in this list.
-            if (!Guid.TryParse(shop, out var parsed) || raw.All(s => s.Id != parsed))
+            if (!Guid.TryParse(shop, out var parsed) || shops.All(s => s.Id != parsed))
                 return Results.ValidationProblem(new Dictionary<string, string[]> { ["shop"] = ["Unknown shop."] });
 
             shopId = parsed;
         }
         // Grouping only applies to all shops, and is skipped when no shops are listed.
-        var grouped = allShops && groupByShop == true && raw.Count > 0;
-        if (raw.Count > 0)
-            filterLabels.Add(allShops ? grouped ? "All shops, grouped by shop" : "All shops" : $"Shop: {(shopId is null ? "Main shop" : raw.First(s => s.Id == shopId).Name)}");
+        var grouped = allShops && groupByShop == true && shops.Count > 0;
+        if (shops.Count > 0)
+            filterLabels.Add(allShops ? grouped ? "All shops, grouped by shop" : "All shops" : $"Shop: {(shopId is null ? "Main shop" : shops.First(s => s.Id == shopId).Name)}");
 
         // The period is built before the date check so the filter labels are complete; reports
         // that do not use a period accept missing dates.
@@ -63,16 +63,15 @@ public static partial class TabularReports
             // The main shop always comes first, then shops in name order, each run as a
             // single-shop report.
             var candidates = new List<(Guid? Id, string Title)> { (null, "Main shop") };
-            candidates.AddRange(raw.Select(s => ((Guid?)s.Id, s.Name)));
+            candidates.AddRange(shops.Select(s => ((Guid?)s.Id, s.Name)));
             foreach (var candidate in candidates)
                 sections.Add((candidate.Title, await RunAsync(key, db, info, period with { AllShops = false, ShopId = candidate.Id }, cancellationToken)));
             // The combined all-shops run is passed to GroupByShop together with the per-shop
             // sections.
-            var first = await RunAsync(key, db, info, period, cancellationToken);
-            return Results.Ok(GroupByShop(first, sections));
+            var overall = await RunAsync(key, db, info, period, cancellationToken);
+            return Results.Ok(GroupByShop(overall, sections));
         }
 
-        var ret = await RunAsync(key, db, info, period, cancellationToken);
-        return Results.Ok(ret);
+        return Results.Ok(await RunAsync(key, db, info, period, cancellationToken));
     }
 }

@@ -39,7 +39,7 @@ public static partial class TabularReports
         var rows = await tabs.ToListAsync(ct);
         // Both user ids of every tab go into one set, so the display names come from one extra
         // query and not one per row; a tab without a user adds nothing.
-        var userIds = rows.SelectMany(t => (IEnumerable<Guid?>)new[] { t.OpenedByUserId, t.LeftUnpaidByUserId })
+        var userIds = rows.SelectMany(t => new[] { t.OpenedByUserId, t.LeftUnpaidByUserId })
             .OfType<Guid>().Distinct().ToList();
 
         var names = await db.Users.AsNoTracking()

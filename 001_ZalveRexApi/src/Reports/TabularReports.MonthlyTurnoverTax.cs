@@ -31,7 +31,7 @@ public static partial class TabularReports
 
         // RATE is held as a percentage, 5 meaning 5%, and the column header and note print it
         // through the format "0.##".
-        const decimal RATE = 5m;   // rate in per cent
+        const decimal RATE = ZalveRex.Api.Business.TaxRules.TurnoverTaxPercent;   // rate in per cent
 
         // Months come from both lists, so a month that has only returns still gets a row, with a
         // negative turnover and a negative tax.
@@ -39,7 +39,7 @@ public static partial class TabularReports
             .Concat(returns.Select(r => period.Local(r.CreatedAt, "yyyy-MM")))
             .Distinct().Order().ToList();
         var rows = new List<ReportRow>();
-        decimal tS = 0, tR = 0, tTax = 0;
+        decimal totalSales = 0, totalReturns = 0, totalTax = 0;
         foreach (var month in months)
         {
             var gross  = sales.Where(s => period.Local(s.CreatedAt, "yyyy-MM") == month).Sum(s => s.Total);
@@ -49,12 +49,12 @@ public static partial class TabularReports
             // row's tax can differ slightly from the rate applied to total turnover. At 5%, a
             // turnover of 1234.50 gives a tax of 61.725 before rounding.
             var tax    = Money.Round(net * RATE / 100m);
-            tS += gross; tR += ret; tTax += tax;
+            totalSales += gross; totalReturns += ret; totalTax += tax;
             rows.Add(new(new[] { month, K(gross), K(ret), K(net), K(tax) }));
         }
         // When there are no sales or returns in the period, this Total row of zeros is the only
         // row.
-        rows.Add(new(new[] { "Total", K(tS), K(tR), K(tS - tR), K(tTax) }, "total"));
+        rows.Add(new(new[] { "Total", K(totalSales), K(totalReturns), K(totalSales - totalReturns), K(totalTax) }, "total"));
 
         return Table(info, period,
         [

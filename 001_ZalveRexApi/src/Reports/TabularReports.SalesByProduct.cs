@@ -32,11 +32,11 @@ public static partial class TabularReports
         var categories = productInfo.ToDictionary(p => p.Key, p => p.Value.Category);
         // Lines whose product id is not found in Products, or that the category filter leaves out,
         // are left out here, so they appear in no group, subtotal or grand total.
-        var rows2 = rows.Where(l => productInfo.TryGetValue(l.ProductId, out var p) && period.Includes(l.ProductId, p.CategoryId)).ToList();
+        var includedRows = rows.Where(l => productInfo.TryGetValue(l.ProductId, out var p) && period.Includes(l.ProductId, p.CategoryId)).ToList();
         var output = new List<ReportRow>();
         // False sorts before true, so "(no category)" always comes last and named categories
         // follow in alphabetical order.
-        foreach (var group in rows2.GroupBy(l => categories[l.ProductId] ?? "(no category)").OrderBy(g => g.Key == "(no category)").ThenBy(g => g.Key))
+        foreach (var group in includedRows.GroupBy(l => categories[l.ProductId] ?? "(no category)").OrderBy(g => g.Key == "(no category)").ThenBy(g => g.Key))
         {
             // Blank cells keep every row at six columns to match the headers.
             output.Add(new ReportRow(new[] { group.Key, "", "", "", "", "" }, "group"));
@@ -45,7 +45,7 @@ public static partial class TabularReports
             output.Add(new ReportRow(new[] { "", group.Key + " subtotal", Q(group.Sum(x => x.Quantity)), K(group.Sum(x => x.Discount)), K(group.Sum(x => x.Tax)), K(group.Sum(x => x.Total)) }, "subtotal"));
         }
         // Summed over the same kept rows, so this equals the sum of the subtotals.
-        output.Add(new ReportRow(new[] { "Total", "", Q(rows2.Sum(x => x.Quantity)), K(rows2.Sum(x => x.Discount)), K(rows2.Sum(x => x.Tax)), K(rows2.Sum(x => x.Total))}, "total"));
+        output.Add(new ReportRow(new[] { "Total", "", Q(includedRows.Sum(x => x.Quantity)), K(includedRows.Sum(x => x.Discount)), K(includedRows.Sum(x => x.Tax)), K(includedRows.Sum(x => x.Total))}, "total"));
         return Table(info,
             period, new[] { L("SKU", 1.3f), L("Product", 3), R("Qty", .7f), R("Discount", 1.1f), R("Tax", 1.1f), R("Sales", 1.3f) }, output,
             new[] { "Grouped by each product's current category. Sales values include tax." });

@@ -18,7 +18,7 @@ public static partial class TabularReports
         var q = db.StockMovements.AsNoTracking()
             .Where(x => period.AllShops || x.ShopId == period.ShopId)
             .Where(m => m.CreatedAt >= period.FromUtc && m.CreatedAt < period.ToUtc);
-        if (period.ProductId is not null) q = q.Where(m => (Guid?)m.ProductId == period.ProductId);
+        if (period.ProductId is not null) q = q.Where(m => m.ProductId == period.ProductId);
         if (period.ReasonCode is not null)
         {
             var reason = StockReasons.Find(period.ReasonCode);

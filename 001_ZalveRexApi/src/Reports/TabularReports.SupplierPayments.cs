@@ -16,7 +16,7 @@ public static partial class TabularReports
     public static async Task<ReportTable> SupplierPayments(DaltanoDbContext db, Period period, ReportInfo info, CancellationToken ct)
     {
         // The period is half-open: a payment exactly at ToUtc falls in the next period.
-        var raws = await db.SupplierPayments.AsNoTracking()
+        var payments = await db.SupplierPayments.AsNoTracking()
             .Where(x => period.AllShops || x.ShopId == period.ShopId)
             .Where(p => p.PaidAt >= period.FromUtc && p.PaidAt < period.ToUtc)
             .OrderBy(p => p.PaidAt)
@@ -31,7 +31,7 @@ public static partial class TabularReports
             })
             .ToListAsync(ct);
 
-        var rows = raws.Select(p => new ReportRow(new[]
+        var rows = payments.Select(p => new ReportRow(new[]
             {
                 period.Local(p.PaidAt), p.SupplierName, "#" + p.Number.ToString(Invariant), MethodName(p.Method),
                 p.Reference ?? "", K(p.Amount)
@@ -46,7 +46,7 @@ public static partial class TabularReports
                 {
                     "", "", "",
                     MethodName(method), "Subtotal",
-                    K(raws.Where(p => p.Method == method).Sum(p => p.Amount))
+                    K(payments.Where(p => p.Method == method).Sum(p => p.Amount))
                 },
                 "subtotal"));
 
@@ -55,7 +55,7 @@ public static partial class TabularReports
             new[]
             {
                 "Total", "", "", "", "",
-                K(raws.Sum(p => p.Amount))
+                K(payments.Sum(p => p.Amount))
             },
             "total"));
 
