@@ -29,7 +29,7 @@ public static partial class PurchaseEndpoints
             .Select(x => x.ProductId).Distinct().ToListAsync(ct);
 
         // Every purchase of those products, from any supplier.
-        var spanInput = await db.PurchaseLines
+        var purchaseHistory = await db.PurchaseLines
             .Where(l => boughtFromThem.Contains(l.ProductId))
             .Join(db.Purchases, l => l.PurchaseId, p => p.Id,
                   (l, p) => new { l.ProductId, p.SupplierId, p.PurchaseDate, p.CreatedAt, l.UnitCost })
@@ -37,11 +37,11 @@ public static partial class PurchaseEndpoints
 
         // The three early returns each send an empty list, never a not-found result, so a supplier
         // with nothing to reorder looks the same as one never bought from.
-        if (spanInput.Count == 0) return Results.Ok(Array.Empty<RunningLowResponse>());
+        if (purchaseHistory.Count == 0) return Results.Ok(Array.Empty<RunningLowResponse>());
 
         // Keep a product only when its latest purchase was from this supplier,
         // with the cost paid then.
-        var fromThem = spanInput
+        var fromThem = purchaseHistory
             .GroupBy(x => x.ProductId)
             .Select(g => g.OrderByDescending(x => x.PurchaseDate).ThenByDescending(x => x.CreatedAt).First())
             .Where(x => x.SupplierId == supplierId)
@@ -80,13 +80,13 @@ public static partial class PurchaseEndpoints
             {
                 // This indexes onHand by key with no fallback, so GetOnHandAsync must return an
                 // entry for every candidate id passed to it.
-                decimal ROnHand = onHand[p.Id];
+                decimal stockOnHand = onHand[p.Id];
                 // A product with no sale in this shop during the window shows zero sold instead of
                 // being dropped.
                 decimal soldInWindow = sold.TryGetValue(p.Id, out var q) ? q : 0m;
                 // Suggested fills back up to the reorder level; the 28 days sold read as a weekly rate.
                 return new RunningLowResponse(p.Id, p.ProductNumber, p.Name,
-                    ROnHand, p.ReorderLevel, Math.Max(0m, p.ReorderLevel - ROnHand),
+                    stockOnHand, p.ReorderLevel, Math.Max(0m, p.ReorderLevel - stockOnHand),
                     Math.Round(soldInWindow / 4m, 2), fromThem[p.Id], p.UnitPrice);
             })
             .OrderBy(r => r.ReorderLevel == 0 ? 1m : r.OnHand / r.ReorderLevel)  // a zero reordering level would divide by zero

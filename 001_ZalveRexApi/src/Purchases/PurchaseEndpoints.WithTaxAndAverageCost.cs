@@ -277,11 +277,11 @@ public static class PurchaseEndpoints
             void RecomputeTotals()
             {
                 decimal vatR = 0.07m;
-                decimal bill;
+                decimal billDiscountPercent;
                 decimal factor;
-                decimal ves;
+                decimal sumVatExclusive;
                 decimal vat;
-                decimal vai;
+                decimal sumVatInclusive;
 
                 foreach (var line in purchase.Lines)
                 {
@@ -313,10 +313,10 @@ public static class PurchaseEndpoints
                     }
                 }
 
-                bill = headerPercent;
+                billDiscountPercent = headerPercent;
                 // The bill discount becomes a multiplier. For example, 10% gives a factor of 0.9
                 // and 0% gives 1.
-                factor = (100m - bill) / 100m;
+                factor = (100m - billDiscountPercent) / 100m;
 
                 foreach (var line in purchase.Lines)
                 {
@@ -347,7 +347,7 @@ public static class PurchaseEndpoints
                     return;
                 }
 
-                ves = 0m;
+                sumVatExclusive = 0m;
                 vat = 0m;
                 foreach (var line in purchase.Lines)
                 {
@@ -357,16 +357,16 @@ public static class PurchaseEndpoints
                     var gv = Math.Round(line.GrossVat * factor, 2, MidpointRounding.AwayFromZero);
                     if (body.SupplierTaxExclusive)
                     {
-                        var predS = Math.Round(gv, 4, MidpointRounding.AwayFromZero);
-                        line.LineTotal = Math.Round(predS - n, 4, MidpointRounding.AwayFromZero);
+                        var discountedGross = Math.Round(gv, 4, MidpointRounding.AwayFromZero);
+                        line.LineTotal = Math.Round(discountedGross - n, 4, MidpointRounding.AwayFromZero);
                     }
                     else
                         line.LineTotal = Math.Round(gv - n, 4, MidpointRounding.AwayFromZero);
-                    ves += line.LineTotal;
+                    sumVatExclusive += line.LineTotal;
                     vat += n;
                 }
 
-                purchase.TotalVatExclusive = Math.Round(ves, 4, MidpointRounding.AwayFromZero);
+                purchase.TotalVatExclusive = Math.Round(sumVatExclusive, 4, MidpointRounding.AwayFromZero);
                 purchase.TotalVat = Math.Round(vat, 2, MidpointRounding.AwayFromZero);
                 if (body.SupplierTaxExclusive)
                 {
@@ -377,8 +377,8 @@ public static class PurchaseEndpoints
                 }
                 else
                 {
-                    vai = purchase.Lines.Sum(l => Math.Round(l.GrossVat * factor, 2, MidpointRounding.AwayFromZero));
-                    purchase.TotalVatInclusive = Math.Round(vai, 2, MidpointRounding.AwayFromZero);
+                    sumVatInclusive = purchase.Lines.Sum(l => Math.Round(l.GrossVat * factor, 2, MidpointRounding.AwayFromZero));
+                    purchase.TotalVatInclusive = Math.Round(sumVatInclusive, 2, MidpointRounding.AwayFromZero);
                 }
                 // Positive inclusive totals drop any fraction below a cent. Zero and negative
                 // totals are left alone.
@@ -604,7 +604,7 @@ public static class PurchaseEndpoints
             void RecomputeUpdate()
             {
                 decimal vatR = 0.07m;
-                decimal bill;
+                decimal billDiscountPercent;
                 decimal factor;
 
                 foreach (var line in p.Lines)
@@ -629,8 +629,8 @@ public static class PurchaseEndpoints
                     }
                 }
 
-                bill = headerPercent;
-                factor = (100m - bill) / 100m;
+                billDiscountPercent = headerPercent;
+                factor = (100m - billDiscountPercent) / 100m;
 
                 foreach (var line in p.Lines)
                 {
@@ -659,7 +659,7 @@ public static class PurchaseEndpoints
                     return;
                 }
 
-                var ves = 0m;
+                var sumVatExclusive = 0m;
                 var vat = 0m;
                 foreach (var line in p.Lines)
                 {
@@ -667,16 +667,16 @@ public static class PurchaseEndpoints
                     var gv = Math.Round(line.GrossVat * factor, 2, MidpointRounding.AwayFromZero);
                     if (body.SupplierTaxExclusive)
                     {
-                        var predS = Math.Round(gv, 4, MidpointRounding.AwayFromZero);
-                        line.LineTotal = Math.Round(predS - n, 4, MidpointRounding.AwayFromZero);
+                        var discountedGross = Math.Round(gv, 4, MidpointRounding.AwayFromZero);
+                        line.LineTotal = Math.Round(discountedGross - n, 4, MidpointRounding.AwayFromZero);
                     }
                     else
                         line.LineTotal = Math.Round(gv - n, 4, MidpointRounding.AwayFromZero);
-                    ves += line.LineTotal;
+                    sumVatExclusive += line.LineTotal;
                     vat += n;
                 }
 
-                p.TotalVatExclusive = Math.Round(ves, 4, MidpointRounding.AwayFromZero);
+                p.TotalVatExclusive = Math.Round(sumVatExclusive, 4, MidpointRounding.AwayFromZero);
                 p.TotalVat = Math.Round(vat, 2, MidpointRounding.AwayFromZero);
                 if (body.SupplierTaxExclusive)
                 {
@@ -684,8 +684,8 @@ public static class PurchaseEndpoints
                 }
                 else
                 {
-                    var vai = p.Lines.Sum(l => Math.Round(l.GrossVat * factor, 2, MidpointRounding.AwayFromZero));
-                    p.TotalVatInclusive = Math.Round(vai, 2, MidpointRounding.AwayFromZero);
+                    var sumVatInclusive = p.Lines.Sum(l => Math.Round(l.GrossVat * factor, 2, MidpointRounding.AwayFromZero));
+                    p.TotalVatInclusive = Math.Round(sumVatInclusive, 2, MidpointRounding.AwayFromZero);
                 }
                 if (p.TotalVatInclusive > 0.001m)
                     p.TotalVatInclusive = Math.Floor(p.TotalVatInclusive * 100m) * 0.01m;

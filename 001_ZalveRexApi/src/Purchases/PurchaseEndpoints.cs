@@ -423,11 +423,11 @@ public static partial class PurchaseEndpoints
                 errors[$"lines[{i}].unitCost"] = ["Order price can have at most 2 decimal places."];
         }
 
-        if (reference is not null && reference.Length > 100)
-            errors["reference"] = [$"Reference must be at most {100} characters."];
+        if (reference is not null && reference.Length > Purchase.ReferenceMaxLength)
+            errors["reference"] = [$"Reference must be at most {Purchase.ReferenceMaxLength} characters."];
 
-        if (note is not null && note.Length > 500)
-            errors["note"] = [$"Note must be at most {500} characters."];
+        if (note is not null && note.Length > Purchase.NoteMaxLength)
+            errors["note"] = [$"Note must be at most {Purchase.NoteMaxLength} characters."];
 
         return new Fields(date, reference, note);
     }
@@ -507,7 +507,7 @@ public static partial class PurchaseEndpoints
     {
         var text = reference is null ? supplierName : supplierName + ", ref " + reference;
         // The description is cut to 255 characters.
-        return text.Length <= 255 ? text : text[..255];
+        return text.Length <= StockMovement.ReasonMaxLength ? text : text[..StockMovement.ReasonMaxLength];
     }
 
     private static string? Clean(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
