@@ -7,10 +7,10 @@ namespace ZalveRex.Api.Bar;
 
 /// Bar choices: the guest picks from option groups on an item, e.g. nshima or rice, or extras.
 ///
-/// §1 Data: choice groups with their options, linked to products through
+/// Data: choice groups with their options, linked to products through
 /// `bar_product_choice_groups` (product x group pair - the same product may take many groups: nshima/rice +
 /// extras), plus a snapshot of the picks on the order line.
-/// §2 API: CRUD of groups; the group's products are sent with it (set = replace). Endpoints under /admin/bar.
+/// API: CRUD of groups; the group's products are sent with it (set = replace). Endpoints under /admin/bar.
 /// `ExtraPrice` is the surcharge added to the product price; it is resolved per line together with
 /// the text snapshot, so the bill already holds the surcharge in its total.
 public static class BarChoices
@@ -27,7 +27,7 @@ public static class BarChoices
         {
             group.ToTable("bar_choice_groups");
             group.HasKey(g => g.Id);
-            group.Property(g => g.Name).HasMaxLength(60).IsRequired();
+            group.Property(g => g.Name).HasMaxLength(ChoiceGroup.NameMaxLength).IsRequired();
             group.HasMany(g => g.Options).WithOne()
                 .HasForeignKey(o => o.GroupId).OnDelete(DeleteBehavior.Cascade);
         });
@@ -37,7 +37,7 @@ public static class BarChoices
             option.ToTable("bar_choice_options", t => t.HasCheckConstraint(
                 "ck_bar_choice_options_extra_not_negative", "\"ExtraPrice\" >= 0"));
             option.HasKey(o => o.Id);
-            option.Property(o => o.Name).HasMaxLength(60).IsRequired();
+            option.Property(o => o.Name).HasMaxLength(ChoiceOption.NameMaxLength).IsRequired();
             option.Property(o => o.ExtraPrice).HasPrecision(18, 2);
         });
 
@@ -180,9 +180,9 @@ public static class BarChoices
         {
             errors["name"] = ["Give the choice a name, e.g. Starch or Extras."];
         }
-        else if (name.Length > 60)
+        else if (name.Length > ChoiceGroup.NameMaxLength)
         {
-            errors["name"] = [$"At most {60} characters."];
+            errors["name"] = [$"At most {ChoiceGroup.NameMaxLength} characters."];
         }
         // Options with a blank name are dropped before counting, so a list of only blanks fails as
         // "add at least one".
@@ -195,9 +195,9 @@ public static class BarChoices
         {
             errors["options"] = [$"At most {MaxOptions} options."];
         }
-        else if (options.Any(o => Clean(o.Name)!.Length > 60))
+        else if (options.Any(o => Clean(o.Name)!.Length > ChoiceOption.NameMaxLength))
         {
-            errors["options"] = [$"Each option at most {60} characters."];
+            errors["options"] = [$"Each option at most {ChoiceOption.NameMaxLength} characters."];
         }
         else if (options.Any(o => o.ExtraPrice is < 0
             || (o.ExtraPrice is { } price && !Money.HasAtMostTwoDecimals(price))))

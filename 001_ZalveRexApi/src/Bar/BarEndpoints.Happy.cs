@@ -33,7 +33,7 @@ public static partial class BarEndpoints
         var name = Clean(request.Name);
         if (name is null)
             errors["name"] = ["Name is required, e.g. \"After work\"."];
-        else if (name.Length > 80)
+        else if (name.Length > HappyHour.NameMaxLength)
             errors["name"] = ["Name must be at most 80 characters."];
 
         // Days is a 7-bit mask, one bit per weekday; 0 means no day, and above 127 sets a bit no

@@ -163,9 +163,9 @@ public static partial class BarEndpoints
 
         if (name is null)
             return Invalid("name", "Table name is required, e.g. \"Table 4\".");
-        if (name.Length > 50)
+        if (name.Length > BarTable.NameMaxLength)
             return Invalid("name", "Table name must be at most 50 characters.");
-        if (area is not null && area.Length > 50)
+        if (area is not null && area.Length > BarTable.AreaMaxLength)
             return Invalid("area", "Area must be at most 50 characters.");
 
         // The duplicate check ignores case and skips the table itself, so renaming "table 4" to
@@ -346,7 +346,7 @@ public static partial class BarEndpoints
         var note = Clean(request.Note);
         if (note is null)
             return Invalid("note", "Say what happened, e.g. left around 22:30.");
-        if (note.Length > 300)
+        if (note.Length > BarTab.NoteMaxLength)
             return Invalid("note", "At most 300 characters.");
 
         var tab = await LoadTabAsync(db, id, track: true, ct);
@@ -416,9 +416,9 @@ public static partial class BarEndpoints
         // name.
         if (tableId is null && name is null)
             return Invalid("name", "Choose a table or type a name for the tab.");
-        if (name is not null && name.Length > 80)
+        if (name is not null && name.Length > BarTab.NameMaxLength)
             return Invalid("name", "Name must be at most 80 characters.");
-        if (note is not null && note.Length > 300)
+        if (note is not null && note.Length > BarTab.NoteMaxLength)
             return Invalid("note", "Note must be at most 300 characters.");
 
         // Only active tables can take a tab; an inactive table is treated as missing.
@@ -500,7 +500,7 @@ public static partial class BarEndpoints
                 errors[$"lines[{i}].quantity"] = ["Quantity can have at most 3 decimal places."];
 
             var note = Clean(line.Note);
-            if (note is not null && note.Length > 200)
+            if (note is not null && note.Length > BarTabLine.NoteMaxLength)
                 errors[$"lines[{i}].note"] = ["Note must be at most 200 characters."];
         }
 
@@ -561,7 +561,7 @@ public static partial class BarEndpoints
         // The options picked for each line.
         var picked = await BarChoices.ResolveAsync(
             db,
-            lineRequests.Select(l => (l.ProductId!.Value, (IReadOnlyList<Guid>)l.Choices)).ToList(),
+            lineRequests.Select(l => (l.ProductId!.Value, l.Choices)).ToList(),
             errors, "lines", ct);
 
         // Unknown and inactive products are collected as errors and skipped, so the round is
@@ -728,7 +728,7 @@ public static partial class BarEndpoints
         var reason = Clean(request.Reason);
         if (reason is null)
             return Invalid("reason", "Give a reason, e.g. \"Wrong drink\" or \"Spilled\".");
-        if (reason.Length > 200)
+        if (reason.Length > BarTabLine.VoidReasonMaxLength)
             return Invalid("reason", "Reason must be at most 200 characters.");
 
         await using var transaction = await db.Database.BeginTransactionAsync(ct);
@@ -855,7 +855,7 @@ public static partial class BarEndpoints
         // Stock is only enforced when the business switches it on; without a settings row nothing
         // is enforced.
         var enforce = await db.BusinessSettings.AsNoTracking()
-            .Where(s => s.Id == 1)
+            .Where(s => s.Id == BusinessSettings.SingletonId)
             .Select(s => s.StopSalesWhenOutOfStock)
             .FirstOrDefaultAsync(ct);
 
@@ -864,17 +864,17 @@ public static partial class BarEndpoints
 
         var onHand = await StockLevels.GetOnHandAsync(db, needed.Keys, shopId, ct);
         // The indexer assumes GetOnHandAsync returns an entry for every key asked for.
-        var short1 = needed.Where(n => onHand[n.Key] < n.Value).ToList();
+        var shortages = needed.Where(n => onHand[n.Key] < n.Value).ToList();
 
-        if (short1.Count == 0)
+        if (shortages.Count == 0)
             return [];
 
-        var ids = short1.Select(n => n.Key).ToList();
+        var ids = shortages.Select(n => n.Key).ToList();
         var names = await db.Products.AsNoTracking()
             .Where(p => ids.Contains(p.Id))
             .ToDictionaryAsync(p => p.Id, p => p.Name, ct);
 
-        return short1
+        return shortages
             .Select(n => $"Not enough stock for \"{names.GetValueOrDefault(n.Key, "?")}\": "
                          + $"{onHand[n.Key]:0.###} on hand, {n.Value:0.###} needed.")
             .ToArray();

@@ -38,7 +38,7 @@ public static class BarModel
             tab.Property(t => t.LeftUnpaidNote).HasMaxLength(BarTab.NoteMaxLength);
             tab.HasIndex(t => t.LeftUnpaidAt);
             tab.HasIndex(t => t.QrCustomer);
-            tab.Property(t => t.RegularCode).HasMaxLength(6);
+            tab.Property(t => t.RegularCode).HasMaxLength(Regulars.CodeLength);
             tab.HasIndex(t => t.RegularCode);
 
             tab.HasOne(t => t.Table).WithMany().HasForeignKey(t => t.TableId).OnDelete(DeleteBehavior.Restrict);
@@ -55,7 +55,7 @@ public static class BarModel
             line.Property(l => l.Quantity).HasPrecision(18, 3);
             line.Property(l => l.UnitPrice).HasPrecision(18, 2);
             line.Property(l => l.Note).HasMaxLength(BarTabLine.NoteMaxLength);
-            line.Property(l => l.Choices).HasMaxLength(300);
+            line.Property(l => l.Choices).HasMaxLength(BarChoices.TextMaxLength);
             line.Property(l => l.VoidReason).HasMaxLength(BarTabLine.VoidReasonMaxLength);
             line.Property(l => l.Status).HasConversion<string>().HasMaxLength(16);
             // Computed in memory from Quantity and UnitPrice, so it cannot be used in a database

@@ -56,7 +56,7 @@ public sealed class BarRoomBooking
     /// <summary>How the deposit was paid. Null while it is only promised.</summary>
     public PaymentMethod? DepositMethod { get; set; }
 
-    [MaxLength(120)] public string? DepositReference { get; set; }
+    [MaxLength(DepositReferenceMaxLength)] public string? DepositReference { get; set; }
 
     public DateTimeOffset? DepositReceivedAt { get; set; }
 
@@ -78,7 +78,7 @@ public sealed class BarRoomBooking
     public DateTimeOffset CreatedAt { get; set; }
 
     /// <summary>Why it was cancelled or refunded. A book with no why is unanswerable.</summary>
-    [MaxLength(300)] public string? CancelReason { get; set; }
+    [MaxLength(CancelReasonMaxLength)] public string? CancelReason { get; set; }
 
     /// <summary>True when a deposit was promised but never taken.</summary>
     public bool DepositOpen => Deposit > 0m && DepositSaleId is null;

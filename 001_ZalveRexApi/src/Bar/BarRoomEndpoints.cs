@@ -11,7 +11,7 @@ using ZalveRex.Api.Users;
 
 namespace ZalveRex.Api.Bar;
 
-/// <summary>The bar's rooms for hire, and the bookings for them (v1.3.18).</summary>
+/// <summary>The bar's rooms for hire, and the bookings for them.</summary>
 public static class BarRoomEndpoints
 {
     public static void Map(RouteGroupBuilder bar)
@@ -30,7 +30,7 @@ public static class BarRoomEndpoints
         bar.MapPost("/bookings/{id:guid}/check-in", CheckInAsync);
         bar.MapPost("/bookings/{id:guid}/cancel", CancelBookingAsync);
 
-        bar.MapGet("/tabs/{id:guid}/room-charge", GetRoomChargeAsync);   // What the bill page shows (§30)
+        bar.MapGet("/tabs/{id:guid}/room-charge", GetRoomChargeAsync);   // What the bill page shows
     }
 
     // ---- Rooms -----------------------------------------------------------------------------
@@ -162,9 +162,9 @@ public static class BarRoomEndpoints
         if (request.TableId is null || !await db.BarRooms.AnyAsync(r => r.TableId == request.TableId, ct))
             errors["tableId"] = ["Choose a room."];
         if (name is null) errors["customerName"] = ["Who is the booking for?"];
-        else if (name.Length > 100) errors["customerName"] = ["At most 100 characters."];
-        if (phone is not null && phone.Length > 40) errors["phone"] = ["At most 40 characters."];
-        if (note is not null && note.Length > 300) errors["note"] = ["At most 300 characters."];
+        else if (name.Length > BarRoomBooking.CustomerNameMaxLength) errors["customerName"] = ["At most 100 characters."];
+        if (phone is not null && phone.Length > BarRoomBooking.PhoneMaxLength) errors["phone"] = ["At most 40 characters."];
+        if (note is not null && note.Length > BarRoomBooking.NoteMaxLength) errors["note"] = ["At most 300 characters."];
         if (request.StartsAt is null || request.EndsAt is null || request.EndsAt <= request.StartsAt)
             errors["endsAt"] = ["The end must be after the start."];
         else if (request.EndsAt.Value - request.StartsAt.Value > TimeSpan.FromHours(24))
@@ -197,7 +197,7 @@ public static class BarRoomEndpoints
                 return Results.Conflict(new { error = "The deposit has already been counted in a sale." });
         }
 
-        // No two bookings of the same room overlapping — "that slot is taken" the moment someone asks (§30).
+        // No two bookings of the same room overlapping — "that slot is taken" the moment someone asks.
         var starts = request.StartsAt!.Value.ToUniversalTime();
         var ends = request.EndsAt!.Value.ToUniversalTime();
         // Two bookings clash when each starts before the other ends, so back-to-back slots are
@@ -244,7 +244,7 @@ public static class BarRoomEndpoints
         return Results.Ok(ToResponse(booking, new Dictionary<Guid, string>()));
     }
 
-    /// <summary>Seat the guest: open a tab on the room now, and remember how to bill it back to when they arrived (§30).</summary>
+    /// <summary>Seat the guest: open a tab on the room now, and remember how to bill it back to when they arrived.</summary>
     private static async Task<IResult> CheckInAsync(Guid id, HttpContext http, DaltanoDbContext db, CancellationToken ct)
     {
         var (shopId, denied) = await ShopContext.ForWriteAsync(http, db, ct);
@@ -265,7 +265,7 @@ public static class BarRoomEndpoints
         {
             Id = Guid.CreateVersion7(),
             TableId = booking.TableId,
-            Name = booking.CustomerName.Length > 80 ? booking.CustomerName[..80] : booking.CustomerName,
+            Name = booking.CustomerName.Length > BarTab.NameMaxLength ? booking.CustomerName[..BarTab.NameMaxLength] : booking.CustomerName,
             Note = $"Booking {booking.Number}",
             ShopId = shopId,
             OpenedByUserId = CurrentUser.Id(http),
@@ -291,7 +291,7 @@ public static class BarRoomEndpoints
 
         var reason = Clean(request.Reason);
         // Over-long reasons are cut to 300 characters rather than rejected.
-        if (reason is { Length: > 300 }) reason = reason[..300];
+        if (reason is { Length: > BarRoomBooking.CancelReasonMaxLength }) reason = reason[..BarRoomBooking.CancelReasonMaxLength];
         // NoShow is recorded only when asked for explicitly; anything else counts as a
         // cancellation.
         booking.Status = request.NoShow == true ? BookingStatus.NoShow : BookingStatus.Cancelled;
@@ -353,7 +353,7 @@ public static class BarRoomEndpoints
         if (tab is null) return Results.NotFound(new { error = "Tab not found." });
 
         var charge = await RoomPricing.ForTabAsync(db, tab, DateTimeOffset.UtcNow, ct);
-        // The deposit that came through the booking is knocked off the bill, not double-charged (§30).
+        // The deposit that came through the booking is knocked off the bill, not double-charged.
         var booking = tab.BookingId is { } bookingId
             ? await db.BarRoomBookings.AsNoTracking().FirstOrDefaultAsync(b => b.Id == bookingId, ct)
             : null;

@@ -43,11 +43,11 @@ public static class BarStock
         {
             // Linked pours become a fraction of the source rounded to six places: 3 pours at 27
             // per bottle takes 0.111111 bottles. Unlinked products count as themselves.
-            var (counted, out_) = links.TryGetValue(product, out var link)
+            var (counted, taken) = links.TryGetValue(product, out var link)
                 ? (link.SourceProductId, decimal.Round(quantity / link.UnitsPerSource, 6, MidpointRounding.AwayFromZero))
                 : (product, quantity);
             // Adds up totals so two pours that share a bottle land on one entry.
-            outTotals[counted] = outTotals.GetValueOrDefault(counted) + out_;
+            outTotals[counted] = outTotals.GetValueOrDefault(counted) + taken;
         }
         return outTotals;
     }

@@ -2,7 +2,7 @@ using System.ComponentModel.DataAnnotations;
 
 namespace ZalveRex.Api.Bar;
 
-/// <summary>API response shapes for the Choices panel (#65).</summary>
+/// <summary>API response shapes for the Choices panel.</summary>
 public sealed record ChoiceOptionResponse(Guid Id, string Name, decimal ExtraPrice);
 
 /// <summary>
@@ -32,7 +32,7 @@ public sealed record SaveChoiceOptionRequest(
 /// <summary>
 /// Body for POST (create) and PUT (update) /api/choice-groups. Every omitted optional
 /// field defaults server-side. <see cref="ProductIds"/> empty = the group applies to
-/// <b>all</b> products. See <see cref="ChoiceDisplayText.ValidateGroup"/> for the rules.
+/// <b>all</b> products. See <see cref="BarChoices.SaveAsync"/> for the rules.
 /// </summary>
 public sealed record SaveChoiceGroupRequest(
     [Required][StringLength(100)] string Name,
@@ -45,7 +45,7 @@ public sealed record SaveChoiceGroupRequest(
 
 /// <summary>
 /// The validated pick set, decoded for the order path — produced by
-/// <see cref="ChoiceDisplayText.Decode"/>. Sums the option extras and names
+/// <see cref="BarChoices.ResolveAsync"/>. Sums the option extras and names
 /// them for the order line.
 /// </summary>
 public sealed record PickedChoices(decimal ExtraPrice, string Text);

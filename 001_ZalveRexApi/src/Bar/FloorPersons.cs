@@ -10,13 +10,13 @@ public sealed record FloorPerson(
     string? PointName,
     int OnTheGo);
 
-/// <summary>Maintains a catalog point.</summary>
+/// <summary>Maintains a serving point.</summary>
 /// <param name="Name">Display name.</param>
 /// <param name="IsActive">Whether it is offered to drink-order clients.</param>
 /// <param name="SortOrder">Display order.</param>
 public sealed record SavePointRequest(string? Name, bool? IsActive, int? SortOrder);
 
-/// <summary>Assigns the signed-in user to a catalog point; null releases the assignment.</summary>
+/// <summary>Assigns the signed-in user to a serving point; null releases the assignment.</summary>
 /// <param name="PointId">The selected point; null means no specific point.</param>
 public sealed record MyPointRequest(Guid? PointId);
 

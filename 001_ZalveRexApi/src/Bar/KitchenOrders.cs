@@ -28,9 +28,9 @@ public static class KitchenOrders
             order.HasIndex(o => o.Number).IsUnique();
             order.Property(o => o.Kind).HasConversion<string>().HasMaxLength(16);
             order.Property(o => o.Status).HasConversion<string>().HasMaxLength(16);
-            order.Property(o => o.Title).HasMaxLength(120).IsRequired();
-            order.Property(o => o.CustomerName).HasMaxLength(80);
-            order.Property(o => o.Phone).HasMaxLength(32);
+            order.Property(o => o.Title).HasMaxLength(KitchenOrder.TitleMaxLength).IsRequired();
+            order.Property(o => o.CustomerName).HasMaxLength(KitchenOrder.NameMaxLength);
+            order.Property(o => o.Phone).HasMaxLength(KitchenOrder.PhoneMaxLength);
             // Matches the screen query, which filters on status and sorts by creation time.
             order.HasIndex(o => new { o.Status, o.CreatedAt });
             order.HasIndex(o => o.SaleId);
@@ -109,7 +109,7 @@ public static class KitchenOrders
         {
             Id = Guid.CreateVersion7(),
             Kind = kind,
-            Title = Clip(title, 120),
+            Title = Clip(title, KitchenOrder.TitleMaxLength),
             CustomerName = customerName,
             Phone = phone,
             TabId = tabId,

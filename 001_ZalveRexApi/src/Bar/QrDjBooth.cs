@@ -48,8 +48,8 @@ public static class QrDjBooth
             // Saying it never reached a phone is for the one it was sent to, whichever route asks.
             if (string.Equals(r.Status?.Trim(), "NotReceived", StringComparison.OrdinalIgnoreCase))
             {
-                var boom = await q.CallAsync<QrDjState>(HttpMethod.Get, "qr/v1/pos/dj", ct: ct);
-                var item = boom.Value?.Requests.FirstOrDefault(x => x.Id == id);
+                var booth = await q.CallAsync<QrDjState>(HttpMethod.Get, "qr/v1/pos/dj", ct: ct);
+                var item = booth.Value?.Requests.FirstOrDefault(x => x.Id == id);
                 if (item is null) return Results.NotFound(new { error = "That is no longer there." });
                 if (!MayConfirm(http, item))
                     return Results.Json(
@@ -81,8 +81,8 @@ public static class QrDjBooth
         {
             // The request is read fresh from the QR service so the permission check runs against
             // its current recipient, not against anything the client sent.
-            var boom = await q.CallAsync<QrDjState>(HttpMethod.Get, "qr/v1/pos/dj", ct: ct);
-            var item = boom.Value?.Requests.FirstOrDefault(r => r.Id == id);
+            var booth = await q.CallAsync<QrDjState>(HttpMethod.Get, "qr/v1/pos/dj", ct: ct);
+            var item = booth.Value?.Requests.FirstOrDefault(r => r.Id == id);
             if (item is null) return Results.NotFound(new { error = "That is no longer there." });
             if (!MayConfirm(http, item))
                 return Results.Json(
@@ -457,5 +457,5 @@ public static class QrDjBooth
     /// Cutting by UTF-16 units can split a surrogate pair.
     /// </summary>
     static string? Cut(string? s) =>
-        s is null ? null : s.Length <= 200 ? s : s[..200];
+        s is null ? null : s.Length <= Tip.NoteMaxLength ? s : s[..Tip.NoteMaxLength];
 }

@@ -2,7 +2,7 @@ namespace ZalveRex.Api.Bar;
 
 /// <summary>
 /// What the bar has done with one of a venue's QR-ordering orders in the cloud — numbered for the screens, credited to a tab,
-/// marked for who's to bring what, and as drinks and food get to its guest (<c>CATALOGUE.md §8</c>). The
+/// marked for who's to bring what, and as drinks and food get to its guest. The
 /// orders themselves stay in the cloud: this is the venue's own part of one.
 /// </summary>
 public sealed class QrOrderStaff
@@ -37,7 +37,7 @@ public sealed class QrOrderStaff
     /// <summary>Taken from the cloud's.</summary>
     public DateTimeOffset TakenAt { get; set; }
 
-    /// <summary>Who's put the drinks out (CATALOGUE.md §8).</summary>
+    /// <summary>Who's put the drinks out.</summary>
     public Guid? DrinksByUserId { get; set; }
 
     /// <summary>The serving point the drinks were put out from, for the screens.</summary>

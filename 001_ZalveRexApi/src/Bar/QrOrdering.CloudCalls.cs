@@ -8,7 +8,6 @@ using ZalveRex.Api.Data;
 using ZalveRex.Api.Licensing;
 using ZalveRex.Api.Users;
 using ZalveRex.Licensing;
-using LicensingOut = ZalveRex.Licensing.QrOrderOut;
 
 namespace ZalveRex.Api.Bar;
 
@@ -29,7 +28,7 @@ public sealed partial class QrOrdering
     return order.WaiterId == me || order.BartenderId == me || order.GivenById == me || order.Following;
   }
 
-  private static async Task DrinksFromAsync(DaltanoDbContext db, HttpContext http, LicensingOut order,
+  private static async Task DrinksFromAsync(DaltanoDbContext db, HttpContext http, QrOrderOut order,
     Guid? pouredBy, IReadOnlyList<Guid>? alsoPouredBy, CancellationToken ct)
   {
     var row = await db.QrOrderStaff.FirstOrDefaultAsync(o => o.OrderId == order.Id, ct);
@@ -67,7 +66,7 @@ public sealed partial class QrOrdering
       }
       var joined = string.Join(", ", parts);
       // Truncated to 120 characters, e.g. a 150-character list keeps its first 120.
-      row.MoreDrinksFrom = joined.Length > 120 ? joined[..120] : joined;
+      row.MoreDrinksFrom = joined.Length > QrOrderStaff.MoreDrinksMaxLength ? joined[..QrOrderStaff.MoreDrinksMaxLength] : joined;
     }
     await db.SaveChangesAsync(ct);
   }
@@ -83,8 +82,8 @@ public sealed partial class QrOrdering
     _ => 0,
   };
 
-  public Task<Result<LicensingOut>> StatusAsync(Guid id, QrStatusRequest request, CancellationToken ct)
-    => CallAsync<LicensingOut>(HttpMethod.Post, $"qr/v1/pos/orders/{id}/status", request, ct);
+  public Task<Result<QrOrderOut>> StatusAsync(Guid id, QrStatusRequest request, CancellationToken ct)
+    => CallAsync<QrOrderOut>(HttpMethod.Post, $"qr/v1/pos/orders/{id}/status", request, ct);
 
   /// <summary>
   /// Both present gives "first; second", one present gives that one, neither gives null; every

@@ -76,7 +76,7 @@ public sealed partial class QrOrdering
         {
             try
             {
-                var (licenseId, secret) = await _licences.HubCredentialsAsync(CancellationToken.None);
+                var (installationId, secret) = await _licences.HubCredentialsAsync(CancellationToken.None);
                 // With no secret nothing can be signed, so the run stops without uploading
                 // anything.
                 if (string.IsNullOrEmpty(secret))
@@ -85,7 +85,7 @@ public sealed partial class QrOrdering
                 var refused = false;
                 foreach (var key in remove)
                 {
-                    using var request = Signed(new HttpRequestMessage(HttpMethod.Delete, "qr/v1/pos/images/" + key), licenseId, secret);
+                    using var request = Signed(new HttpRequestMessage(HttpMethod.Delete, "qr/v1/pos/images/" + key), installationId, secret);
                     using var response = await client.SendAsync(request);
                 }
                 foreach (var key in send)
@@ -132,7 +132,7 @@ public sealed partial class QrOrdering
                     for (var attempt = 1; ; attempt++)
                     {
                         using var request = Signed(new HttpRequestMessage(HttpMethod.Put,
-                            "qr/v1/pos/images/" + key + "?v=" + Uri.EscapeDataString(wanted[key])), licenseId, secret);
+                            "qr/v1/pos/images/" + key + "?v=" + Uri.EscapeDataString(wanted[key])), installationId, secret);
                         request.Content = new ByteArrayContent(data);
                         request.Content.Headers.ContentType = new MediaTypeHeaderValue(contentType);
                         using var response = await client.SendAsync(request);

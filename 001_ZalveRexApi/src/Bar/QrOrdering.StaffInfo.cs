@@ -94,19 +94,19 @@ public sealed partial class QrOrdering
             }
         }
 
-        var managerCtx = ServingPoints.ManagesFloor(http);
-        if (!managerCtx && !CurrentUser.IsWaiter(http) && CurrentUser.Id(http) is Guid me)
+        var managesFloor = ServingPoints.ManagesFloor(http);
+        if (!managesFloor && !CurrentUser.IsWaiter(http) && CurrentUser.Id(http) is Guid me)
         {
             // With no active serving point the point check is skipped, so the staff member follows
             // every order they wait regardless of ServingPointId.
             var onePoint = !await db.ServingPoints.AnyAsync(p => p.IsActive, ct);
-            var myPoint = onePoint ? (Guid?)null : await ServingPoints.MyPointAsync(db, me, ct);
+            var myPoint = onePoint ? null : await ServingPoints.MyPointAsync(db, me, ct);
             foreach (var row in rows.Where(r => r.WaiterUserId == me && (onePoint || r.ServingPointId == myPoint)))
             {
                 staff[row.OrderId] = staff[row.OrderId] with { Following = true };
             }
         }
-        return (staff, managerCtx);
+        return (staff, managesFloor);
     }
     /// <summary>A staff row in names: who took it, who gave it, where the drinks come from, who carried the food.</summary>
     private static QrOrderStaffOut ToStaffOut(QrOrderStaff r, Dictionary<Guid, string> names, Dictionary<Guid, string> points)

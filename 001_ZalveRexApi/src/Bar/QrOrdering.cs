@@ -182,12 +182,12 @@ public sealed partial class QrOrdering
         var banner = (await BannerAsync(db, ct))?.Version;
 
         // The menu's own hash travels with the page.
-        var uid = Hash(JsonSerializer.Serialize(menu, Json));
+        var menuHash = Hash(JsonSerializer.Serialize(menu, Json));
 
         // Hashed over the WHOLE picture, not just the menu part: a shop that
         // goes from one table to twenty changed nothing in the menu, and the
         // new places still have to go up.
-        var key = Hash(uid + JsonSerializer.Serialize(places, Json) + name + logo + banner);
+        var key = Hash(menuHash + JsonSerializer.Serialize(places, Json) + name + logo + banner);
 
         // Remembered BEFORE the call, success or not. Stamping only when the
         // cloud answered would mean every poll after a failure retried the
@@ -198,7 +198,7 @@ public sealed partial class QrOrdering
         // banner changes get a fresh answer from the cloud.
         if (!force && key == _sentKey) return null;
 
-        var replaced = await CallAsync<QrShopState>(HttpMethod.Put, "qr/v1/pos/shop", new QrPublishRequest(name, uid, menu, places, logo, banner), ct);
+        var replaced = await CallAsync<QrShopState>(HttpMethod.Put, "qr/v1/pos/shop", new QrPublishRequest(name, menuHash, menu, places, logo, banner), ct);
 
         if (replaced.Value is { } state)
         {
@@ -217,7 +217,7 @@ public sealed partial class QrOrdering
     /// <summary>The name, the menu and the floor layout.</summary>
     private static async Task<(string? Name, QrMenu Menu, List<QrPlaceIn> Places, string? LogoVersion)> BuildAsync(DaltanoDbContext db, CancellationToken ct)
     {
-        var settings = await db.BusinessSettings.AsNoTracking().FirstOrDefaultAsync(s => s.Id == 1, ct);
+        var settings = await db.BusinessSettings.AsNoTracking().FirstOrDefaultAsync(s => s.Id == BusinessSettings.SingletonId, ct);
 
         // The selling menu: active products of active (or no) categories, cheapest first within a
         // category, so the card never offers what the till could not ring up.
@@ -250,7 +250,7 @@ public sealed partial class QrOrdering
     /// <summary>The logo, kept in the database as bytes.</summary>
     private static async Task<Logo?> LogoAsync(DaltanoDbContext db, CancellationToken ct)
     {
-        var settings = await db.BusinessSettings.AsNoTracking().Where(s => s.Id == 1).Select(s => new { s.Logo, s.LogoContentType }).FirstOrDefaultAsync(ct);
+        var settings = await db.BusinessSettings.AsNoTracking().Where(s => s.Id == BusinessSettings.SingletonId).Select(s => new { s.Logo, s.LogoContentType }).FirstOrDefaultAsync(ct);
         // Its version comes from hashing the bytes, so identical bytes never trigger a resend.
         return settings?.Logo is { Length: > 0 } inColumn && settings.LogoContentType is { } t ? new("col-" + Hash(inColumn), inColumn, t) : null;
     }
@@ -258,7 +258,7 @@ public sealed partial class QrOrdering
     /// <summary>The DJ-booth banner and the footer under the card - same picture, same width.</summary>
     private static async Task<Logo?> BannerAsync(DaltanoDbContext db, CancellationToken ct)
     {
-        var row = await db.BusinessSettings.AsNoTracking().Where(s => s.Id == 1).Select(s => new { s.QrBanner, s.QrBannerContentType }).FirstOrDefaultAsync(ct);
+        var row = await db.BusinessSettings.AsNoTracking().Where(s => s.Id == BusinessSettings.SingletonId).Select(s => new { s.QrBanner, s.QrBannerContentType }).FirstOrDefaultAsync(ct);
         return row?.QrBanner is { Length: > 0 } inColumn ? new("col-" + Hash(inColumn), inColumn, row.QrBannerContentType ?? "image/jpeg") : null;
     }
 
@@ -281,7 +281,7 @@ public sealed partial class QrOrdering
         if (buffer.Length == 0 || buffer.Length > QrPictureMaxBytes)
             return Results.BadRequest(new { error = $"The photo must be under {QrPictureMaxBytes / 1024} KB." });
 
-        var settings = await db.BusinessSettings.FirstOrDefaultAsync(s => s.Id == 1, ct);
+        var settings = await db.BusinessSettings.FirstOrDefaultAsync(s => s.Id == BusinessSettings.SingletonId, ct);
         // Business settings must have row id 1. Without it, no banner can be stored.
         if (settings is null) return Results.Conflict(new { error = "Business setup has not been completed." });
 
@@ -300,7 +300,7 @@ public sealed partial class QrOrdering
     private async Task<IResult> RemoveBannerAsync(DaltanoDbContext db, CancellationToken ct)
     {
         // This clears both columns in one statement.
-        await db.BusinessSettings.Where(s => s.Id == 1)
+        await db.BusinessSettings.Where(s => s.Id == BusinessSettings.SingletonId)
             .ExecuteUpdateAsync(u => u.SetProperty(s => s.QrBanner, (byte[]?)null).SetProperty(s => s.QrBannerContentType, (string?)null), ct);
 
         return await PublishAsync(force: true, ct) is { Error: { } published } ? published : Results.NoContent();

@@ -43,7 +43,7 @@ public static class Regulars
         {
             r.ToTable("bar_rewards");
             r.HasKey(x => x.Id);
-            r.Property(x => x.Name).HasMaxLength(60).IsRequired();
+            r.Property(x => x.Name).HasMaxLength(Reward.NameMaxLength).IsRequired();
             r.Property(x => x.Kind).HasConversion<string>().HasMaxLength(16);
             r.Property(x => x.Threshold).HasPrecision(18, 2);
         });
@@ -117,7 +117,7 @@ public static class Regulars
         SaveRewardRequest request, DaltanoDbContext db, RegularsPush push, CancellationToken ct)
     {
         var name = request.Name?.Trim();
-        if (string.IsNullOrEmpty(name) || name.Length > 60)
+        if (string.IsNullOrEmpty(name) || name.Length > Reward.NameMaxLength)
             return Invalid("name", "What do they get? For example: Free Mosi, or 10% off your bill.");
         // IsDefined rejects numeric strings such as "7", which TryParse would otherwise accept as
         // a kind.
@@ -186,7 +186,7 @@ public static class Regulars
             // onward.
             var since = last ?? DateTimeOffset.MinValue;
             var progress = reward.Kind == RewardKind.Visits
-                ? (decimal)visits.Where(t => t.OpenedAt > since).Select(t => ExDay(t.OpenedAt)).Distinct().Count()
+                ? visits.Where(t => t.OpenedAt > since).Select(t => ExDay(t.OpenedAt)).Distinct().Count()
                 : visits.Where(t => t.OpenedAt > since).Sum(t => t.Paid);
             var ready = progress >= reward.Threshold;
             var text = ready ? $"Ready: {reward.Name}"
@@ -295,7 +295,7 @@ public static class Regulars
     /// <summary>
     /// The note is cut to 200 characters.
     /// </summary>
-    private static string Cut(string s) => s.Length <= 200 ? s : s[..200];
+    private static string Cut(string s) => s.Length <= BarTabLine.NoteMaxLength ? s : s[..BarTabLine.NoteMaxLength];
 
     private static IResult NotACode() =>
         Results.BadRequest(new { Error = $"A bar code is {CodeLength} letters and digits, like ACD34F." });

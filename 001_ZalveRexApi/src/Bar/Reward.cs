@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations;
 namespace ZalveRex.Api.Bar;
 
 /// <summary>
-/// A venue-defined reward programme — "next beer free at five rounds" (QR-5a).
+/// A venue-defined reward programme — "next beer free at five rounds".
 /// The rule is static; each tab computes its own standing against it, and a
 /// redemption is one that gave it away.
 /// </summary>

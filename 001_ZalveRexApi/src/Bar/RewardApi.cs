@@ -26,7 +26,7 @@ public sealed record SaveRewardRequest(
     decimal? Threshold,
     Guid? ProductId);
 
-/// <summary>A tab's standing against one reward — the full card (Bartender 010 "Afvikl").</summary>
+/// <summary>A tab's standing against one reward — the full card.</summary>
 public sealed record RewardStatus(
     Guid RewardId,
     string Name,

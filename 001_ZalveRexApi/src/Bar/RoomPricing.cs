@@ -26,7 +26,7 @@ public static class RoomPricing
     /// guest sat down (or, for a booking, when it began - the block starts at the time promised, so an early
     /// arrival does not buy extra blocks) and "now", still counting past any end.
     ///
-    /// PerBlock: one block for each started block of time. ElapsedTime: the real span, rounded up to the room's unit.
+    /// PerBlock: one block for each started block of time. PerHour: the real span, rounded up to the room's unit.
     ///
     /// The drink minimum is then applied to what is actually spent: the room is free only once the bar has earned it.
     /// </summary>

@@ -1,7 +1,7 @@
 namespace ZalveRex.Api.Bar;
 
 /// <summary>
-/// A place where bartenders put drinks and waiters collect them (<c>CATALOGUE.md §8</c>). The names
+/// A place where bartenders put drinks and waiters collect them. The names
 /// are whatever the bar has taken to using. <c>IsActive</c> being off closes it.
 /// </summary>
 public sealed class ServingPoint

@@ -16,7 +16,7 @@ public static class ServingPoints
         {
             point.ToTable("bar_serving_points");
             point.HasKey(p => p.Id);
-            point.Property(p => p.Name).HasMaxLength(40).IsRequired();
+            point.Property(p => p.Name).HasMaxLength(ServingPoint.NameMaxLength).IsRequired();
         });
 
         modelBuilder.Entity<StaffPoint>(staff =>
@@ -39,7 +39,7 @@ public static class ServingPoints
             order.HasIndex(o => new { o.WaiterUserId, o.DoneAt });
             order.HasIndex(o => o.TakenAt);
             order.HasIndex(o => o.TabId);
-            order.Property(o => o.MoreDrinksFrom).HasMaxLength(120);
+            order.Property(o => o.MoreDrinksFrom).HasMaxLength(QrOrderStaff.MoreDrinksMaxLength);
         });
     }
 
@@ -330,9 +330,9 @@ public static class ServingPoints
             if (name.Length == 0)
                 return TypedResults.BadRequest(
                     new { error = $"Name the serving point, e.g. \"Main bar\"." });
-            if (name.Length > 40)
+            if (name.Length > ServingPoint.NameMaxLength)
                 return TypedResults.BadRequest(
-                    new { error = $"The name must be at most {40} characters." });
+                    new { error = $"The name must be at most {ServingPoint.NameMaxLength} characters." });
             // Case-insensitive name check that skips the point itself, so renaming "Main Bar" to
             // "main bar" is allowed but a second point called "MAIN BAR" is refused.
             if (await db.ServingPoints.AnyAsync(
