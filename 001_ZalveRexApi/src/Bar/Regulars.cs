@@ -21,7 +21,7 @@ namespace ZalveRex.Api.Bar;
 ///
 /// The count is computed from the tabs themselves rather than stored: four
 /// visits are four chits, paid lines are paid lines, and the day cut
-/// (<see cref="ExDay"/>) is six in the morning local time, so "visits today"
+/// (<see cref="NightOf"/>) is six in the morning local time, so "visits today"
 /// means the night the person came, not the calendar day it ended on. The
 /// database holds only the rewards themselves and the redemptions — no phone
 /// numbers, no names, nothing to lose sleep over.
@@ -186,7 +186,7 @@ public static class Regulars
             // onward.
             var since = last ?? DateTimeOffset.MinValue;
             var progress = reward.Kind == RewardKind.Visits
-                ? visits.Where(t => t.OpenedAt > since).Select(t => ExDay(t.OpenedAt)).Distinct().Count()
+                ? visits.Where(t => t.OpenedAt > since).Select(t => NightOf(t.OpenedAt)).Distinct().Count()
                 : visits.Where(t => t.OpenedAt > since).Sum(t => t.Paid);
             var ready = progress >= reward.Threshold;
             var text = ready ? $"Ready: {reward.Name}"
@@ -197,7 +197,7 @@ public static class Regulars
         }
 
         // These totals cover all time and are never reset by redemptions.
-        var visitCount = visits.Select(t => ExDay(t.OpenedAt)).Distinct().Count();
+        var visitCount = visits.Select(t => NightOf(t.OpenedAt)).Distinct().Count();
         var spent = visits.Sum(t => t.Paid);
         return new RegularResponse(code, visitCount, spent,
             visits.Count == 0 ? null : visits.Min(t => t.OpenedAt),
@@ -305,5 +305,5 @@ public static class Regulars
 
     /// <summary>The bar's day starts at six in the morning local time, so a
     /// night out that runs past midnight counts as the evening it began.</summary>
-    internal static DateTime ExDay(DateTimeOffset at) => at.ToLocalTime().AddHours(-6).Date;
+    internal static DateTime NightOf(DateTimeOffset at) => at.ToLocalTime().AddHours(-6).Date;
 }

@@ -25,7 +25,7 @@ public static partial class TabularReports
             .ToListAsync(ct);
 
         var rows = claims
-            .GroupBy(c => (Night: ZalveRex.Api.Bar.Regulars.ExDay(c.AddedAt), Name: GiveawayName(c.Note!), c.ProductName))
+            .GroupBy(c => (Night: ZalveRex.Api.Bar.Regulars.NightOf(c.AddedAt), Name: GiveawayName(c.Note!), c.ProductName))
             .OrderBy(g => g.Key.Night).ThenBy(g => g.Key.Name).ThenBy(g => g.Key.ProductName)
             .Select(g => new ReportRow(new[]
             {

@@ -30,7 +30,7 @@ public static partial class TabularReports
 
         // Nights are grouped by business day rather than by the calendar date of ReceivedAt.
         var rows = tips
-            .GroupBy(t => (night: ZalveRex.Api.Bar.Regulars.ExDay(t.ReceivedAt), user: t.UserId))
+            .GroupBy(t => (night: ZalveRex.Api.Bar.Regulars.NightOf(t.ReceivedAt), user: t.UserId))
             .OrderBy(g => g.Key.night).ThenBy(g => people[g.Key.user].name)
             .Select(g =>
             {

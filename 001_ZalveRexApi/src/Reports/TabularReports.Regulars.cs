@@ -38,7 +38,7 @@ public static partial class TabularReports
             .Select(g => new
             {
                 Code = g.Key!,
-                Visits = g.Select(t => ZalveRex.Api.Bar.Regulars.ExDay(t.OpenedAt)).Distinct().Count(),
+                Visits = g.Select(t => ZalveRex.Api.Bar.Regulars.NightOf(t.OpenedAt)).Distinct().Count(),
                 Spent = g.Sum(t => t.Paid),
                 Last = g.Max(t => t.OpenedAt)
             })
