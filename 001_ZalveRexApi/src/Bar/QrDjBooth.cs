@@ -47,15 +47,7 @@ public static class QrDjBooth
         {
             // Saying it never reached a phone is for the one it was sent to, whichever route asks.
             if (string.Equals(r.Status?.Trim(), "NotReceived", StringComparison.OrdinalIgnoreCase))
-            {
-                var booth = await q.CallAsync<QrDjState>(HttpMethod.Get, "qr/v1/pos/dj", ct: ct);
-                var item = booth.Value?.Requests.FirstOrDefault(x => x.Id == id);
-                if (item is null) return Results.NotFound(new { error = "That is no longer there." });
-                if (!MayConfirm(http, item))
-                    return Results.Json(
-                        new { error = "Only the person it was sent to says what reached their phone." },
-                        statusCode: 403);
-            }
+                return await NotReceivedAsync(id, http, q, ct);
 
             return await q.Answer(q.CallAsync<QrDjRequestOut>(
                 HttpMethod.Post,
@@ -73,11 +65,12 @@ public static class QrDjBooth
 
         // Asked it, paid on the mobile money, but it never reached their
         // phone. Off the list, not counted.
-        g.MapPost("/{id:guid}/not-received", async (
+        g.MapPost("/{id:guid}/not-received", NotReceivedAsync);
+        static async Task<IResult> NotReceivedAsync(
             Guid id,
             HttpContext http,
             QrOrdering q,
-            CancellationToken ct) =>
+            CancellationToken ct)
         {
             // The request is read fresh from the QR service so the permission check runs against
             // its current recipient, not against anything the client sent.
@@ -94,7 +87,7 @@ public static class QrDjBooth
                 $"qr/v1/pos/dj/{id}/status",
                 new QrDjStatusRequest("NotReceived"),
                 ct));
-        });
+        }
 
         var perf = qr.MapGroup("/performer");
         perf.MapGet("", MyTipsAsync);
