@@ -65,7 +65,7 @@ public static partial class BackupMerge
         return Groups.Where(g => chosen.Contains(g.Key)).Select(g => g.Key).ToList();
     }
 
-    /// <summary>Every table in numbers.md, grouped. The order inside a group is
+    /// <summary>Every table, grouped. The order inside a group is
     /// worked out from the database's own foreign keys, not from this list.</summary>
     private static readonly Dictionary<string, string[]> Tables = new()
     {
@@ -92,7 +92,7 @@ public static partial class BackupMerge
     /// <summary>
     /// Never copied. This computer's users, settings, licence and place in the
     /// numbering don't belong to another one, and the fiscal part is the same
-    /// one per branch by law (see fiscal.md), not two per computer.
+    /// one per branch by law, not two per computer.
     /// </summary>
     private static readonly HashSet<string> Never = new(StringComparer.Ordinal)
     {
