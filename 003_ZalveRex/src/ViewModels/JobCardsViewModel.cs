@@ -666,8 +666,7 @@ public sealed class JobCardsViewModel : ViewModelBase
 
         try
         {
-            var updated = await _api.SetJobStatusAsync(job.Id, status);
-            Show(updated);
+            Show(await _api.SetJobStatusAsync(job.Id, status));
             ShowStatus(status switch
             {
                 "Approved" => $"Job card {job.Number} approved.",
@@ -735,8 +734,7 @@ public sealed class JobCardsViewModel : ViewModelBase
 
         try
         {
-            var updated = await _api.SetJobDepositAsync(job.Id, method.Value, amount.Value, Blank(reference));
-            Show(updated);
+            Show(await _api.SetJobDepositAsync(job.Id, method.Value, amount.Value, Blank(reference)));
             ShowStatus($"Deposit K {amount.Value:N2} recorded. It counts towards the invoice, dated today.");
             await LoadListAsync();
         }
@@ -758,8 +756,7 @@ public sealed class JobCardsViewModel : ViewModelBase
         {
             // A deposit of zero is how the deposit is removed. The method passed with it is a
             // placeholder.
-            var updated = await _api.SetJobDepositAsync(job.Id, "Cash", 0, null);
-            Show(updated);
+            Show(await _api.SetJobDepositAsync(job.Id, "Cash", 0, null));
             ShowStatus("Deposit removed. Give the money back to the customer.");
             await LoadListAsync();
         }

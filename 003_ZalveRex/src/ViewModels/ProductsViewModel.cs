@@ -661,8 +661,7 @@ public sealed class ProductsViewModel : INotifyPropertyChanged
     {
         try
         {
-            var makes = await _vehiclesApi.GetMakesAsync();
-            _vehicleMakes = makes;
+            _vehicleMakes = await _vehiclesApi.GetMakesAsync();
         }
         catch (Exception)
         {
@@ -779,7 +778,7 @@ public sealed class ProductsViewModel : INotifyPropertyChanged
         }
         var item = new LabelItem(product.Name, product.UnitPrice, product.Barcode);
         // Fills one sheet of 24 labels.
-        _dialogs.PreviewDocument(LabelSheetDocument.Create(LabelSheetDocument.Repeat(item, 24)),
+        _dialogs.PreviewDocument(LabelSheetDocument.Create(LabelSheetDocument.Repeat(item, LabelSheetDocument.LabelsPerSheet)),
             "Labels - " + product.Name,
             $"Labels-{product.Sku}-{DateTime.Today:yyyy-MM-dd}.pdf");
     }

@@ -241,8 +241,7 @@ public sealed class PurchasesViewModel : ViewModelBase
         IsBusy = true; ShowStatus("Opening purchase...");
         try
         {
-            var purchase = await _purchasesApi.GetPurchaseAsync(id);
-            Show(purchase);
+            Show(await _purchasesApi.GetPurchaseAsync(id));
             ShowStatus($"Purchase #{_loaded!.Number} from {_loaded.SupplierName}. Changes adjust stock when saved.");
         }
         catch (Exception ex) { ShowError("Could not open the purchase. " + Describe(ex)); }

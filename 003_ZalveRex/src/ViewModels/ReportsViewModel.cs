@@ -3,7 +3,6 @@ using System.Windows.Input;
 using ZalveRex.Commands;
 using ZalveRex.Documents;
 using ZalveRex.Services;
-using QuestPDF.Infrastructure;
 
 namespace ZalveRex.ViewModels;
 
@@ -349,7 +348,7 @@ public sealed class ReportsViewModel : ViewModelBase
         var skipped = products.Count - _labels.Count;
         // Ceiling division at 24 labels per sheet; e.g. 25 labels gives (25 + 23) / 24 = 2 sheets,
         // and 0 labels gives 0.
-        var sheets = (_labels.Count + 24 - 1) / 24;
+        var sheets = (_labels.Count + LabelSheetDocument.LabelsPerSheet - 1) / LabelSheetDocument.LabelsPerSheet;
         ShowStatus($"{_labels.Count} labels on {sheets} A4 sheet(s). " +
                    (skipped > 0 ? $"{skipped} products without a barcode are left out. " : "") +
                    "Press Preview Report.");
@@ -413,9 +412,8 @@ public sealed class ReportsViewModel : ViewModelBase
             return;
         }
 
-        IDocument document = TableReportDocument.Create(
-            new BusinessProfile(_business.Name, _business.BusinessType) { Logo = _business.Logo }, Table);
-        _dialogs.PreviewDocument(document,
+        _dialogs.PreviewDocument(TableReportDocument.Create(
+            new BusinessProfile(_business.Name, _business.BusinessType) { Logo = _business.Logo }, Table),
             title: Table.Title,
             suggestedFileName: $"{Table.Title.Replace(' ', '-')}-{DateTime.Today:yyyy-MM-dd}.pdf");
     }

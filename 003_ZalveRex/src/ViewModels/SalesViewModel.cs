@@ -368,8 +368,7 @@ public sealed class SalesViewModel : ViewModelBase
             return;
         try
         {
-            var active = await _barApi.GetActiveHappyHoursAsync(default);
-            _happyHours = active;
+            _happyHours = await _barApi.GetActiveHappyHoursAsync(default);
             _happyHoursLoadedAt = DateTime.Now;
             OnPropertyChanged(nameof(HappyHourText));
             OnPropertyChanged(nameof(HasHappyHour));
@@ -1432,7 +1431,6 @@ public sealed class SalesViewModel : ViewModelBase
         OpenDrawerIfCash(sale);
         sale = await WaitForZraAsync(sale);
         PrintOrPreview(ReceiptDocument.Create(_business, sale, change, null, false), $"Receipt #{sale.Number}", $"Receipt-{sale.Number}.pdf");
-        await Task.CompletedTask;
     }
 
     private async Task<SaleDto> WaitForZraAsync(SaleDto sale)
@@ -1591,8 +1589,7 @@ public sealed class SalesViewModel : ViewModelBase
         ShowStatus($"Received {PaymentMethods.DisplayName(result.Method)} K {result.Amount:N2} from {result.PartyName}."
             + (change > 0 ? $" Change: K {change:N2}." : "")
             + $" Still owes K {result.BalanceAfter:N2}.");
-        var document = PaymentReceiptDocument.Create(_business, result, change, null);
-        PrintOrPreview(document, "Payment - " + result.PartyName,
+        PrintOrPreview(PaymentReceiptDocument.Create(_business, result, change, null), "Payment - " + result.PartyName,
             $"Payment-{result.PartyName.Replace(' ', '-')}-{result.At.ToLocalTime():yyyy-MM-dd-HHmm}.pdf");
         await Task.CompletedTask;
     }

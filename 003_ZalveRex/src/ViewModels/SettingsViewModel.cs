@@ -167,8 +167,7 @@ public sealed class SettingsViewModel : ViewModelBase
             Phone = contact.Phone ?? "";
             Town = contact.Town ?? "";
 
-            var selling = await _api.GetSellingAsync();
-            ShowSelling(selling);
+            ShowSelling(await _api.GetSellingAsync());
 
             try
             {

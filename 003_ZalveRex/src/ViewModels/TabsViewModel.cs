@@ -184,10 +184,9 @@ public sealed class TabsViewModel : ViewModelBase
             // When no open tab is left the setter may not fire (null to null), so the detail pane
             // is cleared here by hand.
             if (SelectedTab is null) Tab = null;
-            var line = Tabs.Count == 0
+            ShowStatus(Tabs.Count == 0
                 ? "No open tabs. Press New tab to open one."
-                : $"{Tabs.Count} open tabs, K {Tabs.Sum(t => t.Total):N2} to collect.";
-            ShowStatus(line);
+                : $"{Tabs.Count} open tabs, K {Tabs.Sum(t => t.Total):N2} to collect.");
         }
         catch (Exception ex) { ShowError("Could not load the tabs. " + Describe(ex)); }
         finally { IsBusy = false; }
@@ -201,8 +200,7 @@ public sealed class TabsViewModel : ViewModelBase
         if (id is null) { Tab = null; return; }
         try
         {
-            var tab = await _api.GetTabAsync(id.Value);
-            Show(tab);
+            Show(await _api.GetTabAsync(id.Value));
         }
         catch (Exception ex) { ShowError("Could not load the tab. " + Describe(ex)); }
     }
@@ -524,9 +522,9 @@ public sealed class TabsViewModel : ViewModelBase
             {
                 // Rewards not yet ready go into the text as progress; ready ones appear in
                 // ReadyRewards instead.
-                var due = r.Rewards.Where(x => !x.Ready).Select(x => x.Text).ToList();
+                var progress = r.Rewards.Where(x => !x.Ready).Select(x => x.Text).ToList();
                 text += $"  ·  {r.Visits} {(r.Visits == 1 ? "visit" : "visits")}  ·  K {r.Spent:N0} spent"
-                        + (due is { Count: > 0 } ? "  ·  " + string.Join("; ", due) : "");
+                        + (progress is { Count: > 0 } ? "  ·  " + string.Join("; ", progress) : "");
             }
             return text;
         }
