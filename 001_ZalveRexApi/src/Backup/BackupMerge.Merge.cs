@@ -4,12 +4,11 @@ using Npgsql;
 
 public static partial class BackupMerge
 {
-    private static async Task<int> Exec(NpgsqlConnection conn, string sql, params NpgsqlParameter[] values)
+    private static async Task<int> Exec(NpgsqlConnection conn, string sql)
     {
         // A whole table goes through one statement, so the timeout is ten minutes, not the usual
         // short default.
         await using var cmd = new NpgsqlCommand(sql, conn) { CommandTimeout = 600 };
-        cmd.Parameters.AddRange(values);
         return await cmd.ExecuteNonQueryAsync();
     }
 

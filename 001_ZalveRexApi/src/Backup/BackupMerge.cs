@@ -201,17 +201,21 @@ public static partial class BackupMerge
 
             // A number that moved on, and everything that points at it moves
             // with it. Done in the table each number points at.
-            foreach (var fk in foreignKeys.Where(f => f.Child == table && f.Columns.Length == 1))
+            async Task RemapAsync(Func<ForeignKey, bool> which)
             {
-                // Only single-column references can be moved through merge_map, which holds one
-                // old and one new value per row.
-                var number = cols.FirstOrDefault(c => c.Name == fk.Columns[0]);
-                if (number == null) continue;
-                // The map is kept as text, so any key type fits; the cast back uses the column's
-                // own type name.
-                await Exec(live, $"UPDATE {stage} s SET {Q(number.Name)} = m.new_id::{number.Type} FROM merge_map m " +
-                                 $"WHERE m.tbl = '{fk.Parent}' AND s.{Q(number.Name)}::text = m.old_id");
+                foreach (var fk in foreignKeys.Where(f => f.Child == table && f.Columns.Length == 1 && which(f)))
+                {
+                    // Only single-column references can be moved through merge_map, which holds one
+                    // old and one new value per row.
+                    var number = cols.FirstOrDefault(c => c.Name == fk.Columns[0]);
+                    if (number == null) continue;
+                    // The map is kept as text, so any key type fits; the cast back uses the column's
+                    // own type name.
+                    await Exec(live, $"UPDATE {stage} s SET {Q(number.Name)} = m.new_id::{number.Type} FROM merge_map m " +
+                                     $"WHERE m.tbl = '{fk.Parent}' AND s.{Q(number.Name)}::text = m.old_id");
+                }
             }
+            await RemapAsync(_ => true);
 
             // A reference that points at nothing here, or is nothing of its
             // business to copy, is emptied; a row that would be empty is
@@ -316,13 +320,7 @@ public static partial class BackupMerge
 
             // A row can point at another row of its own table that was matched just above, so
             // those references are moved once more, now that the match is in merge_map.
-            foreach (var fk in foreignKeys.Where(f => f.Child == table && f.Parent == table && f.Columns.Length == 1))
-            {
-                var number = cols.FirstOrDefault(c => c.Name == fk.Columns[0]);
-                if (number == null) continue;
-                await Exec(live, $"UPDATE {stage} s SET {Q(number.Name)} = m.new_id::{number.Type} FROM merge_map m " +
-                                 $"WHERE m.tbl = @table AND s.{Q(number.Name)}::text = m.old_id", new NpgsqlParameter("table", table));
-            }
+            await RemapAsync(f => f.Parent == table);
 
             // OVERRIDING SYSTEM VALUE keeps the source's ids, so the children's references still
             // match; ON CONFLICT catches any clash the steps above did not remove.
