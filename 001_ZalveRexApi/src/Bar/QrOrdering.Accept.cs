@@ -145,7 +145,7 @@ public sealed partial class QrOrdering
             await StatusAsync(id, new("Pending", "Accepted", null, null, null, null, null, null), CancellationToken.None);
             throw;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex)
         {
             _logger.LogWarning(ex, "Adding QR order {Number} to its tab failed", order.Number);
             failed = Results.Problem("The order couldn't be added to the tab. It is waiting again; try once more.");
