@@ -8,8 +8,9 @@ public class PurchasesTests(ServiceFixture service) : IClassFixture<ServiceFixtu
     private SuppliersApiClient Suppliers => new(service.Admin);
     private PurchasesApiClient Purchases => new(service.Admin);
 
+    // The suffix starts with a letter: a search term of digits alone looks up a purchase number.
     private Task<SupplierDto> SupplierAsync(string name) => Suppliers.CreateSupplierAsync(new SaveSupplierDto(
-        name + " " + Guid.NewGuid().ToString("N")[..6], "Bwalya", null, "0977555111", null, null, null, null, "Lusaka", "Zambia", null, null, true));
+        name + " s" + Guid.NewGuid().ToString("N")[..6], "Bwalya", null, "0977555111", null, null, null, null, "Lusaka", "Zambia", null, null, true));
 
     private static SavePurchaseDto Purchase(Guid supplierId, int daysAgo, params PurchaseLineRequestDto[] lines) =>
         new(supplierId, DateTimeOffset.Now.AddDays(-daysAgo), "DN-" + daysAgo, null!, lines, null);
