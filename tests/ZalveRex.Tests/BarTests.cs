@@ -1,6 +1,7 @@
 using System.Net;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using ZalveRex.Api.Business;
 using ZalveRex.Api.Data;
 using ZalveRex.Services;
 
@@ -234,6 +235,30 @@ public class BarTests(BarService service)
         {
             lock (hub.Gate)
                 return hub.Installations.Values.Select(x => x.Regulars.GetValueOrDefault(code)).FirstOrDefault(p => p?.Progress?.Count > 0);
+        }
+    }
+
+    [Fact]
+    public async Task Common_categories_follow_the_bars_saved_focus()
+    {
+        await service.DbAsync(async db =>
+        {
+            (await db.BusinessSettings.SingleAsync()).BarFocus = BarFocus.Food;
+            await db.SaveChangesAsync();
+        });
+        try
+        {
+            var categories = new CategoriesApiClient(service.Admin);
+            await categories.AddCommonAsync();
+            Assert.Contains(await categories.GetCategoriesAsync(), c => c.Name == "Breakfast");
+        }
+        finally
+        {
+            await service.DbAsync(async db =>
+            {
+                (await db.BusinessSettings.SingleAsync()).BarFocus = BarFocus.Drinks;
+                await db.SaveChangesAsync();
+            });
         }
     }
 

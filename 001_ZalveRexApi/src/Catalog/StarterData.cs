@@ -243,9 +243,8 @@ public static class StarterData
             if (settings is null)
                 return Results.Conflict(new { error = "Business setup has not been completed." });
 
-            // No focus is passed, so a bar seeded through this endpoint gets the drinks list
-            // whatever BarFocus is stored.
-            var added = await AddCategoriesAsync(db, settings.BusinessType, ct);
+            // A bar gets the list for its stored BarFocus.
+            var added = await AddCategoriesAsync(db, settings.BusinessType, ct, settings.BarFocus);
             // Nothing above writes; this single save commits every new category at once.
             await db.SaveChangesAsync(ct);
 
