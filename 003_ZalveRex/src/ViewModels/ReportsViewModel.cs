@@ -20,6 +20,7 @@ public sealed class ReportsViewModel : ViewModelBase
     private const string OverviewKey = "overview";
 
     private SalesSummaryDto? _summary;
+    private (DateTime From, DateTime To) _summaryPeriod;
     private ReportInfoDto? _selectedReport;
     private ReportTableDto? _table;
     private bool _catalogLoaded;
@@ -262,9 +263,10 @@ public sealed class ReportsViewModel : ViewModelBase
     private async Task RunAsync()
     {
         // A run already in progress swallows the new request instead of queueing it, so changing
-        // the report or period mid-run does not start a second run.
+        // the period mid-run does not start a second run; a report chosen mid-run is run after it.
         if (IsBusy || SelectedReport is null)
             return;
+        var report = SelectedReport;
         if (ToDate < FromDate)
         {
             ShowError("The end date must be on or after the start date.");
@@ -285,10 +287,13 @@ public sealed class ReportsViewModel : ViewModelBase
         {
             if (IsOverview)
             {
+                var period = (FromDate, ToDate);
                 await LoadOverviewAsync(from, to);
+                // The export prints the period these figures are for, not dates edited since.
+                _summaryPeriod = period;
                 // The status shows the inclusive dates the user picked, not the exclusive end sent
                 // to the server.
-                ShowStatus($"{FromDate:d} to {ToDate:d}.");
+                ShowStatus($"{period.FromDate:d} to {period.ToDate:d}.");
                 return;
             }
 
@@ -317,6 +322,12 @@ public sealed class ReportsViewModel : ViewModelBase
         finally
         {
             IsBusy = false;
+            // The report chosen while this one ran gets its own table, not this one.
+            if (SelectedReport != report)
+            {
+                Table = null;
+                await RunAsync();
+            }
         }
     }
 
@@ -385,10 +396,10 @@ public sealed class ReportsViewModel : ViewModelBase
             }
 
             _dialogs.PreviewDocument(SalesReportDocument.Create(
-                    _business, FromDate, ToDate, Summary,
+                    _business, _summaryPeriod.From, _summaryPeriod.To, Summary,
                     TopProducts.ToList(), CustomerBalances.ToList()),
                 title: "Sales overview",
-                suggestedFileName: $"Sales-overview-{FromDate:yyyy-MM-dd}-to-{ToDate:yyyy-MM-dd}.pdf");
+                suggestedFileName: $"Sales-overview-{_summaryPeriod.From:yyyy-MM-dd}-to-{_summaryPeriod.To:yyyy-MM-dd}.pdf");
             return;
         }
 
