@@ -16,9 +16,10 @@ public static partial class TabularReports
         var table = new ReportTable(
             ReportCatalog.Find(ReportCatalog.StockMovementsKey)!,
             ["Date", "Product SKU", "Product", "Type", "Qty", "Reference"]);
-        // The whole ledger is read ordered by CreatedAt, and the period filter runs in memory on
-        // that list, so newest-first order survives the filtering.
+        // The shop's ledger (every shop's for all shops) is read ordered by CreatedAt, and the period
+        // filter runs in memory on that list, so newest-first order survives the filtering.
         var movements = (await db.StockMovements.AsNoTracking().OrderByDescending(m => m.CreatedAt)
+            .Where(x => period.AllShops || x.ShopId == period.ShopId)
             .Select(m => new { m.CreatedAt, m.Type, m.Reason, m.Quantity, m.ReasonCode, m.SaleId, m.Product.Sku, m.Product.Name, m.Product.CategoryId })
             .ToListAsync(ct))
             .Where(m => period.Contains(m.CreatedAt))
@@ -64,6 +65,7 @@ public static partial class TabularReports
         // The date that counts is PaidAt, when the payment was made. As with stock, the period is
         // applied in memory after ordering.
         var rows = (await db.SupplierPayments.AsNoTracking().OrderByDescending(p => p.PaidAt)
+            .Where(x => period.AllShops || x.ShopId == period.ShopId)
             .Select(p => new { p.PaidAt, SupplierName = p.Supplier.Name, p.Number, p.Method, p.Reference, p.Amount })
             .ToListAsync(ct))
             .Where(p => period.Contains(p.PaidAt))
