@@ -241,11 +241,7 @@ public class BarTests(BarService service)
     [Fact]
     public async Task Common_categories_follow_the_bars_saved_focus()
     {
-        await service.DbAsync(async db =>
-        {
-            (await db.BusinessSettings.SingleAsync()).BarFocus = BarFocus.Food;
-            await db.SaveChangesAsync();
-        });
+        await SaveFocusAsync(BarFocus.Food);
         try
         {
             var categories = new CategoriesApiClient(service.Admin);
@@ -254,12 +250,14 @@ public class BarTests(BarService service)
         }
         finally
         {
-            await service.DbAsync(async db =>
-            {
-                (await db.BusinessSettings.SingleAsync()).BarFocus = BarFocus.Drinks;
-                await db.SaveChangesAsync();
-            });
+            await SaveFocusAsync(BarFocus.Drinks);
         }
+
+        Task SaveFocusAsync(BarFocus focus) => service.DbAsync(async db =>
+        {
+            (await db.BusinessSettings.SingleAsync()).BarFocus = focus;
+            await db.SaveChangesAsync();
+        });
     }
 
     private async Task<T> PostAsync<T>(string url, object body) => await ApiJson.PostAsync<T>(service.Admin, url, body);
