@@ -287,13 +287,13 @@ public sealed class ReportsViewModel : ViewModelBase
         {
             if (IsOverview)
             {
-                var period = (FromDate, ToDate);
+                var period = (From: FromDate, To: ToDate);
                 await LoadOverviewAsync(from, to);
                 // The export prints the period these figures are for, not dates edited since.
                 _summaryPeriod = period;
                 // The status shows the inclusive dates the user picked, not the exclusive end sent
                 // to the server.
-                ShowStatus($"{period.FromDate:d} to {period.ToDate:d}.");
+                ShowStatus($"{period.From:d} to {period.To:d}.");
                 return;
             }
 
